@@ -1,0 +1,10 @@
+namespace Gardalia.Exceptions
+{
+    /// <summary>
+    /// Thrown with no message; callers tell it apart by its type alone.
+    /// </summary>
+    public class ParentNotFoundException : GardaliaException
+    {
+        public ParentNotFoundException() : base() { }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Gardalia.Exceptions
+{
+    /// <summary>
+    /// Thrown with no message; callers tell it apart by its type alone.
+    /// </summary>
+    public class TransmissionAbortedException : GardaliaException
+    {
+        /// <summary>
+        /// ctor
+        /// </summary>
+        public TransmissionAbortedException() : base() { }
+    }
+}
