@@ -1,5 +1,4 @@
 using System;
-using Gardalia.IO;
 using System.Threading;
 
 

@@ -1,7 +1,6 @@
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 using Gardalia.Interfaces;
-using Gardalia.Structures;
 using System.Security.Cryptography;
 
 namespace Gardalia.Objects

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Gardalia.Interfaces;
 using System.IO;
-using Gardalia.Logging;
 
 namespace Gardalia.Objects
 {

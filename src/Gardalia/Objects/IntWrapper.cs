@@ -1,5 +1,4 @@
 using System.Linq;
-using Gardalia.Logging;
 using System.IO;
 using Gardalia.Interfaces;
 
