@@ -8,8 +8,8 @@ namespace LanveVan
     using Gardalia.Exceptions;
     using Gardalia.Interfaces;
     using Gardalia.Mac;
-    using Gardalia.Mac.Interfaces;
     using Gardalia.Objects;
+    using Gardalia.SocketClient;
     using System.IO;
     using System.Security.Cryptography;
 
@@ -1081,7 +1081,7 @@ namespace LanveVan
                         // so the (T) cast here is what throws InvalidCastException for a stored
                         // value of the wrong type; that sends control to the reset below instead
                         // of caching a bad entry.
-                        this.Cache[key] = (T)(value = Configuration.Cast(Facade.SettingGet(ConfigurationValueType.eSet, this._username, key, defaultValue), typeof(T), key, "GET"));
+                        this.Cache[key] = (T)(value = Configuration.Cast(Facade.SettingGet((int)ConfigurationValueType.eSet, this._username, key, defaultValue), typeof(T), key, "GET"));
                     }
                 }
                 catch (InvalidCastException e)
@@ -1111,14 +1111,14 @@ namespace LanveVan
             }
             lock (this.Cache)
             {
-                Facade.SettingSet(ConfigurationValueType.eSet, this._username, key, this.Cache[key] = value);
+                Facade.SettingSet((int)ConfigurationValueType.eSet, this._username, key, this.Cache[key] = value);
             }
         }
 
         protected void Del(string key)
         {
             this.DelCache(key);
-            Facade.SettingDelete(ConfigurationValueType.eSet, this._username, key);
+            Facade.SettingDelete((int)ConfigurationValueType.eSet, this._username, key);
         }
 
         protected void DelCache(string key)

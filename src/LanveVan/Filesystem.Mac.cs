@@ -3,9 +3,6 @@ using Gardalia.Exceptions;
 using Gardalia.Interfaces;
 using Gardalia.Mac;
 using Gardalia.Objects;
-using Gardalia.Service;
-using Gardalia.Storage;
-using Gardalia.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,7 +56,7 @@ namespace LanveVan
             {
                 // Access denied is reported to the Mac side as -999. Any other filesystem error
                 // propagates as a new exception with the same error code.
-                if (fSysEx.ErrorCode == (int)Win32ErrorCode.ERROR_ACCESS_DENIED) return -999;
+                if (fSysEx.ErrorCode == (int)WinError.ACCESS_DENIED) return -999;
 
                 throw new FilesystemException(fSysEx.ErrorCode);
             }
@@ -150,7 +147,7 @@ namespace LanveVan
                 }
                 catch (FilesystemException fSysEx)
                 {
-                    if (fSysEx.ErrorCode == (int)Win32ErrorCode.ERROR_ACCESS_DENIED)
+                    if (fSysEx.ErrorCode == (int)WinError.ACCESS_DENIED)
                     {
                         macFD = -999;
                     }
@@ -199,7 +196,7 @@ namespace LanveVan
         public int MacFUSE_ReadFile(string path, int macFD, ref byte[] bufferIn, ulong size, ulong offset)
         {
             // During shutdown this throws instead of returning -1.
-            if (_shuttingdown) throw new FilesystemException(Win32ErrorCode.ERROR_NOT_SUPPORTED);
+            if (_shuttingdown) throw new FilesystemException(WinError.NOT_SUPPORTED);
 
             FileContext ctx = null;
             try
@@ -211,7 +208,7 @@ namespace LanveVan
                     FileContextPtr = mappedFiles[macFD];
 
                 ctx = FilesystemBase.GetContextFromPtr(FileContextPtr);
-                if (ctx == null) throw new FilesystemException(Win32ErrorCode.ERROR_INVALID_HANDLE);
+                if (ctx == null) throw new FilesystemException(WinError.INVALID_HANDLE);
 
                 int res = 0;
                 // res receives the number of bytes read, and that count is returned. The ulong
@@ -229,7 +226,7 @@ namespace LanveVan
 
         public int MacFUSE_WriteFile(string path, int macFD, byte[] bufferIn, ulong size, ulong offset)
         {
-            if (_shuttingdown) throw new FilesystemException(Win32ErrorCode.ERROR_NOT_SUPPORTED);
+            if (_shuttingdown) throw new FilesystemException(WinError.NOT_SUPPORTED);
 
             FileContext ctx = null;
             try
@@ -249,7 +246,7 @@ namespace LanveVan
                         }
                         else
                         {
-                            throw new FilesystemException(Win32ErrorCode.ERROR_INVALID_HANDLE);
+                            throw new FilesystemException(WinError.INVALID_HANDLE);
                         }
                     }
                     else
@@ -264,7 +261,7 @@ namespace LanveVan
             }
             catch (FilesystemException fsEx)
             {
-                if (fsEx.ErrorCode == (int)Win32ErrorCode.ERROR_ACCESS_DENIED) return -999;
+                if (fsEx.ErrorCode == (int)WinError.ACCESS_DENIED) return -999;
                 // Filesystem errors other than access denied are rethrown from here without the
                 // LogEvent3 entry. The general catch below does not see them.
                 throw;
@@ -282,7 +279,7 @@ namespace LanveVan
         /// </summary>
         public int MacFUSE_WriteOnlineFile(int macFD, string FileName, string onlineGuid)
         {
-            if (_shuttingdown) throw new FilesystemException(Win32ErrorCode.ERROR_NOT_SUPPORTED);
+            if (_shuttingdown) throw new FilesystemException(WinError.NOT_SUPPORTED);
 
             try
             {
@@ -291,7 +288,7 @@ namespace LanveVan
                 lock (mappedFiles)
                     ctx = FilesystemBase.GetContextFromPtr(mappedFiles[macFD]);
 
-                if (ctx == null) throw new FilesystemException(Win32ErrorCode.ERROR_INVALID_HANDLE);
+                if (ctx == null) throw new FilesystemException(WinError.INVALID_HANDLE);
 
                 FileName = FilesystemBase.NormalizeFilename(FileName);
 
@@ -339,7 +336,7 @@ namespace LanveVan
         /// </summary>
         public int MacFUSE_RenameOrMoveFile(string FileName, string NewFileName)
         {
-            if (_shuttingdown) throw new FilesystemException(Win32ErrorCode.ERROR_NOT_SUPPORTED);
+            if (_shuttingdown) throw new FilesystemException(WinError.NOT_SUPPORTED);
 
             try
             {
@@ -351,7 +348,7 @@ namespace LanveVan
                 {
                     if (isNewFileNameLdFile)
                     {
-                        throw new FilesystemException(Win32ErrorCode.ERROR_INVALID_NAME);
+                        throw new FilesystemException(WinError.INVALID_NAME);
                     }
                 }
 
@@ -359,17 +356,17 @@ namespace LanveVan
 
                 GardaliaFileData fd = _usersession.MetadataHandler.GetFileDataByPath(FileName);
                 // The source must exist in the catalogue before the target name is checked.
-                if (fd == null) throw new FilesystemException(Win32ErrorCode.ERROR_FILE_NOT_FOUND);
+                if (fd == null) throw new FilesystemException(WinError.FILE_NOT_FOUND);
 
                 NewFileName = FilesystemBase.NormalizeFilename(NewFileName);
 
-                if (!IsSupported(NewFileName)) throw new FilesystemException(Win32ErrorCode.ERROR_ACCESS_DENIED);
+                if (!IsSupported(NewFileName)) throw new FilesystemException(WinError.ACCESS_DENIED);
 
                 // Both the source and the target must be writable. This blocks moving items into
                 // or out of read-only areas.
                 if (_usersession.MetadataHandler.IsPathReadonly(FileName)
                     || _usersession.MetadataHandler.IsPathReadonly(NewFileName))
-                    throw new FilesystemException(Win32ErrorCode.ERROR_ACCESS_DENIED);
+                    throw new FilesystemException(WinError.ACCESS_DENIED);
 
                 _usersession.MetadataHandler.MoveFilesystemItem(fd, NewFileName);
 
@@ -377,7 +374,7 @@ namespace LanveVan
             }
             catch (FilesystemException fSysEx)
             {
-                if (fSysEx.ErrorCode == (int)Win32ErrorCode.ERROR_ACCESS_DENIED) return -999;
+                if (fSysEx.ErrorCode == (int)WinError.ACCESS_DENIED) return -999;
                 return -1;
             }
             catch (Exception ex)
@@ -539,7 +536,7 @@ namespace LanveVan
                 DateTime LastWriteTime = DateTime.Now;
                 long EndOfFile = 0;
                 long AllocationSize = 0;
-                uint FileAttributes = (uint)Win32FileAttributes.FILE_ATTRIBUTE_NORMAL;
+                uint FileAttributes = (uint)Constants.FILE_ATTRIBUTE_NORMAL;
                 long PathKey = 0;
 
                 FsGetFileInfo(path, ref FileFound, ref CreationTime, ref LastAccessTime, ref LastWriteTime, ref EndOfFile, ref AllocationSize, ref PathKey, ref FileAttributes);
@@ -554,9 +551,9 @@ namespace LanveVan
                     // visible. The catalogue size is used only when the path is not open.
                     long actualFileSize = GetAllocationSizeForOpenFile(path);
                     size = (actualFileSize != -1 ? actualFileSize : AllocationSize);
-                    isDirectory = ((FileAttributes & (uint)Win32FileAttributes.FILE_ATTRIBUTE_DIRECTORY) == (uint)Win32FileAttributes.FILE_ATTRIBUTE_DIRECTORY) ? 1 : 0;
+                    isDirectory = ((FileAttributes & (uint)Constants.FILE_ATTRIBUTE_DIRECTORY) == (uint)Constants.FILE_ATTRIBUTE_DIRECTORY) ? 1 : 0;
                     // 365 is octal 0555 (r-xr-xr-x) for read-only items, and 511 is octal 0777.
-                    posixPermissions = ((FileAttributes & (uint)Win32FileAttributes.FILE_ATTRIBUTE_READONLY) == (uint)Win32FileAttributes.FILE_ATTRIBUTE_READONLY) ? 365 : 511;    // rwxrwxrwx
+                    posixPermissions = ((FileAttributes & (uint)Constants.FILE_ATTRIBUTE_READONLY) == (uint)Constants.FILE_ATTRIBUTE_READONLY) ? 365 : 511;    // rwxrwxrwx
                 }
                 else
                 {
@@ -688,9 +685,9 @@ namespace LanveVan
         /// Returns one entry per call through the ref arguments. FileFound false means no more
         /// entries.
         /// </summary>
-        protected override void FsEnumerateDirectory(FsFileInfo DirectoryInfo, ref IntPtr EnumerationContext, string Mask, int Index, bool Restart, ref bool FileFound, ref string FileName, ref DateTime CreationTime, ref DateTime LastAccessTime, ref DateTime LastWriteTime, ref long EndOfFile, ref long AllocationSize, ref long FileId, ref uint FileAttributes)
+        protected override void FsEnumerateDirectory(FsFileInfo DirectoryInfo, ref nint EnumerationContext, string Mask, int Index, bool Restart, ref bool FileFound, ref string FileName, ref DateTime CreationTime, ref DateTime LastAccessTime, ref DateTime LastWriteTime, ref long EndOfFile, ref long AllocationSize, ref long FileId, ref uint FileAttributes)
         {
-            if (_shuttingdown) throw new FilesystemException(Win32ErrorCode.ERROR_NOT_SUPPORTED);
+            if (_shuttingdown) throw new FilesystemException(WinError.NOT_SUPPORTED);
 
             IEnumerationContext ectx = null;
 
@@ -712,7 +709,7 @@ namespace LanveVan
                 {
                     // A folder without access is reported as not found rather than as access
                     // denied.
-                    if (!_usersession.MetadataHandler.HasAcessToFolder(DirectoryInfo.FileName)) throw new FilesystemException(Win32ErrorCode.ERROR_FILE_NOT_FOUND);
+                    if (!_usersession.MetadataHandler.HasAcessToFolder(DirectoryInfo.FileName)) throw new FilesystemException(WinError.FILE_NOT_FOUND);
                     ectx = _usersession.MetadataHandler.GetEnumerationContext(DirectoryInfo.FileName, Mask);
                     EnumerationContext = FilesystemBase.GetContextPointer(ectx);
 
@@ -792,7 +789,7 @@ namespace LanveVan
                     AllocationSize = EndOfFile;
                     FileId = 0;
 
-                    FileAttributes = (uint)(FilesystemBase.IsDirectory(ectx.Attributes) ? Win32FileAttributes.FILE_ATTRIBUTE_DIRECTORY : Win32FileAttributes.FILE_ATTRIBUTE_NORMAL);
+                    FileAttributes = (uint)(FilesystemBase.IsDirectory(ectx.Attributes) ? Constants.FILE_ATTRIBUTE_DIRECTORY : Constants.FILE_ATTRIBUTE_NORMAL);
 
                     if (fileData.Type == FileType.File)
                     {
@@ -807,7 +804,7 @@ namespace LanveVan
 
                     if (fileData.Hidden)
                     {
-                        FileAttributes = (uint)(FileAttributes | (uint)Win32FileAttributes.FILE_ATTRIBUTE_HIDDEN);
+                        FileAttributes = (uint)(FileAttributes | (uint)Constants.FILE_ATTRIBUTE_HIDDEN);
                     }
 
                     // Make known folders readonly.
@@ -816,13 +813,13 @@ namespace LanveVan
                         fileData.Id == "33333333333333333333333333333333" ||
                         _usersession.MetadataHandler.IsPathReadonly(filePath, true))
                     {
-                        FileAttributes = (uint)(FileAttributes | (uint)Win32FileAttributes.FILE_ATTRIBUTE_READONLY);
+                        FileAttributes = (uint)(FileAttributes | (uint)Constants.FILE_ATTRIBUTE_READONLY);
                     }
 
                     // Items with this fixed Id are also flagged as system, on top of read-only.
                     if (fileData.Id == "33333333333333333333333333333333")
                     {
-                        FileAttributes = (uint)(FileAttributes | (uint)Win32FileAttributes.FILE_ATTRIBUTE_SYSTEM);
+                        FileAttributes = (uint)(FileAttributes | (uint)Constants.FILE_ATTRIBUTE_SYSTEM);
                     }
                 }
 
@@ -853,7 +850,7 @@ namespace LanveVan
         /// </summary>
         public int MacFUSE_DeleteFile(string FileName)
         {
-            if (_shuttingdown) throw new FilesystemException(Win32ErrorCode.ERROR_NOT_SUPPORTED);
+            if (_shuttingdown) throw new FilesystemException(WinError.NOT_SUPPORTED);
 
             try
             {
@@ -912,7 +909,7 @@ namespace LanveVan
             {
                 Logging.LogError("MacFUSE_DeleteFile(Path {0}) {1}", FileName, fsEx);
 
-                if (fsEx.ErrorCode == (int)Win32ErrorCode.ERROR_ACCESS_DENIED)
+                if (fsEx.ErrorCode == (int)WinError.ACCESS_DENIED)
                     return -999;
 
                 return -1;

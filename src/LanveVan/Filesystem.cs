@@ -214,7 +214,7 @@ namespace LanveVan
 		}
 	}
 
-	public class FilesystemTools : LanveVan.FilesystemTools
+	public class FilesystemTools : LanveVan.Shared.FilesystemTools
 	{
         public FilesystemTools(Gardalia.Interfaces.IUserSession session) : base(session)
 		{

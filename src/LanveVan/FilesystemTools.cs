@@ -1,4 +1,3 @@
-using Gardalia.SyncService;
 using Gardalia.Communications;
 using Gardalia.Objects;
 using Gardalia.Objects.Threading;
@@ -6,7 +5,7 @@ using Gardalia.Objects.Threading;
 using LanveVan;
 using Gardalia.Interfaces;
 
-namespace LanveVan
+namespace LanveVan.Shared
 {
 	/// <summary>
 	/// Base for platform filesystem code. Every operation and change notice is supplied by a
@@ -29,7 +28,7 @@ namespace LanveVan
 		public abstract void NotifyFileChanged(string path, bool isfolder, bool NotifyCbFs);
 		
 		public abstract void SetHiddenAndSystem(string path, bool IsDirectory);
-		public abstract DirectoryIterator GetDirectoryIterator(string path, string mask);
+		public abstract Gardalia.Objects.DirectoryIterator GetDirectoryIterator(string path, string mask);
 		public abstract bool MoveFile(string oldpath, string newpath);
 		public abstract bool DeleteFile(string path);
 		

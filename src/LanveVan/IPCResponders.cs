@@ -5,16 +5,13 @@ using System.Text;
 
 using Gardalia.Communications;
 using Gardalia.Common;
-using Gardalia.Common.Interfaces;
-using Gardalia.Common.Objects;
-using Gardalia.DataTransferLayer;
 using Gardalia.Interfaces;
 using Gardalia.IPC;
-using Gardalia.Logging;
 using Gardalia.Mac;
 using Gardalia.Objects;
 using System.Threading;
 using System.Diagnostics;
+using File = System.IO.File;
 
 namespace LanveVan
 {
@@ -1611,7 +1608,7 @@ namespace LanveVan
 					else if (!alreadybackedup || _option == OptionType.DirectUpload)
 					{
 						_uihandler.ShowExternalFileOptionsDialog(nfiles, nfolders, _paths.ToArray(),
-							_usersession.Config.DriveLetter + Common.PathUtils.ROOTCHAR,
+							_usersession.Config.DriveLetter + Gardalia.Common.PathUtils.ROOTCHAR,
 							_usersession.MetadataHandler.CreateBackupSetProxy(), _uploadcallback, _showhelp, checkPathIsValid, _option);
 					}
 					else

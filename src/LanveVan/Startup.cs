@@ -236,7 +236,7 @@ namespace LanveVan
 			}
             catch (SQLiteException se)
             {
-				SQLiteErrorCode code = se.ErrorCode;
+				SQLiteErrorCode code = se.ResultCode;
 				switch (code)
 				{
 					// Only a corrupt database asks the error dialog to offer an integrity check on

@@ -5,14 +5,10 @@ using System.ComponentModel; // CancelEventArgs
 using System.IO;
 using System.Threading;
 
-using Gardalia.Core;
 using Gardalia.Interfaces;
 using Gardalia.Mac;
 using Gardalia.Objects;
-using Gardalia.CommonHelpers;
 using Gardalia.SocketClient;
-using Gardalia.Xmlrpc;
-using Gardalia.FolderOperations;
 
 using LanveVan;
 

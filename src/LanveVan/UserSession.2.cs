@@ -8,7 +8,7 @@ namespace LanveVan
     /// <summary>
     /// Mac session that hands file, link and priority actions to _ipc.
     /// </summary>
-    public class UserSession : LanveVan.UserSession {
+    public class UserSession : LanveVan.Shared.UserSession {
 
         public UserSession(IFactory factory) : base(factory)
         {            
@@ -66,7 +66,7 @@ namespace LanveVan
             _ipc.QueueFilesForUpload(paths, location, string.Empty, false, false, sender);
         }
 
-        public Gardalia.Objects.IDataTransferObject OnOpenOnlineFile(string filepath, FileOpenOptions options, bool alwaysuseselection, out bool IsOffline)
+        public Gardalia.Interfaces.IDataTransferObject OnOpenOnlineFile(string filepath, FileOpenOptions options, bool alwaysuseselection, out bool IsOffline)
         {
             // Set before the lookup so that when no metadata exists for the path, callers get null
             // and IsOffline stays true; otherwise the value comes from _ipc.

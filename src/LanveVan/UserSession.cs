@@ -9,7 +9,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using System.Reflection;
 
 using Gardalia.Exceptions;
-using Gardalia.Listeners;
 using Gardalia.Mac;
 using Gardalia.Objects;
 using Gardalia.Communications;
@@ -17,11 +16,12 @@ using Gardalia.Interfaces;
 using LanveVan.Tools;
 using LanveVan.BackupFilter;
 using Gardalia.Objects.Threading;
-using Gardalia.SQLite;
 using System.Drawing.Imaging;
+using File = System.IO.File;
+using Version = System.Version;
 
 
-namespace LanveVan
+namespace LanveVan.Shared
 {
 	public abstract class UserSession : IRunnable, ILogName, IUserSession
 	{
@@ -254,12 +254,12 @@ namespace LanveVan
 
 			if (_config.EnableBackup && _config.FolderWatchersEnabled)
 			{
-				_backupFolderWatcher = new BackupFolderWatcher(this);
+				_backupFolderWatcher = new BackupFolderWatcher((LanveVan.UserSession)this);
 				_backupFolderWatcher.OnFullScanCompleted += FullBackupScanComplete;
 			}
 			else if (_config.EnableBackup)
 			{
-				_backupScanController = new BackupScanController(this);
+				_backupScanController = new BackupScanController((LanveVan.UserSession)this);
 				_backupScanController.OnFullScanCompleted += FullBackupScanComplete;
 			}
 			Logging.LogVerbose("UserSession created");
@@ -924,7 +924,7 @@ namespace LanveVan
 				{
 					if (_backupFolderWatcher == null)
 					{
-						_backupFolderWatcher = new BackupFolderWatcher(this);
+						_backupFolderWatcher = new BackupFolderWatcher((LanveVan.UserSession)this);
 						_backupFolderWatcher.OnFullScanCompleted += FullBackupScanComplete;
 						_backupFolderWatcher.Start();
 						ThreadPool.QueueUserWorkItem(state => _backupFolderWatcher.ScanAllBackupRootFoldersRecursive(true));
@@ -934,7 +934,7 @@ namespace LanveVan
 				{
 					if (_backupScanController == null)
 					{
-						_backupScanController = new BackupScanController(this);
+						_backupScanController = new BackupScanController((LanveVan.UserSession)this);
 						_backupScanController.OnFullScanCompleted += FullBackupScanComplete;
 						_backupScanController.Start();
 					}
@@ -1003,7 +1003,7 @@ namespace LanveVan
 				{
 					_backupScanController.Stop();
 					_backupScanController = null;
-					_backupFolderWatcher = new BackupFolderWatcher(this);
+					_backupFolderWatcher = new BackupFolderWatcher((LanveVan.UserSession)this);
 					_backupFolderWatcher.OnFullScanCompleted += FullBackupScanComplete;
 					_backupFolderWatcher.Start();
 					ThreadPool.QueueUserWorkItem(state => _backupFolderWatcher.ScanAllBackupRootFoldersRecursive(true));
@@ -1012,7 +1012,7 @@ namespace LanveVan
 				{
 					_backupFolderWatcher.Stop();
 					_backupFolderWatcher = null;
-					_backupScanController = new BackupScanController(this);
+					_backupScanController = new BackupScanController((LanveVan.UserSession)this);
 					_backupScanController.OnFullScanCompleted += FullBackupScanComplete;
 					_backupScanController.Start();
 				}
@@ -1408,7 +1408,7 @@ namespace LanveVan
 		private void SyncBackupFolder(string backupPath)
 		{
 			GardaliaFileData backupRoot = _metahandler.GetBackupRootFromPath(backupPath);
-			_backupFolderWatcher.ScanBackupFolderImmediate(this, backupRoot, true);
+			_backupFolderWatcher.ScanBackupFolderImmediate((LanveVan.UserSession)this, backupRoot, true);
 		}
 		
 		public void ConflictsDialogResolveConflicts(List<Conflict> conflicts)

@@ -1,16 +1,10 @@
 using System.Net.Sockets;
 using Gardalia.Communications;
 using Gardalia.Interfaces;
-using Gardalia.Messaging;
 using Gardalia.Objects;
-using Gardalia.Objects.Messages;
 using Gardalia.Objects.Threading;
 using Gardalia.SocketClient;
-using Gardalia.Strings;
-using Gardalia.Objects.Enums;
-using Gardalia.Reliability;
 using Gardalia.Mac;
-using Gardalia.Interfaces.Common;
 
 namespace LanveVan
 {

@@ -4,7 +4,6 @@ using Gardalia.Objects;
 using Gardalia.Interfaces;
 using System.Runtime.CompilerServices;
 using Gardalia;
-using ModelsLibrary;
 using Gardalia.Mac;
 
 namespace LanveVan
@@ -13,7 +12,7 @@ namespace LanveVan
 	/// Bridges the shared sign-in dialog logic to the native side; Windows-only hooks are left as
 	/// no-ops or return empty values.
 	/// </summary>
-	public class Welcome : LanveVan.Welcome
+	public class Welcome : Gardalia.Welcome
 	{
 		#region Class Members
 		/// <summary>
@@ -39,40 +38,40 @@ namespace LanveVan
 		/// The proxy and last-used-name properties read and write static configuration, so every
 		/// instance shares the same values.
 		/// </summary>
-		public override LanveVan.Configuration.ProxyType ProxyType
+		public override Gardalia.SocketClient.ProxyType ProxyType
 		{
-			get{ return Gardalia.Objects.Configuration.StaticProxyType; }
-			set{ Gardalia.Objects.Configuration.StaticProxyType=value; }
+			get{ return Configuration.StaticProxyType; }
+			set{ Configuration.StaticProxyType=value; }
 		}
 		
 		public override String ProxyPassword
 		{
-			get{ return Gardalia.Objects.Configuration.StaticProxyPassword; }
-			set{ Gardalia.Objects.Configuration.StaticProxyPassword=value; }
+			get{ return Configuration.StaticProxyPassword; }
+			set{ Configuration.StaticProxyPassword=value; }
 		}
 		
 		public override int ProxyPort
 		{
-			get{ return Gardalia.Objects.Configuration.StaticProxyPort; }
-			set{ Gardalia.Objects.Configuration.StaticProxyPort=value; }
+			get{ return Configuration.StaticProxyPort; }
+			set{ Configuration.StaticProxyPort=value; }
 		}
 		
 		public override String ProxyAddress
 		{
-			get{ return Gardalia.Objects.Configuration.StaticProxyAddress; }
-			set{ Gardalia.Objects.Configuration.StaticProxyAddress=value; }
+			get{ return Configuration.StaticProxyAddress; }
+			set{ Configuration.StaticProxyAddress=value; }
 		}
 		
 		public override String ProxyUsername
 		{
-			get{ return Gardalia.Objects.Configuration.StaticProxyUsername; }
-			set{ Gardalia.Objects.Configuration.StaticProxyUsername=value; }
+			get{ return Configuration.StaticProxyUsername; }
+			set{ Configuration.StaticProxyUsername=value; }
 		}
 		
 		public override String LastUsedUserName
 		{
-			get{ return Gardalia.Objects.Configuration.LastUsedUserName; }
-			set{ Gardalia.Objects.Configuration.LastUsedUserName=value; }
+			get{ return Configuration.LastUsedUserName; }
+			set{ Configuration.LastUsedUserName=value; }
 		}
 		#endregion
 		#region Abstract Base Implementations
@@ -209,7 +208,7 @@ namespace LanveVan
         /// </summary>
         public void SetCacheSettings(int cacheOption)
         {
-        	_dialog_OnSetGardaliaOptions((LanveVan.Configuration.CacheOption)cacheOption);
+        	_dialog_OnSetGardaliaOptions((CacheOption)cacheOption);
         }
 		#endregion		
 		#region ABSTRACT METHODS
@@ -219,7 +218,7 @@ namespace LanveVan
 		/// </summary>
 		public override bool UserKeyExists(string username)
 		{
-			ResponseHandler.ResponseStart(Gardalia.Mac.ResponseType.eUserKeyExists);
+			ResponseHandler.ResponseStart(Gardalia.Mac.ResponseType.eUserKeyExists, 0);
 			ResponseHandler.ResponseSetArgument("Username", username);
 			int _ExecuteResult = ResponseHandler.ResponseExecuteInt();
 			ResponseHandler.ResponseExecuteCompleted();
@@ -294,7 +293,7 @@ namespace LanveVan
 		/// </summary>
 		public override Stream GetDefaultBrandImage(int brandid)
 		{
-			ResponseHandler.ResponseStart(ResponseType.eGetPathToApplicationResources);
+			ResponseHandler.ResponseStart(ResponseType.eGetPathToApplicationResources, 0);
 			string _ExecuteResult = ResponseHandler.ResponseExecuteString();
 			ResponseHandler.ResponseExecuteCompleted();
 			
@@ -327,7 +326,7 @@ namespace LanveVan
 		protected override void UpdateRegistryUserNamesByAccountId(int accountid, string username)
 		{
 			Logging.LogVerbose("Preparing mono call for eUpdateRegistryUsername");
-			ResponseHandler.ResponseStart(ResponseType.eUpdateRegistryUsername);
+			ResponseHandler.ResponseStart(ResponseType.eUpdateRegistryUsername, 0);
 			ResponseHandler.ResponseSetArgument("Username", username);
 			ResponseHandler.ResponseSetIntArgument("accountid", accountid);
             int result = ResponseHandler.ResponseExecuteInt();

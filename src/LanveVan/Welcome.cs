@@ -7,8 +7,10 @@ using Gardalia.SocketClient;
 using Gardalia.Objects;
 using LanveVan.Tools;
 using Gardalia.Exceptions;
+using LanveVan;
+using File = System.IO.File;
 
-namespace LanveVan
+namespace Gardalia
 {
 	public delegate void StartPreSyncDelegate(string rootid);
 	public delegate void QuitDelegate();

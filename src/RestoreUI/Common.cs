@@ -3,7 +3,6 @@ using System;
 using System.Text;
 using System.Net.Sockets;
 using System.Collections.Generic;
-using Resources.Localization;
 using Gardalia.Exceptions;
 
 namespace RestoreUI
@@ -130,6 +129,7 @@ namespace RestoreUI
         {
             File = 1,
             Directory = 2,
+            Container = Directory,
             All = 3,
         }
         

@@ -1,4 +1,4 @@
-using Common;
+using static RestoreUI.Common;
 
 namespace RestoreUI
 {

@@ -7,7 +7,7 @@ namespace RestoreUI
     using Gardalia.Mac;
     using Gardalia.SocketClient;
 
-    using Common;
+    using static RestoreUI.Common;
     using RestoreUI.CommsObjects;
     using RestoreUI.Interfaces;
     using RestoreUI.Utilities.Diagnostics;
@@ -820,7 +820,7 @@ namespace RestoreUI
                 // Try to open a connection
                 try
                 {
-                    CommsSocket = new SocketClient(Server);
+                    CommsSocket = new SocketClient(Server, null);
                     CommsSocket.EncryptTransfers = true;
                 }
                 catch (Exception e)

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Common;
+using static RestoreUI.Common;
 using System.IO;
 using RestoreUI.Interfaces;
-using File = Common.File;
+using File = RestoreUI.Common.File;
 
 namespace RestoreUI
 {

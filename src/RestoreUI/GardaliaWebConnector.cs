@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Common;
+using static RestoreUI.Common;
 using RestoreUI.Interfaces;
 
 namespace RestoreUI

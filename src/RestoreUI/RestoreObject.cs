@@ -1,6 +1,6 @@
 using System;
 using RestoreUI.Interfaces;
-using Common;
+using static RestoreUI.Common;
 
 namespace RestoreUI
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Common;
+using static RestoreUI.Common;
 using RestoreUI.Localisation;
 using RestoreUI.Utilities.Diagnostics;
 using RestoreUI.Interfaces;

@@ -1,5 +1,6 @@
 using System;
-using Common;
+using static RestoreUI.Common;
+using Gardalia.Interfaces;
 using RestoreUI.Interfaces;
 using System.Threading;
 

@@ -1,5 +1,5 @@
 using System;
-using Common;
+using static RestoreUI.Common;
 using RestoreUI.Utilities.Diagnostics;
 
 namespace RestoreUI

@@ -67,5 +67,13 @@ namespace Gardalia.Common
 			if (directoryIndex == 2) return path.Substring(0, directoryIndex + 1);
 			return path.Substring(0, directoryIndex);
 		}
+
+		/// <summary>
+		/// True when the path lies inside the other path or is the same path.
+		/// </summary>
+		public static bool IsWithinPath(this string path, string other)
+		{
+			return PathUtils.IsWithinPath(path, other);
+		}
 	}
 }

@@ -8,6 +8,7 @@ using System.IO;
 using System.Collections;
 using Gardalia.Crypto;
 using Gardalia.Common;
+using File = System.IO.File;
 
 namespace Gardalia.Factory
 {

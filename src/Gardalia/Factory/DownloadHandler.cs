@@ -2,6 +2,7 @@ using System;
 using Gardalia.Interfaces;
 using System.IO;
 using Gardalia.Objects;
+using File = System.IO.File;
 
 namespace Gardalia.Factory
 {

@@ -19,6 +19,11 @@ namespace Gardalia.Factory {
         private ILocalisationManager _localisationManager;
 
         /// <summary>
+        /// Set when a migration to the SQLite store left the old file-based metadata in place.
+        /// </summary>
+        public static bool IsFileMeta { get; set; }
+
+        /// <summary>
         /// Gets the active configuration object for the system
         /// </summary>
         public abstract IConfiguration GetConfiguration();

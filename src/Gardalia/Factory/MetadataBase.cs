@@ -13,7 +13,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
-using Gardalia.Backup;
 using Gardalia.Common;
 using Gardalia.Crypto;
 using Gardalia.Exceptions;
@@ -23,7 +22,6 @@ using Gardalia.Localisation;
 using Gardalia.Mac;
 using Gardalia.Objects;
 using Gardalia.Objects.Threading;
-using Gardalia.Updates;
 using File = System.IO.File;
 
 #endregion

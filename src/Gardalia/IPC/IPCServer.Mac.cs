@@ -1,13 +1,9 @@
 using System;
 using System.Security.Principal;
 using Gardalia.Communications;
-using Gardalia.Communications.Responses;
 using Gardalia.Common;
-using Gardalia.Compatibility;
 using Gardalia.Exceptions;
 using Gardalia.Interfaces;
-using Gardalia.Service;
-using Gardalia.Utilities;
 
 namespace Gardalia.IPC
 {

@@ -201,8 +201,8 @@ namespace Gardalia.Interfaces
                 filename = filename.Substring(0,filename.Length - ".ld".Length);
 
             // Strip away the .LDMETA extension if we have one
-            if (filename.EndsWith(FileSystemConstants.METAEXTENSION, StringComparison.Ordinal))
-                filename = filename.Remove(filename.Length - FileSystemConstants.METAEXTENSION.Length);
+            if (filename.EndsWith(FileSystemConstants.META_EXTENSION, StringComparison.Ordinal))
+                filename = filename.Remove(filename.Length - FileSystemConstants.META_EXTENSION.Length);
 
             return filename;
         }
@@ -366,7 +366,7 @@ namespace Gardalia.Interfaces
                 // releases it.
                 FileHandleContext = FilesystemBase.GetContextPointer(ctx);
 
-                bool isOnlineFile = FileName.EndsWith(FileSystemConstants.ONLINEEXTENSION, StringComparison.Ordinal);
+                bool isOnlineFile = FileName.EndsWith(FileSystemConstants.ONLINE_EXTENSION, StringComparison.Ordinal);
                 bool isDirectory = IsDirectory(FileAttributes);
                 
                 // A directory can never take the online extension. The check is repeated after
@@ -376,7 +376,7 @@ namespace Gardalia.Interfaces
 
                 FileName = NormalizeFilename(FileName);
 
-                if (FileName.EndsWith(FileSystemConstants.ONLINEEXTENSION, StringComparison.Ordinal))
+                if (FileName.EndsWith(FileSystemConstants.ONLINE_EXTENSION, StringComparison.Ordinal))
                     throw new FilesystemException(FSErrors.INVALID_NAME);
 
                 if (_usersession.MetadataHandler.IsPathReadonly(FileName))
@@ -472,7 +472,7 @@ namespace Gardalia.Interfaces
             {
                 // Names ending in the meta extension bypass IsSupported, which would otherwise
                 // refuse ".ldmeta".
-                if (!FileName.EndsWith(FileSystemConstants.METAEXTENSION, StringComparison.Ordinal) && !IsSupported(FileName))
+                if (!FileName.EndsWith(FileSystemConstants.META_EXTENSION, StringComparison.Ordinal) && !IsSupported(FileName))
                 {
                     throw new FilesystemException(FSErrors.NOT_SUPPORTED);
                 }
@@ -534,7 +534,7 @@ namespace Gardalia.Interfaces
 
                 _usersession.MetadataHandler.GetFileTimes(linkData, out CreationTime, out LastAccessTime, out LastWriteTime);
 
-                if (originalFilename.EndsWith(FileSystemConstants.METAEXTENSION, StringComparison.Ordinal))
+                if (originalFilename.EndsWith(FileSystemConstants.META_EXTENSION, StringComparison.Ordinal))
                 {
                     EndOfFile = 149;
                 }
@@ -543,7 +543,7 @@ namespace Gardalia.Interfaces
                     // Online placeholders report the length of the record FsOpenFile writes with
                     // BinaryWriter. For a 32-character id that is 1 length byte + 32 characters +
                     // 2 bool bytes = 35. Folders report 0.
-                    EndOfFile = (IsOnline(linkData) || originalFilename.EndsWith(FileSystemConstants.ONLINEEXTENSION, StringComparison.Ordinal))
+                    EndOfFile = (IsOnline(linkData) || originalFilename.EndsWith(FileSystemConstants.ONLINE_EXTENSION, StringComparison.Ordinal))
                         ? 35
                         : ((linkData.Type == FileType.File) ? _usersession.MetadataHandler.GetFileSize(linkData) : 0L);
                 }
@@ -557,7 +557,7 @@ namespace Gardalia.Interfaces
                     AllocationSize = 0;
                 }
 
-                if (originalFilename.EndsWith(FileSystemConstants.METAEXTENSION, StringComparison.Ordinal))
+                if (originalFilename.EndsWith(FileSystemConstants.META_EXTENSION, StringComparison.Ordinal))
                 {
                     FileAttributes = (uint)Constants.FILE_ATTRIBUTE_ARCHIVE;
                     FileAttributes = FileAttributes | (uint)Constants.FILE_ATTRIBUTE_READONLY;
@@ -650,7 +650,7 @@ namespace Gardalia.Interfaces
 
             try
             {
-                if (!FileName.EndsWith(FileSystemConstants.METAEXTENSION, StringComparison.Ordinal) && !IsSupported(FileName))
+                if (!FileName.EndsWith(FileSystemConstants.META_EXTENSION, StringComparison.Ordinal) && !IsSupported(FileName))
                     throw new FilesystemException(FSErrors.NOT_SUPPORTED, String.Format("FsOpenFile(Path {0}) -> Path doesn't end with meta extension and not supported", FileName));
 
                 FileContext ctx = new FileContext();
@@ -699,11 +699,11 @@ namespace Gardalia.Interfaces
                     throw new FilesystemException(FSErrors.FILE_NOT_FOUND, String.Format("FsOpenFile(FileName {0}) -> File data is null", FileName));
 
                 ctx.RelativePath = FileName;
-                ctx.IsFolder = originalFilename.EndsWith(FileSystemConstants.METAEXTENSION, StringComparison.Ordinal) || linkData.Type == FileType.Folder;
+                ctx.IsFolder = originalFilename.EndsWith(FileSystemConstants.META_EXTENSION, StringComparison.Ordinal) || linkData.Type == FileType.Folder;
 
                 // Opening the placeholder name itself returns the id/ReadOnly/Hidden record.
                 // FsCloseFile parses it back in the same order.
-                if (originalFilename.EndsWith(FileSystemConstants.ONLINEEXTENSION, StringComparison.Ordinal))
+                if (originalFilename.EndsWith(FileSystemConstants.ONLINE_EXTENSION, StringComparison.Ordinal))
                 {
                     // Allow Direct access to .LD static files.
                     using (MemoryStream ms = new MemoryStream())
@@ -720,7 +720,7 @@ namespace Gardalia.Interfaces
 
                     ctx.IsOnline = true;
                 }
-                else if (originalFilename.EndsWith(FileSystemConstants.METAEXTENSION, StringComparison.Ordinal))
+                else if (originalFilename.EndsWith(FileSystemConstants.META_EXTENSION, StringComparison.Ordinal))
                 {
                     using (MemoryStream ms = new MemoryStream())
                     {
@@ -735,7 +735,7 @@ namespace Gardalia.Interfaces
                 {
                     // A plain-name open of a file gets a real disk stream. The id is marked in use
                     // until FsCloseFile releases it.
-                    if (!ctx.IsFolder && (!IsOnline(linkData) || !originalFilename.EndsWith(FileSystemConstants.ONLINEEXTENSION, StringComparison.Ordinal)))
+                    if (!ctx.IsFolder && (!IsOnline(linkData) || !originalFilename.EndsWith(FileSystemConstants.ONLINE_EXTENSION, StringComparison.Ordinal)))
                     {
                         if (ctx.Stream != null)
                         {
@@ -928,7 +928,7 @@ namespace Gardalia.Interfaces
             {
                 // Requests for the root and for meta files are ignored without an error.
                 if (FileInfo.FileName == FileSystemConstants.ROOTCHAR ||
-                    FileInfo.FileName.EndsWith(FileSystemConstants.METAEXTENSION, StringComparison.Ordinal))
+                    FileInfo.FileName.EndsWith(FileSystemConstants.META_EXTENSION, StringComparison.Ordinal))
                     return; // Don't allow to modify root or metadata files
 
                 if (!IsSupported(FileInfo.FileName))
@@ -1203,7 +1203,7 @@ namespace Gardalia.Interfaces
 
         internal static string GetOnlineFilename(string filename)
         {
-            return filename + FileSystemConstants.ONLINEEXTENSION;
+            return filename + FileSystemConstants.ONLINE_EXTENSION;
         }
 
         /// <summary>

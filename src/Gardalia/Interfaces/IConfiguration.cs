@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using Gardalia.Objects;
+using Gardalia.SocketClient;
 
 namespace Gardalia.Interfaces
 {

@@ -1,6 +1,4 @@
 using Gardalia.Objects;
-using Gardalia.Operations;
-using Gardalia.Connections;
 
 namespace Gardalia.Interfaces
 {

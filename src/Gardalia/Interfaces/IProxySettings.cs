@@ -1,3 +1,5 @@
+using Gardalia.SocketClient;
+
 namespace Gardalia.Interfaces
 {
 	/// <summary>

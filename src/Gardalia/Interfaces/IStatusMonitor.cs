@@ -1,7 +1,6 @@
 using System;
 using Gardalia.Objects;
 using System.ComponentModel;
-using Gardalia.Connections;
 
 namespace Gardalia.Interfaces
 {

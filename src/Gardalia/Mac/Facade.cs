@@ -1,8 +1,6 @@
 using Gardalia.Interfaces;
-using Gardalia.Interfaces.Desktop;
 using Gardalia.Mac;
 using LanveVan;
-using LanveVan.Desktop.Settings;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -74,6 +72,40 @@ namespace Gardalia.Mac
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
 		[return: MarshalAs (UnmanagedType.U4)]
 		public extern static UInt32 __Sha256SetContext(UInt64 identifier, IntPtr context104);
+
+		/// <summary>
+		/// Copies the 104-byte context of a running hash out of the host; false on failure.
+		/// </summary>
+		public static bool Sha256GetContext(ulong identifier, out byte[] outContext104)
+		{
+			outContext104 = new byte[104];
+			GCHandle pin = GCHandle.Alloc(outContext104, GCHandleType.Pinned);
+			try
+			{
+				return __Sha256GetContext(identifier, pin.AddrOfPinnedObject()) != 0xffffffff;
+			}
+			finally
+			{
+				pin.Free();
+			}
+		}
+
+		/// <summary>
+		/// Resumes a hash in the host from a context taken by Sha256GetContext; false on failure.
+		/// </summary>
+		public static bool Sha256SetContext(ulong identifier, byte[] context104)
+		{
+			if (context104 == null || context104.Length < 104) return false;
+			GCHandle pin = GCHandle.Alloc(context104, GCHandleType.Pinned);
+			try
+			{
+				return __Sha256SetContext(identifier, pin.AddrOfPinnedObject()) != 0xffffffff;
+			}
+			finally
+			{
+				pin.Free();
+			}
+		}
 
 		/// <summary>
 		/// Sha256Abort(ulong identifier)

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using Gardalia.Mac;
 using System.Threading;
-using Gardalia.IPCInterface;
 
 namespace Gardalia.Mac {
     /// <summary>

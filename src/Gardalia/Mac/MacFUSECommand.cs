@@ -216,9 +216,7 @@ namespace Gardalia.Mac
             {
                 return ((LanveVan.Filesystem)LanveVan.Startup.UserSession.FileSystem).MacFUSE_OpenFile(
                     filename,
-                    desiredAccess,
-                    attributes,
-                    sharemode);
+                    desiredAccess);
             }
             catch (Exception e)
             {
@@ -249,6 +247,7 @@ namespace Gardalia.Mac
             byte[] data = new byte[requestSize];
 
             readCount = ((LanveVan.Filesystem)LanveVan.Startup.UserSession.FileSystem).MacFUSE_ReadFile(
+                    (string)parameters["filename"],
                     macfd,
                     ref data,
                     requestSize,
@@ -290,6 +289,7 @@ namespace Gardalia.Mac
                 Marshal.Copy(dataPointer, data, 0, (int)requestSize);
 
             writeCount = ((LanveVan.Filesystem)LanveVan.Startup.UserSession.FileSystem).MacFUSE_WriteFile(
+                    (string)parameters["filename"],
                     macfd,
                     data,
                     requestSize,
@@ -363,12 +363,21 @@ namespace Gardalia.Mac
 
         public string[] GetBriefcaseFileAttributes(string path)
         {
-            return ((LanveVan.Filesystem)LanveVan.Startup.UserSession.FileSystem).MacFUSE_GetFileAttributes(path);
+            ulong created, modified;
+            long size;
+            int isDirectory, permissions;
+            if (((LanveVan.Filesystem)LanveVan.Startup.UserSession.FileSystem).MacFUSE_GetFileAttributes3(path, out created, out modified, out size, out isDirectory, out permissions) != 0)
+                return null;
+            return new string[] { created.ToString(), modified.ToString(), size.ToString(), isDirectory.ToString(), permissions.ToString() };
         }
 
         public int SetBriefcaseFileAttributes(string path, string creationDate, string modifiedDate, ulong? fileSize)
         {
-            return ((LanveVan.Filesystem)LanveVan.Startup.UserSession.FileSystem).MacFUSE_SetFileAttributes(path, creationDate, modifiedDate, fileSize);
+            // The dates are Unix timestamps as text; a missing one leaves that time unchanged.
+            ulong created, modified;
+            ulong.TryParse(creationDate, out created);
+            ulong.TryParse(modifiedDate, out modified);
+            return ((LanveVan.Filesystem)LanveVan.Startup.UserSession.FileSystem).MacFUSE_SetFileAttributes2(path, -1, created, modified, fileSize.HasValue ? (long)fileSize.Value : -1);
         }
 
         /// <summary>

@@ -194,7 +194,7 @@ namespace Gardalia.Mac
             }
             catch (Exception e)
             {
-                Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), Common.ReadableExceptionMessage(e), 0);
+                Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(e), 0);
                 IsWritable = false;
             }
 
@@ -211,7 +211,7 @@ namespace Gardalia.Mac
 
         }
 
-        public void OnClearBrokenDownload(object sender, Common.File file)
+        public void OnClearBrokenDownload(object sender, RestoreUI.Common.File file)
         {
             // The partial file is deleted only when a stream is open. A failed delete is ignored.
             if (Stream != null)

@@ -415,7 +415,7 @@ namespace Gardalia.Mac
 					Logging.LogError("FileNotFoundException");
                     // If the file does not exist, then log it and dont retry.
 
-                    Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), Common.ReadableExceptionMessage(fnfException), 0);
+                    Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(fnfException), 0);
                     IsWritable = false;
                     break;
                 }
@@ -424,7 +424,7 @@ namespace Gardalia.Mac
 					Logging.LogError("DirectoryNotFoundException");
                     // If the directory does not exist, then something wrong has happened, and we should log this and not retry.
 
-                    Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), Common.ReadableExceptionMessage(dnfException), 0);
+                    Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(dnfException), 0);
                     IsWritable = false; 
                     break;
                 }
@@ -457,16 +457,16 @@ namespace Gardalia.Mac
 							case DialogResult.Abort:
 								retryFileAccess = false;
 								SkipAllErrors = true;
-								Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), Common.ReadableExceptionMessage(e), 0);
+								Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(e), 0);
 								break;
 							case DialogResult.Ignore:
-								Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), Common.ReadableExceptionMessage(e), 0);
+								Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(e), 0);
 								break;
 						}
 					}
 					else
 					{
-						Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), Common.ReadableExceptionMessage(e), 0);
+						Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(e), 0);
 					}
 					IsWritable = false;
                 }
@@ -521,7 +521,7 @@ namespace Gardalia.Mac
             CurrentFile++;
         }
 
-        public void OnClearBrokenDownload(object sender, Common.File file)
+        public void OnClearBrokenDownload(object sender, RestoreUI.Common.File file)
         {
             // The partial file is deleted only when a stream is open. A failed delete is ignored.
             if (Stream != null)

@@ -1,11 +1,8 @@
 using System;
-using Resources.Localization;
-using Gardalia.Utilities;
 using Gardalia.Interfaces;
 
 
 using LanveVan;
-using GardaliaUser;
 
 namespace Gardalia.Mac
 {

@@ -6,7 +6,6 @@ using Gardalia.Mac;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
 using LanveVan;
-using Gardalia.MetadataDatabase;
 using System.Collections;
 
 namespace Gardalia.Mac

@@ -3,7 +3,7 @@ using System.Data;
 using System.IO;
 using System.Threading;
 using RestoreUI;
-using RestoreUI.Common;
+using static RestoreUI.Common;
 using RestoreUI.Localisation;
 using RestoreUI.Utilities.Diagnostics;
 using RestoreUI.Interfaces;
@@ -12,7 +12,6 @@ using System.Collections;
 using System.Text;
 using LanveVan;
 using Gardalia.Interfaces;
-using GardaliaCrypto;
 using File = RestoreUI.Common.File;
 
 
@@ -461,13 +460,13 @@ namespace Gardalia.Mac
 
 						switch (file.Type)
 						{
-							case ObjectType.File:
+							case (short)ObjectType.File:
 								// For example, target "/r" and name "a.txt" give "/r/a.txt" when
 								// the separator is '/'.
 								RestoreSet.IncludePathForRestore(file, string.Format("{0}{1}{2}", callback.TargetRestorePath, RestoreUI.Common.DirectorySeparatorChar, file.Name));
 								break;
 				
-							case ObjectType.Directory:
+							case (short)ObjectType.Directory:
 								File Children = null;
 								Connector.BuildRestoreTree(file.ID, ref Children, ObjectType.Directory, true, true, callback);
 								GenerateFileList(callback, callback.TargetRestorePath + RestoreUI.Common.DirectorySeparatorChar + file.Name, Children);
@@ -505,7 +504,7 @@ namespace Gardalia.Mac
 							break;
 						}
 						
-						if (file.Type == ObjectType.File)
+						if (file.Type == (short)ObjectType.File)
 						{
 							RestoreSet.IncludePathForRestore(file, string.Format("{0}{1}{2}", Path, RestoreUI.Common.DirectorySeparatorChar, file.Name));
 						}

@@ -8,13 +8,12 @@ using Gardalia.Communications;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
 using Gardalia.Objects.Threading;
-using Gardalia.Encryption;
 
 namespace Gardalia.P2P
 {
     #region Delegates
 
-    public delegate void PeerGroupChangedEvent(object sender);
+    public delegate void PeerGroupChangedEvent(P2PHandler sender);
 
     #endregion
 

@@ -1710,7 +1710,7 @@ namespace Gardalia.SocketClient
 			return stream;
 		}
 					
-		private bool RemoteValidationCallback(object sender, X509Certificate certificate, X509Chain chain, int depth, VerifyResult result)
+		private bool RemoteValidationCallback(object sender, X509Certificate certificate, X509Chain chain, int depth, OpenSSL.X509.VerifyResult result)
 		{
 			// ignore cert validation
 			return true;

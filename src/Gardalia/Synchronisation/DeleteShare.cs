@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Remoting.Messaging;
 using Gardalia.Communications;
 using Gardalia.Interfaces;
-using Gardalia.LoggerClient;
 
 using Gardalia.Objects;
 using Gardalia.Objects.Threading;

@@ -6,9 +6,7 @@ namespace Gardalia.Synchronisation
 using System.Collections.Generic;
 
 using Gardalia.Interfaces;
-using Gardalia.Enumerations;
 using Gardalia.Communications;
-using Gardalia.Communications.Messages;
 using Gardalia.Objects;
 using Synchronisation.DataTransfer;
 #endregion

@@ -1,7 +1,6 @@
 using System.Runtime.Remoting.Messaging;
 using Gardalia.Communications;
 using Gardalia.Interfaces;
-using Gardalia.LoggerClient;
 using System.Collections.Generic;
 
 using Gardalia.Objects;

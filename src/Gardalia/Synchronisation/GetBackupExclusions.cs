@@ -1,6 +1,5 @@
 using Gardalia.Communications;
 using Gardalia.Interfaces;
-using Gardalia.LoggerClient;
 using Gardalia.Objects;
 using Gardalia.Objects.Threading;
 using System.Collections.Generic;

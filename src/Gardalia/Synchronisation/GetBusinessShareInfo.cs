@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Gardalia.Communications;
 using Gardalia.Interfaces;
-using Gardalia.Logging;
 using Gardalia.Objects;
 using Gardalia.Objects.Threading;
 

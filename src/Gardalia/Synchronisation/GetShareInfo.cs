@@ -1,7 +1,6 @@
 using System.Runtime.Remoting.Messaging;
 using Gardalia.Communications;
 using Gardalia.Interfaces;
-using Gardalia.LoggerClient;
 
 using Gardalia.Objects;
 using Gardalia.Objects.Threading;

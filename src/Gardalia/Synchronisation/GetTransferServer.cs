@@ -1,4 +1,3 @@
-using Gardalia.Logging;
 using Gardalia.Communications;
 using Gardalia.Interfaces;
 using Gardalia.Objects;

@@ -9,9 +9,7 @@ using System.Threading;
 #endif
 
 using Gardalia.Interfaces;
-using Gardalia.Enumerations;
 using Gardalia.Communications;
-using Gardalia.Communications.Messages;
 using Gardalia.Objects;
 using Gardalia.Exceptions;
 using Gardalia.Objects.Threading;

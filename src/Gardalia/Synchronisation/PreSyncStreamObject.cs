@@ -7,11 +7,8 @@ namespace Gardalia.Synchronisation
 	using Gardalia.Communications;
 	using Gardalia.Exceptions;
     using Gardalia.Interfaces;
-    using Gardalia.Logging;
 	using Gardalia.Objects;
-	using Gardalia.Objects.Expiring;
     using Gardalia.SocketClient;
-	using Gardalia.Utilities;
     using Gardalia.Synchronisation.DownSync;
 
 	/// <summary>

@@ -217,7 +217,7 @@ namespace Gardalia.Synchronisation
 
             while (true)
             {
-                Message returnMessage = GetAdditionalData(new Message { Code = MessageCode.GetFileDetails, Data = new ITransmittable[] { query } });
+                Message returnMessage = GetAdditionalData(new Message(MessageCode.GetFileDetails, query));
                 // With no reply from the connection, the original name is returned unchanged
                 // rather than guessed.
                 if (returnMessage == null)
@@ -368,7 +368,7 @@ namespace Gardalia.Synchronisation
                     }
 
                     // Is the server version of the item a child of the client version of the parent?
-                    Message pathMsg = GetAdditionalData(new Message { Code = MessageCode.GetPathFromId, Data = new ITransmittable[] { new FileId(serverfile.Id, serverfile.Backup) } });
+                    Message pathMsg = GetAdditionalData(new Message(MessageCode.GetPathFromId, new FileId(serverfile.Id, serverfile.Backup)));
                     // When the server can give a path for its copy, a parent conflict is recorded
                     // with that path and the method stops. Otherwise the conflict is recorded with
                     // an empty server path and the name check below still runs, so a name conflict
@@ -411,7 +411,7 @@ namespace Gardalia.Synchronisation
                         return null;
                     }
 
-                    Message pathMsg = GetAdditionalData(new Message { Code = MessageCode.GetPathFromId, Data = new ITransmittable[] { new FileId(serverfile.Id, serverfile.Backup) } });
+                    Message pathMsg = GetAdditionalData(new Message(MessageCode.GetPathFromId, new FileId(serverfile.Id, serverfile.Backup)));
                     if (pathMsg != null && pathMsg.Data.Length > 0)
                     {
                         FilePath path = new FilePath(pathMsg.Data[0]);
@@ -621,7 +621,7 @@ namespace Gardalia.Synchronisation
         /// MoveMultipleFiles call, and then the metadata is updated with movefile false so no item
         /// is moved a second time. A failure on any item returns before anything has moved.
         /// </summary>
-        internal void UpdateClientItems(File[] serverfiles)
+        internal void UpdateClientItems(params File[] serverfiles)
         {
             GardaliaFileData[] clientfiles = new GardaliaFileData[serverfiles.Length];
             GardaliaFileData[] destinations = new GardaliaFileData[serverfiles.Length];
@@ -993,7 +993,7 @@ namespace Gardalia.Synchronisation
         {
             LogEvent("Serverfile is deleted, sending rebuild tree");
             // Retrieve the items from the server forcefully undeleted
-            Message response = GetAdditionalData(new Message() { Code = MessageCode.GetFileDetailsForceUndelete, Data = new ITransmittable[] { new FileId(server.Id, server.Backup) } });
+            Message response = GetAdditionalData(new Message(MessageCode.GetFileDetailsForceUndelete, new FileId(server.Id, server.Backup)));
             if (response == null)
             {
                 // Fatal - cannot undelete folder, file probably no longer exists.

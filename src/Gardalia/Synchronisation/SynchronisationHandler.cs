@@ -10,6 +10,7 @@ namespace Gardalia.Synchronisation
     using Gardalia.Interfaces;
     using Gardalia.Mac;
     using Gardalia.Objects;
+    using System.Linq;
     using Gardalia.Objects.Threading;
     using Gardalia.P2P;
     using Gardalia.SocketClient;
@@ -588,7 +589,7 @@ namespace Gardalia.Synchronisation
 
                 this.QueueSyncItem(downsync, true, false);
 
-                downsync.WaitForFinish();
+                downsync.WaitForFinish(false);
 
                 if (!downsync.Success)
                     this._usersession.LogEvent(this, "DownSyncTreeObject failed, unable to add team folder");
@@ -624,7 +625,7 @@ namespace Gardalia.Synchronisation
                 };
 
                 this.QueueSyncItem(downsync, true, false);
-                downsync.WaitForFinish();
+                downsync.WaitForFinish(false);
                 if (downsync.TimedOut)
                     this._usersession.LogEvent(this, "DownSyncTeamFolderPermissions object timed out");
             }
@@ -703,7 +704,7 @@ namespace Gardalia.Synchronisation
                 this._downloadqueue.ResetErrors();
                 this.QueueDownloadSyncItem(downsync, false);
 
-                downsync.WaitForFinish();
+                downsync.WaitForFinish(false);
 
                 if (downsync.TimedOut)
                 {
@@ -748,7 +749,7 @@ namespace Gardalia.Synchronisation
                 this._commsqueue.ResetErrors();
                 this.QueueSyncItem(downsync, true, false);
 
-                downsync.WaitForFinish();
+                downsync.WaitForFinish(false);
 
                 // A down sync that timed out is aborted so it does not keep running alongside the
                 // next timer-driven one.
@@ -795,7 +796,7 @@ namespace Gardalia.Synchronisation
                 }
 
                 this.QueueSyncItem(downsync, true, false);
-                downsync.WaitForFinish();
+                downsync.WaitForFinish(false);
             }
             finally
             {
@@ -3173,13 +3174,13 @@ namespace Gardalia.Synchronisation
                         {
                             this._backupcheck.Reset();
                             this.QueueSyncItem(this._backupcheck, true, true);
-                            this._backupcheck.WaitForFinish();
+                            this._backupcheck.WaitForFinish(false);
 
                             // A timed-out wait is repeated while the backup comms queue is still
                             // online, so a slow check is not counted as a failed attempt.
                             while (this._backupcheck.TimedOut && !this._backupcommsqueue.IsOffline)
                             {
-                                this._backupcheck.WaitForFinish();
+                                this._backupcheck.WaitForFinish(false);
                             }
                         }
 
@@ -3354,7 +3355,7 @@ namespace Gardalia.Synchronisation
         {
             GetAddressBook addressBook = new GetAddressBook(this._usersession);
             this.QueueSyncItem(addressBook, true, false);
-            addressBook.WaitForFinish();
+            addressBook.WaitForFinish(false);
 
             return addressBook.TimedOut || !addressBook.Success ? null : addressBook.Entries;
         }
@@ -3367,7 +3368,7 @@ namespace Gardalia.Synchronisation
             shareAccounts = null;
             GetBusinessShareInfo getBusinessShareInfo = new GetBusinessShareInfo(this._usersession, fileData);
             this.QueueSyncItem(getBusinessShareInfo, true, false);
-            getBusinessShareInfo.WaitForFinish();
+            getBusinessShareInfo.WaitForFinish(false);
 
             if (getBusinessShareInfo.TimedOut || !getBusinessShareInfo.Success)
             {
@@ -3387,7 +3388,7 @@ namespace Gardalia.Synchronisation
         {
             GetShareInfo getShareInfo = new GetShareInfo(this._usersession, files);
             this.QueueSyncItem(getShareInfo, true, false);
-            getShareInfo.WaitForFinish();
+            getShareInfo.WaitForFinish(false);
 
             return getShareInfo.TimedOut || !getShareInfo.Success ? null : getShareInfo.ShareInformation;
         }
@@ -3410,7 +3411,7 @@ namespace Gardalia.Synchronisation
 
                     removeShare = new DeleteShare(this._usersession, shareInfo);
                     this.QueueSyncItem(removeShare, true, false);
-                    removeShare.WaitForFinish();
+                    removeShare.WaitForFinish(false);
 
                     return removeShare.TimedOut || !removeShare.Success ? null : new ShareDetails();
                 }
@@ -3422,7 +3423,7 @@ namespace Gardalia.Synchronisation
 
                 AddNewBusinessShare shareFile = new AddNewBusinessShare(this._usersession, info, users);
                 this.QueueSyncItem(shareFile, true, false);
-                shareFile.WaitForFinish();
+                shareFile.WaitForFinish(false);
 
                 return shareFile.TimedOut || !shareFile.Success ? null : shareFile.Share;
             }
@@ -3448,7 +3449,7 @@ namespace Gardalia.Synchronisation
 
                     DeleteShare removeShare = new DeleteShare(this._usersession, shareInfo);
                     this.QueueSyncItem(removeShare, true, false);
-                    removeShare.WaitForFinish();
+                    removeShare.WaitForFinish(false);
 
                     if (removeShare.TimedOut || !removeShare.Success)
                         ret = false;
@@ -3479,7 +3480,7 @@ namespace Gardalia.Synchronisation
 
                 AddNewShare shareFile = new AddNewShare(this._usersession, shareInfos.ToArray());
                 this.QueueSyncItem(shareFile, true, false);
-                shareFile.WaitForFinish();
+                shareFile.WaitForFinish(false);
 
                 // A single failed item makes the whole batch report null.
                 return shareFile.TimedOut || !shareFile.Success || shareFile.FailedCount > 0 ? null : shareFile.Shares;
@@ -3591,7 +3592,7 @@ namespace Gardalia.Synchronisation
         {
             GetLinkedAccountsObject getaccounts = new GetLinkedAccountsObject(this._usersession);
             this.QueueSyncItem(getaccounts, true, false);
-            getaccounts.WaitForFinish();
+            getaccounts.WaitForFinish(false);
 
             return getaccounts.Success ? getaccounts.Accounts : null;
         }
@@ -4007,7 +4008,7 @@ namespace Gardalia.Synchronisation
 
             GetBackupExclusions getExclusions = new GetBackupExclusions(this._usersession);
             this.QueueSyncItem(getExclusions, true, true);
-            getExclusions.WaitForFinish();
+            getExclusions.WaitForFinish(false);
             if (getExclusions.TimedOut)
                 getExclusions.Abort();
 
@@ -4031,7 +4032,7 @@ namespace Gardalia.Synchronisation
             else
                 this.QueueSyncItem(getBillingDetails, true, true);
 
-            getBillingDetails.WaitForFinish();
+            getBillingDetails.WaitForFinish(false);
             if (getBillingDetails.TimedOut)
                 getBillingDetails.Abort();
 

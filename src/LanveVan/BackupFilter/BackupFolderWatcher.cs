@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Gardalia.Interfaces;
@@ -162,7 +163,7 @@ namespace LanveVan.BackupFilter
         public void AttachAllWatchers()
         {
             // Read all root paths from FileSystem
-            List<GardaliaFileData> backupRoots = _usersession.MetadataHandler.ReadBackupRoots().ToList();
+            List<GardaliaFileData> backupRoots = _usersession.MetadataHandler.ReadBackupRoots().Cast<GardaliaFileData>().ToList();
 
             // Create a watcher for each path
             foreach (GardaliaFileData backupRoot in backupRoots)
@@ -607,7 +608,7 @@ namespace LanveVan.BackupFilter
 
         try
         {
-            List<string> allRootPaths = _usersession.MetadataHandler.BackupSet.BackupRootPaths.ToList();
+            List<string> allRootPaths = _usersession.MetadataHandler.BackupSet.BackupRootPaths.Cast<string>().ToList();
 
             Logging.LogNormal("BackupFolderWatcher:ScanAllBackupRootFoldersRecursive: {0} root paths", allRootPaths.Count);
 

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using Gardalia.Objects;
 using Gardalia.Common;
 using Gardalia.Interfaces;
@@ -138,7 +139,7 @@ namespace LanveVan.BackupFilter
                 IsScanning = true;
 
                 // Get all the backup roots
-                List<string> allRootPaths = _usersession.MetadataHandler.BackupSet.BackupRootPaths.ToList();
+                List<string> allRootPaths = _usersession.MetadataHandler.BackupSet.BackupRootPaths.Cast<string>().ToList();
 
                 //just in case, maybe caller wants to scan asap
                 _usersession.ScanRootPathStartTime = DateTime.Now;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using Common;
-using Duplicati;
+using static RestoreUI.Common;
+using Gardalia.Interfaces;
 
 namespace RestoreUI.Interfaces
 {

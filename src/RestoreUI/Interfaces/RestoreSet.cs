@@ -1,6 +1,4 @@
-using Common;
-using Duplicati;
-using Duplicati.Library;
+using static RestoreUI.Common;
 
 namespace RestoreUI.Interfaces
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Gardalia.Objects;
 using System.Threading;
-using Gardalia.Factory.Data;
 using Gardalia.Interfaces;
 
 namespace Gardalia.Factory.Metadata

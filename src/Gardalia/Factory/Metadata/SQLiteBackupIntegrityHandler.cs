@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using Gardalia.Common;
-using Gardalia.Events;
 using Gardalia.Objects;
-using Gardalia.Threading;
 
 #endregion
 

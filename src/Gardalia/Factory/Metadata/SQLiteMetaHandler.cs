@@ -14,6 +14,9 @@ using Gardalia.Objects.Security;
 using Gardalia.Crypto;
 using Gardalia.Mac;
 using File = System.IO.File;
+using FileNotFoundException = System.IO.FileNotFoundException;
+using DalnoNia;
+using System.Linq;
 
 namespace Gardalia.Factory.Metadata
 {
@@ -2504,7 +2507,7 @@ namespace Gardalia.Factory.Metadata
 			}
 			catch (SQLiteException ex)
 			{
-				corrupted = ex.ErrorCode == SQLiteErrorCode.Corrupt;
+				corrupted = ex.ResultCode == SQLiteErrorCode.Corrupt;
 			}
 			return corrupted;
 		}

@@ -1,10 +1,7 @@
 using System;
 using Gardalia.Communications;
-using Gardalia.Helpers;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
-using Gardalia.Synchronisation.Objects;
-using System.Windows.Forms;
 using Gardalia.Synchronisation.DataTransfer;
 
 namespace Gardalia.Synchronisation.DownSync

@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using Gardalia.Communications;
-using Gardalia.Enumerators;
-using Gardalia.Helpers;
 using Gardalia.Interfaces;
-using Gardalia.Logging;
 using Gardalia.Objects;
 using Gardalia.Synchronisation.LiveSync;
 using File = Gardalia.Objects.File;

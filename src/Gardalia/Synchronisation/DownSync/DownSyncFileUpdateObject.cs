@@ -465,9 +465,9 @@ namespace Gardalia.Synchronisation.DownSync
 
 				// Another record holds the name. It is synced first, and then this object retries.
 				if ( existingFile.Type == FileType.File )
-					Transmit( new SyncItem( new DownSync.DownSyncFileUpdateObject( _usersession, new FileId(existingFile.Id, existingFile.Backup) ) ), false );
+					Transmit( new SyncItem( new DownSyncFileUpdateObject( _usersession, new FileId(existingFile.Id, existingFile.Backup) ) ), false );
 				else
-					Transmit( new SyncItem( new DownSync.DownSyncFolderUpdateObject( _usersession, new FileId(existingFile.Id, existingFile.Backup) ) ), false );
+					Transmit( new SyncItem( new DownSyncFolderUpdateObject( _usersession, new FileId(existingFile.Id, existingFile.Backup) ) ), false );
 
 				ReQueue();
 				return true;
@@ -602,8 +602,8 @@ namespace Gardalia.Synchronisation.DownSync
 						// Both branches queue a DownSyncFileUpdateObject, so a folder found here
 						// is also handled by the file update object.
 						SyncObject newDownSync = serverFile.Type != FileType.File
-							? new SyncItem(new DownSync.DownSyncFileUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)))
-							: new SyncItem(new DownSync.DownSyncFileUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)));
+							? new SyncItem(new DownSyncFileUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)))
+							: new SyncItem(new DownSyncFileUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)));
 
 						ReQueue();
 						Transmit(newDownSync, false);
@@ -660,7 +660,7 @@ namespace Gardalia.Synchronisation.DownSync
 							else
 								ReQueue();
 
-							Transmit( new SyncItem( new DownSync.DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true)), true );
+							Transmit( new SyncItem( new DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true)), true );
 							requeued = true;
 						}
 
@@ -680,7 +680,7 @@ namespace Gardalia.Synchronisation.DownSync
 									ReQueue();
 							}
 
-							Transmit( new SyncItem( new DownSync.DownSyncFolderCreateObject( _usersession, new FileId( newComposite.ParentId, newComposite.Backup ), true ) ), true );
+							Transmit( new SyncItem( new DownSyncFolderCreateObject( _usersession, new FileId( newComposite.ParentId, newComposite.Backup ), true ) ), true );
 							requeued = true;
 						}
 
@@ -762,7 +762,7 @@ namespace Gardalia.Synchronisation.DownSync
 								else
 									ReQueue();
 
-								Transmit( new SyncItem( new DownSync.DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true) ), true );
+								Transmit( new SyncItem( new DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true) ), true );
 							}
 							return true;
 						}
@@ -823,8 +823,8 @@ namespace Gardalia.Synchronisation.DownSync
 					if (serverItem.DeletedDate != DateTime.MinValue && !existingClientFile.HasChanged) // Server has changed
 					{
 						SyncObject newDownSync = serverItem.Type != FileType.File ?
-							new SyncItem( new DownSync.DownSyncFolderUpdateObject(_usersession, new FileId(serverItem.Id, serverItem.Backup))) :
-							new SyncItem( new DownSync.DownSyncFileUpdateObject(_usersession, new FileId( serverItem.Id, serverItem.Backup ) ) );
+							new SyncItem( new DownSyncFolderUpdateObject(_usersession, new FileId(serverItem.Id, serverItem.Backup))) :
+							new SyncItem( new DownSyncFileUpdateObject(_usersession, new FileId( serverItem.Id, serverItem.Backup ) ) );
 
 						if ( !PriorityQueued )
 							ReQueuePriority();
@@ -882,7 +882,7 @@ namespace Gardalia.Synchronisation.DownSync
 							else
 								ReQueue();
 
-							Transmit( new SyncItem(new DownSync.DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true ) ), true );
+							Transmit( new SyncItem(new DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true ) ), true );
 							requeued = true;
 						}
 
@@ -901,7 +901,7 @@ namespace Gardalia.Synchronisation.DownSync
 							}
 
 							LogEvent("Sending DownSync for {0}", newComposite.ParentId);
-							Transmit( new SyncItem(new DownSync.DownSyncFolderCreateObject(_usersession, new FileId(newComposite.ParentId, newComposite.Backup), true)), true );
+							Transmit( new SyncItem(new DownSyncFolderCreateObject(_usersession, new FileId(newComposite.ParentId, newComposite.Backup), true)), true );
 							requeued = true;
 						}
 
@@ -987,7 +987,7 @@ namespace Gardalia.Synchronisation.DownSync
 							ReQueue();
 
 						// Pre sync fix for a parent not existing locally (only really required here), conditional transmission required.
-						Transmit(new SyncItem(new DownSync.DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true)), true);
+						Transmit(new SyncItem(new DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true)), true);
 						return true;
 					}
 
@@ -1034,7 +1034,7 @@ namespace Gardalia.Synchronisation.DownSync
 								ReQueue();
 
 							// Pre sync fix for a parent not existing locally (only really required here), conditional transmission required.
-							Transmit( new SyncItem( new DownSync.DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true ) ), true );
+							Transmit( new SyncItem( new DownSyncFolderCreateObject(_usersession, new FileId(composite.ParentId, composite.Backup), true ) ), true );
 							return true;
 						}
 

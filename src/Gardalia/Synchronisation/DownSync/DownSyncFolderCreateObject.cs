@@ -2,7 +2,6 @@ namespace Gardalia.Synchronisation.DownSync
 {
 	using Gardalia.Communications;
 	using Gardalia.Interfaces;
-    using Gardalia.Logging;
 	using Gardalia.Objects;
 
 	/// <summary>

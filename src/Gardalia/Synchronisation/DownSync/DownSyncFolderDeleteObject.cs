@@ -2,7 +2,6 @@ namespace Gardalia.Synchronisation.DownSync
 {
 	using Gardalia.Interfaces;
 	using Gardalia.Objects;
-    using Gardalia.Logging;
 	
 	/// <summary>
 	/// Folder variant of the file delete step; only the display text, direction and log name differ

@@ -1,7 +1,6 @@
 namespace Gardalia.Synchronisation.DownSync
 {
 	using Gardalia.Interfaces;
-	using Gardalia.Logging;
     using Gardalia.Objects;
 
 	/// <summary>

@@ -3,10 +3,8 @@ namespace Gardalia.Synchronisation.DownSync
 	using Gardalia.Communications;
 	using Gardalia.Exceptions;
 	using Gardalia.Interfaces;
-    using Gardalia.Logging;
 	using Gardalia.Objects;
 	using Gardalia.Objects.Threading;
-	using Gardalia.Utilities;
 	
 	/// <summary>
 	/// Three-message exchange: it gets the server time, then asks for shares changed between the

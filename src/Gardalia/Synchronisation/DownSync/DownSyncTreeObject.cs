@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Runtime.CompilerServices;
 using Gardalia.Interfaces;
-using Gardalia.Utilities;
 using Gardalia.Communications;
 using Gardalia.Objects;
 using Gardalia.Objects.Threading;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Gardalia.Interfaces;
 
 
 namespace Gardalia.Synchronisation.Extensions

@@ -3,7 +3,6 @@ namespace Gardalia.Synchronisation.LiveSync
     using System;
 
     using Gardalia.Interfaces;
-    using Gardalia.Enumerations;
     using Gardalia.Communications;
     using Gardalia.Objects;
 

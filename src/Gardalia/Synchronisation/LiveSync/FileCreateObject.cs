@@ -3,14 +3,11 @@ using System;
 using Gardalia.Synchronisation.DownSync;
 using Gardalia.Synchronisation.LiveSync;
 
-using Gardalia.Logging;
 
 using Gardalia.Communications;
 using Gardalia.Objects;
 
-using ResourceLib;
 
-using Gardalia.Reporting;
 
 namespace Gardalia.Synchronisation.LiveSync
 {

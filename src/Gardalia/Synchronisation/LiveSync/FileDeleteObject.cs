@@ -1,12 +1,10 @@
 using System;
 using Gardalia.Synchronisation.LiveSync;
 
-using Gardalia.Logging;
 
 using Gardalia.Communications;
 using Gardalia.Objects;
 
-using Gardalia.Reporting;
 
 namespace Gardalia.Synchronisation.LiveSync
 {
@@ -136,7 +134,7 @@ namespace Gardalia.Synchronisation.LiveSync
 				_usersession.MetadataHandler.SaveFileData(filedata);
 			}
 
-			SyncObject sync = new DownSyncFileUpdateObject( _usersession, new FileId( _fileid, IsBackup ) );
+			SyncObject sync = new DownSync.DownSyncFileUpdateObject( _usersession, new FileId( _fileid, IsBackup ) );
 			
             // Without server details the downsync job is transmitted on its own to fetch them.
             if( serverfile == null || !Morph( sync,  new Message( MessageCode.FileDetails, serverfile ) ) )
@@ -152,7 +150,7 @@ namespace Gardalia.Synchronisation.LiveSync
 			// Release open file handeles related to this item
 			_usersession.FileSystem.ReleaseUnusedFiles();
 
-			_usersession.SynchronisationHandler.AbortTransfer( _fileid );
+			_usersession.SynchronisationHandler.AbortTransfer( _fileid, null, false );
 			// Delete local metadata
 			_usersession.MetadataHandler.DeleteFileMetaData( _fileid, true ); // Depth First
 		}

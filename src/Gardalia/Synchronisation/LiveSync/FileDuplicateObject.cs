@@ -3,12 +3,10 @@ using System;
 using Gardalia.Synchronisation.DownSync;
 using Gardalia.Interfaces;
 
-using Gardalia.Logging;
 
 using Gardalia.Communications;
 using Gardalia.Objects;
 
-using Gardalia.Reporting;
 
 namespace Gardalia.Synchronisation.LiveSync
 {

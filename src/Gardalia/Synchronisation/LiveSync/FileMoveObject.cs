@@ -1,12 +1,10 @@
 using System;
 using Gardalia.Synchronisation.LiveSync;
 
-using Gardalia.Logging;
 
 using Gardalia.Communications;
 using Gardalia.Objects;
 
-using Gardalia.Reporting;
 
 namespace Gardalia.Synchronisation.LiveSync
 {

@@ -1,6 +1,5 @@
 using System;
 using Gardalia.Communications;
-using Gardalia.DataAccess;
 using Gardalia.Objects;
 
 namespace Gardalia.Synchronisation.LiveSync

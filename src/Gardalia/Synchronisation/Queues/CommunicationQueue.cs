@@ -517,7 +517,7 @@ namespace Gardalia.Synchronisation.Queues
                             // The busy delay applies only when an item was actually sent while the
                             // session is busy. Items with no message, and all sends while idle,
                             // use the idle delay.
-                            if (_currentitem != null && _usersession.IdleState == IdleState.Busy)
+                            if (_currentitem != null && _usersession.IdleState == MachineIdleState.Unknown)
                                 Thread.Sleep(_usersession.Config.BusyCommsDelay);
                             else
                                 Thread.Sleep(_usersession.Config.IdleCommsDelay);

@@ -8,7 +8,6 @@ using Gardalia.Interfaces;
 using Gardalia.Objects.Threading;
 using Gardalia.Common;
 using Gardalia.Mac;
-using Gardalia.Synchronisation.Handler;
 
 namespace Gardalia.Synchronisation.Queues
 {

@@ -7,11 +7,9 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Gardalia.Common;
-using Gardalia.Communication;
 using Gardalia.Exceptions;
 using Gardalia.Interfaces;
 using Gardalia.Mac;
-using Gardalia.Objects.RemoteShares;
 using Gardalia.Objects.Security;
 using Gardalia.Objects.Threading;
 using Gardalia.SocketClient;
@@ -1082,7 +1080,7 @@ namespace Gardalia.Synchronisation.Queues
 				SyncObject curr = null;
 
 				// The pause before each item depends on whether the session is busy or idle.
-				if (_usersession.IdleState == IdleState.Busy)
+				if (_usersession.IdleState == Gardalia.Objects.MachineIdleState.Unknown)
 					Thread.Sleep (_usersession.Config.BusyTransferDelay);
 				else
 					Thread.Sleep (_usersession.Config.IdleTransferDelay);

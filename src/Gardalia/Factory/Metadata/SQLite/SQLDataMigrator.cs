@@ -10,9 +10,7 @@ using Gardalia.Common;
 using Gardalia.Exceptions;
 using Gardalia.Interfaces;
 using Gardalia.Localisation;
-using Gardalia.LDLogging.Interfaces;
 using Gardalia.Mac;
-using Gardalia.Metadata.SQLite;
 using Gardalia.Objects;
 using File = System.IO.File;
 
