@@ -464,7 +464,7 @@ namespace LanveVan
                 Configuration config = new Configuration();
 
                 short major, minor, revision, build;
-                GetMacClientVersion(out major, out minor, out revision, out build);
+                GetMacClientVersion(out major, out minor, out build, out revision);
 				
 				Gardalia.Interfaces.IFactory factory = new MacFactory();
                 long commsversion = Gardalia.Objects.LoginDetails.PackVersion(major, minor, revision, build);

@@ -151,6 +151,7 @@ namespace Gardalia.Mac
 						ResponseHandler.ResponseSetIntArgument("login", 1);
 						ResponseHandler.ResponseSetStringArrayArgument("AllUsers",FetchUserList());
 						ResponseHandler.ResponseSetStringArrayArgument("AllPwds", FetchPwdList());
+						ResponseHandler.ResponseExecute();
 						ResponseHandler.ResponseExecuteCompleted();
 					}
 					else {
