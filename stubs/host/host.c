@@ -916,8 +916,11 @@ static void AddConflict(MonoObject *dict)
 
 /* ---------- registration and start ---------- */
 
-#define FAC(n, f) mono_add_internal_call("Gardalia.Mac.Facade::" n, (const void *)(f))
-#define RSP(n, f) mono_add_internal_call("Gardalia.Mac.ResponseHandler::" n, (const void *)(f))
+/* Registered as cooperative, so they run in the runtime's normal state and may call back into it
+   (ToString, boxing); mono_add_internal_call would run them as foreign code. */
+MONO_API void mono_add_internal_call_with_flags(const char *name, const void *method, mono_bool cooperative);
+#define FAC(n, f) mono_add_internal_call_with_flags("Gardalia.Mac.Facade::" n, (const void *)(f), 1)
+#define RSP(n, f) mono_add_internal_call_with_flags("Gardalia.Mac.ResponseHandler::" n, (const void *)(f), 1)
 
 static void register_internal_calls(void)
 {
