@@ -16,4 +16,4 @@ test: build
 
 clean:
 	$(MAKE) -C stubs/host clean
-	rm -rf src/bin src/obj tests/Gardalia.Tests/bin tests/Gardalia.Tests/obj
+	rm -rf src/bin src/obj tests/Gardalia.Tests/bin tests/Gardalia.Tests/obj stubs/server/bin stubs/server/obj

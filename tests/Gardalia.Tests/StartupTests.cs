@@ -6,13 +6,31 @@ namespace Gardalia.Tests
 {
     public class StartupTests
     {
+        static string _welcome;
+
+        /// <summary>
+        /// Starts the program once, as the host does, with no stored user, and keeps what the
+        /// host was asked for on the way.
+        /// </summary>
+        internal static string ShowWelcome()
+        {
+            lock (typeof(StartupTests))
+            {
+                if (_welcome == null)
+                {
+                    long mark = Host.Mark();
+                    Startup.Main(new[] { "Normal" });
+                    Facade.MainStartAsync();
+                    _welcome = Host.EventsSince(mark);
+                }
+                return _welcome;
+            }
+        }
+
         [Fact]
         public void StartWithNoStoredUserAsksTheHostForTheWelcomeScreen()
         {
-            long mark = Host.Mark();
-            Startup.Main(new[] { "Normal" });
-            Facade.MainStartAsync();
-            string events = Host.EventsSince(mark);
+            string events = ShowWelcome();
             Assert.Contains("eGetLastUsedUserNameResponse", events);
             Assert.Contains("eRunWelcomeGUI", events);
 

@@ -21,6 +21,10 @@ namespace Gardalia.Objects
         public string MasterSubdomain { get; set; }
         public int BrandId { get; set; }
 
+        public Account()
+        {
+        }
+
         public Account(byte[] data)
         {
             Unpack(data);

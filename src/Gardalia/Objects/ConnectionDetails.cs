@@ -14,6 +14,13 @@ namespace Gardalia.Objects
         public int Port { get; set; }
         public string Identifier { get; set; }
 
+        public ConnectionDetails(string ip, int port, string identifier)
+        {
+            IP = ip;
+            Port = port;
+            Identifier = identifier;
+        }
+
         public ConnectionDetails(byte[] data)
         {
             Unpack(data);
