@@ -3,7 +3,7 @@
 set -u
 dir=$1
 root=$(cd "$(dirname "$0")/.." && pwd)
-export GARDALIA_HOST_HOME=$(mktemp -d)
+export GARDALIA_HOST_HOME=${GARDALIA_HOST_HOME:-$(mktemp -d)}
 export GARDALIA_HOST_EVENTS=$GARDALIA_HOST_HOME/events
 out=${GARDALIA_TEST_XML:-$(mktemp)}
 "$root/stubs/host/gardalia-host" --exec "$dir/xunit.console.exe" "$dir/Gardalia.Tests.dll" -noappdomain -nocolor -xml "$out" \

@@ -22,6 +22,7 @@ namespace Gardalia.Service
         public AccountType Type;
         public int ClientLimit;
         public string Folder;
+        public Store Store;
         public readonly object Lock = new object();
 
         public Account ToAccount()

@@ -22,6 +22,7 @@ namespace Gardalia.Service
         private readonly TcpListener _datalistener;
         private readonly Dictionary<string, ServiceAccount> _accounts;
         private readonly Dictionary<string, Action<Stream>> _pendingdata = new Dictionary<string, Action<Stream>>();
+        private readonly List<Socket> _open = new List<Socket>();
         private volatile bool _running;
 
         public Service(int port, string accountsFile, string dataFolder)
@@ -54,6 +55,9 @@ namespace Gardalia.Service
             _running = false;
             _listener.Stop();
             _datalistener.Stop();
+            lock (_open)
+                foreach (Socket socket in _open)
+                    socket.Close();
         }
 
         private void Accept(TcpListener listener, Action<Socket> serve)
@@ -64,11 +68,18 @@ namespace Gardalia.Service
                 try { socket = listener.AcceptSocket(); }
                 catch (SocketException) { return; }
                 catch (ObjectDisposedException) { return; }
+                lock (_open)
+                    _open.Add(socket);
                 new Thread(() =>
                 {
                     try { serve(socket); }
                     catch (Exception e) { Log("connection ended: {0}", e.Message); }
-                    finally { socket.Close(); }
+                    finally
+                    {
+                        socket.Close();
+                        lock (_open)
+                            _open.Remove(socket);
+                    }
                 }) { IsBackground = true }.Start();
             }
         }
@@ -180,7 +191,7 @@ namespace Gardalia.Service
                 Service.Log("{0} failed: {1}", request.Code, e);
                 reply = new Message(MessageCode.Error);
             }
-            Service.Log("{0} -> {1}", request.Code, reply.Code);
+            Service.Log("{0} -> {1} ({2})", request.Code, reply.Code, _clientident);
             Send(reply);
             return true;
         }

@@ -1,13 +1,173 @@
-// Stand-in for the remote service (README.md): the answers about items and their data.
-using Gardalia.Communications;
+// Stand-in for the remote service (README.md): each account's items, their data and versions,
+// kept in the account's folder. The row version counter is the service's "server time".
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using Gardalia.Objects;
+using File = Gardalia.Objects.File;
+using Version = Gardalia.Objects.Version;
 
 namespace Gardalia.Service
 {
-    internal partial class Connection
+    /// <summary>
+    /// One item: its record as the client sees it, the row version it was created at, and the
+    /// row version of its last data.
+    /// </summary>
+    public class StoredItem
     {
-        private Message HandleStore(Message request)
+        public File File;
+        public long Created;
+        public long DataChanged;
+        /// <summary>
+        /// The client ident of the computer that made the last change; its own changes are not
+        /// listed back to it.
+        /// </summary>
+        public string ChangedBy = string.Empty;
+        public List<Version> Versions = new List<Version>();
+        public bool Deleted { get { return File.DeletedDate != DateTime.MinValue; } }
+    }
+
+    public class Store
+    {
+        public const string AllComputers = "11111111111111111111111111111111";
+
+        private readonly string _folder;
+        public readonly Dictionary<string, StoredItem> Items = new Dictionary<string, StoredItem>();
+        public long Counter;
+        public long NextDataId = 1;
+
+        public Store(string folder)
         {
-            return new Message(MessageCode.InvalidRequest);
+            _folder = folder;
+            Directory.CreateDirectory(DataFolder);
+            if (System.IO.File.Exists(ItemsFile))
+                Load();
+        }
+
+        public string DataFolder { get { return Path.Combine(_folder, "data"); } }
+        private string ItemsFile { get { return Path.Combine(_folder, "items"); } }
+
+        public static byte[] Stamp(long value)
+        {
+            byte[] bytes = BitConverter.GetBytes(value);
+            Array.Reverse(bytes);
+            return bytes;
+        }
+
+        public static long Value(byte[] stamp)
+        {
+            if (stamp == null || stamp.Length < 8)
+                return 0;
+            byte[] bytes = (byte[])stamp.Clone();
+            Array.Reverse(bytes);
+            return BitConverter.ToInt64(bytes, 0);
+        }
+
+        public long Next()
+        {
+            return ++Counter;
+        }
+
+        public StoredItem Find(string id)
+        {
+            StoredItem item;
+            return id != null && Items.TryGetValue(id, out item) ? item : null;
+        }
+
+        public IEnumerable<StoredItem> Children(string parentid)
+        {
+            return Items.Values.Where(i => i.File.ParentId == parentid);
+        }
+
+        public StoredItem Named(string parentid, string name, string except)
+        {
+            return Children(parentid).FirstOrDefault(i => !i.Deleted && i.File.Id != except && string.Equals(i.File.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public string DataPath(long dataid)
+        {
+            return Path.Combine(DataFolder, dataid.ToString());
+        }
+
+        /// <summary>
+        /// Data already held under this hash and size, by any item.
+        /// </summary>
+        public Version Holding(string hash, long size)
+        {
+            return Items.Values.SelectMany(i => i.Versions).FirstOrDefault(v => v.Size == size && string.Equals(Hash(v.DataId), hash, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public string Hash(long dataid)
+        {
+            string path = DataPath(dataid);
+            if (!System.IO.File.Exists(path))
+                return null;
+            using (var stream = System.IO.File.OpenRead(path))
+                return BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// Makes data the item's current data, as a new version.
+        /// </summary>
+        public void SetData(StoredItem item, long dataid, long size)
+        {
+            item.File.DataId = dataid;
+            item.File.Uploaded = true;
+            item.File.RowVersion = Stamp(Next());
+            item.DataChanged = Counter;
+            item.Versions.Add(new Version(item.Versions.Count + 1) { FileId = item.File.Id, DataId = dataid, VersionNumber = item.Versions.Count + 1, TimeStamp = DateTime.UtcNow, Size = size });
+        }
+
+        public void Save()
+        {
+            using (var writer = new BinaryWriter(System.IO.File.Create(ItemsFile + ".new")))
+            {
+                writer.Write(Counter);
+                writer.Write(NextDataId);
+                writer.Write(Items.Count);
+                foreach (StoredItem item in Items.Values)
+                {
+                    byte[] packed = item.File.Pack();
+                    writer.Write(packed.Length);
+                    writer.Write(packed);
+                    writer.Write(item.Created);
+                    writer.Write(item.DataChanged);
+                    writer.Write(item.ChangedBy ?? string.Empty);
+                    writer.Write(item.Versions.Count);
+                    foreach (Version version in item.Versions)
+                    {
+                        byte[] v = version.Pack();
+                        writer.Write(v.Length);
+                        writer.Write(v);
+                    }
+                }
+            }
+            if (System.IO.File.Exists(ItemsFile))
+                System.IO.File.Delete(ItemsFile);
+            System.IO.File.Move(ItemsFile + ".new", ItemsFile);
+        }
+
+        private void Load()
+        {
+            using (var reader = new BinaryReader(System.IO.File.OpenRead(ItemsFile)))
+            {
+                Counter = reader.ReadInt64();
+                NextDataId = reader.ReadInt64();
+                int count = reader.ReadInt32();
+                for (int i = 0; i < count; i++)
+                {
+                    var item = new StoredItem { File = new File(reader.ReadBytes(reader.ReadInt32())) };
+                    item.Created = reader.ReadInt64();
+                    item.DataChanged = reader.ReadInt64();
+                    item.ChangedBy = reader.ReadString();
+                    int versions = reader.ReadInt32();
+                    for (int v = 0; v < versions; v++)
+                        item.Versions.Add(new Version(reader.ReadBytes(reader.ReadInt32())));
+                    Items[item.File.Id] = item;
+                }
+            }
         }
     }
 }

@@ -85,6 +85,12 @@ namespace Gardalia.Tests
                 Assert.Equal(0, Run(CommandType.eIsUploadsPaused));
                 Run(CommandType.ePauseResumeUploads);
                 Assert.Equal(1, Run(CommandType.eIsUploadsPaused));
+
+                // Stopping puts Startup's session down and tells the host.
+                mark = Host.Mark();
+                Run(CommandType.eStopUserSession);
+                Assert.Null(Startup.UserSession);
+                Assert.Contains("eShutdownFinished", Host.EventsSince(mark));
             }
             finally
             {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Gardalia.Communications;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
 using Gardalia.Synchronisation;
@@ -24,7 +23,7 @@ namespace Gardalia.Tests
         [Fact]
         public void AnUploadWhoseConversationFailsIsToldRequeuedAndMarksTheQueue()
         {
-            // A service that refuses every key exchange, found through the host's config.
+            // A service that answers every request with a frame that does not unpack.
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             new Thread(() =>
@@ -32,11 +31,19 @@ namespace Gardalia.Tests
                 try
                 {
                     while (true)
-                        using (Socket socket = listener.AcceptSocket())
+                    {
+                        Socket socket = listener.AcceptSocket();
+                        new Thread(() =>
                         {
-                            socket.Receive(new byte[65536]);
-                            socket.Send(new Message(MessageCode.Error).Pack());
-                        }
+                            try
+                            {
+                                while (socket.Receive(new byte[65536]) > 0)
+                                    socket.Send(new byte[] { 12, 0, 0, 0, 1, 0, 0, 0, 0xff, 0xff, 0xff, 0xff });
+                            }
+                            catch (SocketException) { }
+                            socket.Close();
+                        }) { IsBackground = true }.Start();
+                    }
                 }
                 catch (SocketException) { }
             }) { IsBackground = true }.Start();

@@ -331,7 +331,7 @@ namespace Gardalia.Interfaces
                         {
                             GardaliaFileData filedata = _usersession.MetadataHandler.GetFileDataByPath(normalizedFilename);
                             filedata.Size = ctx.ActualFileSize;
-                            _usersession.MetadataHandler.LogChange(filedata, ChangeType.Update);
+                            _usersession.MetadataHandler.LogChange(filedata, ChangeType.Contents);
                         }
                     }
                 }

@@ -209,11 +209,12 @@ namespace Gardalia.Objects
         }
 
         /// <summary>
-        /// True when nothing of the item waits to be sent: no change logged, nothing downloading.
+        /// True when the item stands on the server as it stands here: no structural change (create,
+        /// move, rename, delete) waits to be sent. Contents and uploads may still be pending.
         /// </summary>
         public bool IsSynced
         {
-            get { lock (_sync) return !_changelog.Exists(c => !c.Processed) && !_downloading; }
+            get { return !HasStructureChanged; }
         }
 
         public void LogChange(Change change)

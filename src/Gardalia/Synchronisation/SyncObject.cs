@@ -858,14 +858,14 @@ namespace Gardalia.Synchronisation
             clientfile.ModifiedDate = serverfile.UpdateTime;
 
             // The change log is collapsed after the server accepts the item. Pending content edits
-            // become a single Upload, the first Duplicate is kept after it, and everything else is
+            // become a single Upload of the cached data, the first Duplicate is kept after it, and everything else is
             // dropped. For example, a log of Rename, Contents, Duplicate becomes Upload,
             // Duplicate.
             if (clientfile.ChangeLogContains(ChangeType.Contents) && clientfile.ChangeLogContains(ChangeType.Duplicate))
             {
                 Change change = clientfile.FindFirstChangeType(ChangeType.Duplicate);
                 clientfile.ClearChangeLog();
-                clientfile.LogChange(new Change(ChangeType.Upload));
+                clientfile.LogChange(new Change(ChangeType.Upload, clientfile.FullDataPath));
                 clientfile.LogChange(change);
             }
             else if (clientfile.ChangeLogContains(ChangeType.Duplicate))
@@ -877,7 +877,7 @@ namespace Gardalia.Synchronisation
             else if (clientfile.ChangeLogContains(ChangeType.Contents))
             {
                 clientfile.ClearChangeLog();
-                clientfile.LogChange(new Change(ChangeType.Upload));
+                clientfile.LogChange(new Change(ChangeType.Upload, clientfile.FullDataPath));
             }
             else if (clientfile.ChangeLogContains(ChangeType.Upload))
             {
@@ -917,7 +917,7 @@ namespace Gardalia.Synchronisation
             {
                 Change change = clientfile.FindFirstChangeType(ChangeType.Duplicate);
                 clientfile.ClearChangeLog();
-                clientfile.LogChange(new Change(ChangeType.Upload));
+                clientfile.LogChange(new Change(ChangeType.Upload, clientfile.FullDataPath));
                 clientfile.LogChange(change);
             }
             else if (clientfile.ChangeLogContains(ChangeType.Duplicate))
@@ -929,7 +929,7 @@ namespace Gardalia.Synchronisation
             else if (clientfile.ChangeLogContains(ChangeType.Contents))
             {
                 clientfile.ClearChangeLog();
-                clientfile.LogChange(new Change(ChangeType.Upload));
+                clientfile.LogChange(new Change(ChangeType.Upload, clientfile.FullDataPath));
             }
             else if (clientfile.ChangeLogContains(ChangeType.Upload))
             {

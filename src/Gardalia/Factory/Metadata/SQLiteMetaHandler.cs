@@ -1254,7 +1254,7 @@ namespace Gardalia.Factory.Metadata
 													SQLiteCommand cmd = DequeueCommand(SCANNERLIST_COMMAND);
 													try
 													{
-														cmd.Parameters.Add(new SQLiteParameter("@ParentId", System.Data.DbType.Guid) { Value = new Guid(parentid) });
+														cmd.Parameters.Add(new SQLiteParameter("@parentid", System.Data.DbType.Guid) { Value = new Guid(parentid) });
 
 														using (SQLiteDataReader sdr = cmd.ExecuteReader(CommandBehavior.SequentialAccess))
 														{
@@ -1476,7 +1476,7 @@ namespace Gardalia.Factory.Metadata
 													try
 													{
 														cmd.Parameters.Add(new SQLiteParameter("@ParentId", DbType.Guid) { Value = new Guid("33333333333333333333333333333333") });
-														cmd.Parameters.AddWithValue("@Mask", mask);
+														cmd.Parameters.AddWithValue("@mask", mask);
 
 														using (SQLiteDataReader dr = cmd.ExecuteReader(CommandBehavior.SequentialAccess))
 														{
@@ -1514,7 +1514,7 @@ namespace Gardalia.Factory.Metadata
 													try
 													{
 														cmd.Parameters.Add(new SQLiteParameter("@ParentId", System.Data.DbType.Guid) { Value = new Guid(parentid) });
-														cmd.Parameters.AddWithValue("@Mask", mask);
+														cmd.Parameters.AddWithValue("@mask", mask);
 
 														// When team folders are shown under the root, the
 														// virtual team folder entry has to be merged into
@@ -1588,7 +1588,7 @@ namespace Gardalia.Factory.Metadata
 													try
 													{
 														cmd.Parameters.Add(new SQLiteParameter("@ParentId", System.Data.DbType.Guid) { Value = new Guid(parentid) });
-														cmd.Parameters.AddWithValue("@Mask", mask);
+														cmd.Parameters.AddWithValue("@mask", mask);
 
 														bool added = !(_usersession.Config.ShowTeamFolders && parentid == RootId);
 														if (!added && originalMask != (@"*"))
@@ -1920,7 +1920,7 @@ namespace Gardalia.Factory.Metadata
 								changeCmd.CommandText = CHANGELOG_INSERT;
 								foreach (Change change in fileData.ActiveChangeLog)
 								{
-									changeCmd.Parameters.Add(idParameter);
+									changeCmd.Parameters.Add(new SQLiteParameter("@Id", DbType.Guid) { Value = idParameter.Value });
 									changeCmd.Parameters.AddWithValue("@Sequence", sequence++);
 									changeCmd.Parameters.AddWithValue("@Type", (short)change.Type);
 									changeCmd.Parameters.AddWithValue("@OldName", change.OldName.IsNullOrEmpty() ? (object)DBNull.Value : change.OldName);
@@ -4210,7 +4210,7 @@ namespace Gardalia.Factory.Metadata
 														// Parameters are cleared because a pooled command
 														// may still carry the ones from its last use.
 														cmd.Parameters.Clear();
-														cmd.Parameters.Add(new SQLiteParameter("@id", System.Data.DbType.Guid) { Value = (!id.IsNullOrEmpty() ? new Guid(id) : (object)DBNull.Value) });
+														cmd.Parameters.Add(new SQLiteParameter("@Id", System.Data.DbType.Guid) { Value = (!id.IsNullOrEmpty() ? new Guid(id) : (object)DBNull.Value) });
 
 														using (SQLiteDataReader sdr = cmd.ExecuteReader(CommandBehavior.SequentialAccess))
 														{
