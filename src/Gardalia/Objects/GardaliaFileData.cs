@@ -61,7 +61,7 @@ namespace Gardalia.Objects
             _type = (FileType)Convert.ToInt16(row["Type"]);
             _downloading = Convert.ToBoolean(row["Downloading"]);
             _online = Convert.ToBoolean(row["Online"]);
-            _readonly = Convert.ToBoolean(row["Readonly"]);
+            _readonly = Convert.ToBoolean(row["ReadOnly"]);
             _hidden = Convert.ToBoolean(row["Hidden"]);
             _temporary = Convert.ToBoolean(row["Temporary"]);
             _uploading = Convert.ToBoolean(row["Uploading"]);
