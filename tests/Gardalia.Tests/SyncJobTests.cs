@@ -35,7 +35,7 @@ namespace Gardalia.Tests
         /// Signs in through the welcome screen, registers this computer, runs the pre-sync and
         /// starts the session, as the host drives them.
         /// </summary>
-        static void StartSession(string user, string password)
+        internal static void StartSession(string user, string password)
         {
             short status, type;
             Assert.Equal((int)VerifyResult.Verified, Facade.StartupConnectWithUsernameAndPassword(user, password, out status, out type));
