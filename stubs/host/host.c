@@ -38,6 +38,7 @@
 #include <netinet/in.h>
 #include <arpa/inet.h>
 #include <sys/stat.h>
+#include <strings.h>
 #include <sys/types.h>
 #include <sys/statvfs.h>
 #include <sys/sysinfo.h>
@@ -46,6 +47,7 @@
 
 static char g_home[4096];
 static char g_config[4096];
+static void mount_notice(void);
 static char g_exec_dir[4096];
 static time_t g_last_input;
 static pthread_mutex_t g_lock = PTHREAD_MUTEX_INITIALIZER;
@@ -781,6 +783,7 @@ static void ResponseExecute(void)
     response_name(t_resp.type, name, sizeof name);
     if (!strcmp(name, "eSetLastUsedUserNameResponse")) write_text("lastuser", arg("username"));
     print_response(NULL);
+    if (!strcmp(name, "eStartFileSystem")) mount_notice();
 }
 
 static MonoString *ResponseExecuteString(void)
@@ -971,9 +974,340 @@ static void register_internal_calls(void)
     FAC("__AddConflict", AddConflict); FAC("ShowNotification", ShowNotification);
 }
 
+
+/* ---------- start mode: the program as the Mac application runs it, driven by typed commands ---------- */
+
+static MonoImage *g_image;
+static int g_started;
+
+static MonoMethod *find_method(const char *target, int nargs)
+{
+    /* target is Namespace.Class:Method */
+    char full[512], *colon, *dot;
+    snprintf(full, sizeof full, "%s", target);
+    if (!(colon = strchr(full, ':'))) return NULL;
+    *colon = 0;
+    dot = strrchr(full, '.');
+    if (!dot) return NULL;
+    *dot = 0;
+    MonoClass *k = mono_class_from_name(g_image, full, dot + 1);
+    if (!k) k = mono_class_from_name(mono_get_corlib(), full, dot + 1);
+    return k ? mono_class_get_method_from_name(k, colon + 1, nargs) : NULL;
+}
+
+static MonoObject *invoke(MonoMethod *m, void *self, void **args, int print)
+{
+    MonoObject *exc = NULL;
+    MonoObject *r = mono_runtime_invoke(m, self, args, &exc);
+    if (exc) {
+        /* The message is read from its field: no managed call after a throw. */
+        MonoString *message = NULL;
+        MonoClassField *f = mono_class_get_field_from_name(mono_get_exception_class(), "_message");
+        if (f) mono_field_get_value(exc, f, &message);
+        char *u = utf8(message);
+        printf("error: %s: %s\n", mono_class_get_name(mono_object_get_class(exc)), u ? u : "");
+        if (u) mono_free(u);
+        return NULL;
+    }
+    if (print) {
+        MonoType *ret = mono_signature_get_return_type(mono_method_signature(m));
+        if (mono_type_get_type(ret) == MONO_TYPE_VOID) printf("ok\n");
+        else if (!r) printf("result: (null)\n");
+        else if (mono_class_get_rank(mono_object_get_class(r)) == 1) {
+            MonoArray *a = (MonoArray *)r;
+            printf("result: %u items\n", (unsigned)mono_array_length(a));
+            for (uintptr_t i = 0; i < mono_array_length(a); i++) {
+                MonoObject *o = mono_array_get(a, MonoObject *, i);
+                char *u = o ? utf8(mono_object_to_string(o, NULL)) : NULL;
+                printf("  %s\n", u ? u : "(null)");
+                if (u) mono_free(u);
+            }
+        } else {
+            char *u = utf8(mono_object_to_string(r, NULL));
+            printf("result: %s\n", u ? u : "");
+            if (u) mono_free(u);
+        }
+    }
+    return r;
+}
+
+static void call_static(const char *target)
+{
+    MonoMethod *m = find_method(target, -1);
+    if (m) invoke(m, NULL, NULL, 0);
+}
+
+/* The file system is mounted where the host keeps its drive; the program is told so. */
+static void mount_notice(void)
+{
+    if (!g_started) return;
+    char path[4200];
+    snprintf(path, sizeof path, "%s/drive", home_dir());
+    mkdir(path, 0755);
+    MonoMethod *m = find_method("Gardalia.Mac.Facade:DidMount", 1);
+    void *args[1] = { mstr(path) };
+    if (m) invoke(m, NULL, args, 0);
+    emit("DidMount path=%s", path);
+}
+
+/* The host's own threads are attached only while they call in, so a collection never waits on one
+   that sleeps. */
+static void *start_thread(void *unused)
+{
+    MonoThread *self = mono_thread_attach(mono_get_root_domain());
+    call_static("Gardalia.Mac.Facade:MainStartAsync");
+    mono_thread_detach(self);
+    return NULL;
+}
+
+static void *status_thread(void *unused)
+{
+    for (;;) {
+        sleep(5);
+        MonoThread *self = mono_thread_attach(mono_get_root_domain());
+        call_static("Gardalia.Mac.Facade:StatusMonitorUpdate");
+        mono_thread_detach(self);
+    }
+    return NULL;
+}
+
+/* Splits a line into words; "double quotes" keep spaces. */
+static int split(char *line, char **words, int max)
+{
+    int n = 0;
+    char *p = line;
+    while (*p && n < max) {
+        while (*p == ' ' || *p == '\t' || *p == '\n' || *p == '\r') p++;
+        if (!*p) break;
+        if (*p == '"') {
+            words[n++] = ++p;
+            while (*p && *p != '"') p++;
+        } else {
+            words[n++] = p;
+            while (*p && *p != ' ' && *p != '\t' && *p != '\n' && *p != '\r') p++;
+        }
+        if (*p) *p++ = 0;
+    }
+    return n;
+}
+
+/* Builds an argument from text for a parameter of type t; byref parameters get storage of their own. */
+static void *make_arg(MonoType *t, const char *text, int64_t *store)
+{
+    int byref = mono_type_is_byref(t);
+    switch (mono_type_get_type(t)) {
+    case MONO_TYPE_STRING:
+        if (byref) { *(MonoString **)store = NULL; return store; }
+        return mstr(text);
+    case MONO_TYPE_SZARRAY: {
+        int count = 0;
+        const char *p;
+        for (p = text; *p; p++) if (*p == ',') count++;
+        MonoArray *a = mono_array_new(mono_domain_get(), mono_get_string_class(), *text ? count + 1 : 0);
+        char copy[4096], *save = NULL, *tok;
+        snprintf(copy, sizeof copy, "%s", text);
+        int i = 0;
+        for (tok = strtok_r(copy, ",", &save); tok; tok = strtok_r(NULL, ",", &save))
+            mono_array_setref(a, i++, mstr(tok));
+        return a;
+    }
+    case MONO_TYPE_BOOLEAN: *(MonoBoolean *)store = (!strcmp(text, "1") || !strcasecmp(text, "true")); return store;
+    case MONO_TYPE_I2: *(int16_t *)store = (int16_t)atoi(text); return store;
+    case MONO_TYPE_U2: *(uint16_t *)store = (uint16_t)atoi(text); return store;
+    case MONO_TYPE_I4: case MONO_TYPE_VALUETYPE: *(int32_t *)store = (int32_t)strtol(text, NULL, 0); return store;
+    case MONO_TYPE_U4: *(uint32_t *)store = (uint32_t)strtoul(text, NULL, 0); return store;
+    case MONO_TYPE_I8: *(int64_t *)store = strtoll(text, NULL, 0); return store;
+    case MONO_TYPE_U8: *(uint64_t *)store = strtoull(text, NULL, 0); return store;
+    case MONO_TYPE_R8: *(double *)store = atof(text); return store;
+    case MONO_TYPE_I: case MONO_TYPE_U: *(intptr_t *)store = (intptr_t)strtoll(text, NULL, 0); return store;
+    default: return NULL;
+    }
+}
+
+/* Calls a method with words as its arguments, converted to its parameter types; out values are printed. */
+static void call_with(MonoMethod *m, void *self, char **words, int n)
+{
+    MonoMethodSignature *sig = mono_method_signature(m);
+    int count = (int)mono_signature_get_param_count(sig);
+    void *args[16];
+    int64_t store[16];
+    MonoType *types[16];
+    void *iter = NULL;
+    MonoType *t;
+    int i = 0, w = 0;
+    while ((t = mono_signature_get_params(sig, &iter)) && i < 16) {
+        types[i] = t;
+        args[i] = make_arg(t, (!mono_type_is_byref(t) && w < n) ? words[w++] : "0", &store[i]);
+        i++;
+    }
+    invoke(m, self, count ? args : NULL, 1);
+    for (i = 0; i < count; i++)
+        if (mono_type_is_byref(types[i])) {
+            if (mono_type_get_type(types[i]) == MONO_TYPE_STRING) {
+                char *u = utf8(*(MonoString **)&store[i]);
+                printf("  out %d: %s\n", i, u ? u : "(null)");
+                if (u) mono_free(u);
+            } else printf("  out %d: %lld\n", i, (long long)(mono_type_get_type(types[i]) == MONO_TYPE_I2 ? *(int16_t *)&store[i] : mono_type_get_type(types[i]) == MONO_TYPE_I4 ? *(int32_t *)&store[i] : store[i]));
+        }
+}
+
+/* The actions of the Mac GUI, each the entry point that application calls. */
+static const char *g_actions[][2] = {
+    {"verify", "Gardalia.Mac.Facade:StartupConnectWithUsernameAndPassword"},
+    {"needs-ident", "Gardalia.Mac.Facade:StartupIsNewClientIdentRequired"},
+    {"show-options", "Gardalia.Mac.Facade:StartupShouldShowWelcomeOptions"},
+    {"cache-location", "LanveVan.Startup:SetCacheLocation"},
+    {"cache-settings", "LanveVan.Startup:SetCacheSettings"},
+    {"run-presync", "Gardalia.Mac.Facade:StartupShouldRunPresync"},
+    {"presync", "LanveVan.Startup:welcome_OnStartPreSync"},
+    {"finish", "Gardalia.Mac.Facade:StartupDidFinish"},
+    {"start-session", "LanveVan.Startup:StartUserSession"},
+    {"stop", "LanveVan.Startup:Stop"},
+    {"ls", "Gardalia.Mac.Facade:MacFUSEGetContentsOfDirectory"},
+    {"stat", "Gardalia.Mac.Facade:MacFUSEGetFileAttributes"},
+    {"sync-status", "Gardalia.Mac.Facade:MacFUSEGetFileSyncStatus"},
+    {"create", "Gardalia.Mac.Facade:MacFUSECreateItemAtPath"},
+    {"open", "Gardalia.Mac.Facade:MacFUSEOpenFileAtPath"},
+    {"close", "Gardalia.Mac.Facade:MacFUSECloseFile"},
+    {"set-times", "Gardalia.Mac.Facade:MacFUSESetAttributesOfItemAtPath"},
+    {"move", "Gardalia.Mac.Facade:MacFUSEMoveItemAtPath"},
+    {"delete", "Gardalia.Mac.Facade:MacFUSERemoveItemAtPath"},
+    {"write-online", "Gardalia.Mac.Facade:MacFUSEWriteOnlineFile"},
+    {"summary", "Gardalia.Mac.Facade:GetSummaryStats"},
+    {NULL, NULL}
+};
+
+static void help(void)
+{
+    printf("commands:\n");
+    for (int i = 0; g_actions[i][0]; i++) printf("  %-15s %s\n", g_actions[i][0], g_actions[i][1]);
+    printf("  read PATH FD SIZE OFFSET     Facade.MacFUSEReadFileAtPath, prints the bytes as text\n");
+    printf("  write PATH FD OFFSET TEXT    Facade.MacFUSEWriteFile with the text's bytes\n");
+    printf("  command TYPE [key=s:text|i:N|u:N|ul:N|a:x,y ...]  the command dispatcher; command-string, command-array, command-object for the other results\n");
+    printf("  restore METHOD ARGS...       a method of Startup.RestoreManager\n");
+    printf("  call Namespace.Class:Method ARGS...  any other static entry point\n");
+    printf("  help, quit\n");
+}
+
+static void dispatch_command(char **words, int n, const char *execute)
+{
+    MonoClass *types = mono_class_from_name(g_image, "Gardalia.Mac", "CommandType");
+    MonoClassField *f = types ? mono_class_get_field_from_name(types, words[0]) : NULL;
+    if (!f) { printf("error: no CommandType %s\n", words[0]); return; }
+    int32_t value;
+    mono_field_static_get_value(mono_class_vtable(mono_domain_get(), types), f, &value);
+    void *a1[1] = { &value };
+    invoke(find_method("Gardalia.Mac.CommandHandler:CommandStart", 1), NULL, a1, 0);
+    for (int i = 1; i < n; i++) {
+        char *eq = strchr(words[i], '='), *colon;
+        if (!eq || !(colon = strchr(eq, ':'))) continue;
+        *eq = 0; *colon = 0;
+        const char *kind = eq + 1, *text = colon + 1, *setter;
+        int64_t store = 0;
+        void *a2[2] = { mstr(words[i]), NULL };
+        if (!strcmp(kind, "i")) { setter = "CommandSetIntArgument"; *(int32_t *)&store = atoi(text); a2[1] = &store; }
+        else if (!strcmp(kind, "u")) { setter = "CommandSetUnsignedIntArgument"; *(uint32_t *)&store = (uint32_t)strtoul(text, NULL, 0); a2[1] = &store; }
+        else if (!strcmp(kind, "ul")) { setter = "CommandSetUnsignedLongArgument"; store = (int64_t)strtoull(text, NULL, 0); a2[1] = &store; }
+        else if (!strcmp(kind, "a")) { MonoType *t = mono_class_get_type(mono_array_class_get(mono_get_string_class(), 1)); setter = "CommandSetStringArrayArgument"; a2[1] = make_arg(t, text, &store); }
+        else { setter = "CommandSetArgument"; a2[1] = mstr(text); }
+        char target[128];
+        snprintf(target, sizeof target, "Gardalia.Mac.CommandHandler:%s", setter);
+        invoke(find_method(target, 2), NULL, a2, 0);
+    }
+    char target[128];
+    snprintf(target, sizeof target, "Gardalia.Mac.CommandHandler:%s", execute);
+    invoke(find_method(target, 0), NULL, NULL, 1);
+}
+
+static void run_line(char *line)
+{
+    char *words[32];
+    int n = split(line, words, 32);
+    if (n == 0) return;
+    if (!strcmp(words[0], "help")) { help(); return; }
+    if (!strncmp(words[0], "command", 7) && n > 1) {
+        const char *execute = !strcmp(words[0], "command-string") ? "CommandExecuteString" : !strcmp(words[0], "command-array") ? "CommandExecuteArray" : !strcmp(words[0], "command-object") ? "CommandExecuteObject" : "CommandExecute";
+        dispatch_command(words + 1, n - 1, execute);
+        return;
+    }
+    if (!strcmp(words[0], "read") && n == 5) {
+        int size = atoi(words[3]);
+        char *buffer = calloc((size_t)size + 1, 1);
+        int32_t fd = atoi(words[2]);
+        uint64_t length = (uint64_t)size, offset = strtoull(words[4], NULL, 0);
+        intptr_t ptr = (intptr_t)buffer;
+        void *args[5] = { mstr(words[1]), &fd, &ptr, &length, &offset };
+        MonoObject *r = invoke(find_method("Gardalia.Mac.Facade:MacFUSEReadFileAtPath", 5), NULL, args, 1);
+        if (r && *(int32_t *)mono_object_unbox(r) > 0) printf("data: %.*s\n", *(int32_t *)mono_object_unbox(r), buffer);
+        free(buffer);
+        return;
+    }
+    if (!strcmp(words[0], "write") && n == 5) {
+        int32_t fd = atoi(words[2]);
+        uint64_t length = strlen(words[4]), offset = strtoull(words[3], NULL, 0);
+        intptr_t ptr = (intptr_t)words[4];
+        void *args[5] = { mstr(words[1]), &fd, &ptr, &length, &offset };
+        invoke(find_method("Gardalia.Mac.Facade:MacFUSEWriteFile", 5), NULL, args, 1);
+        return;
+    }
+    if (!strcmp(words[0], "restore") && n > 1) {
+        MonoMethod *get = find_method("LanveVan.Startup:get_RestoreManager", 0);
+        MonoObject *manager = get ? invoke(get, NULL, NULL, 0) : NULL;
+        MonoMethod *m = manager ? mono_class_get_method_from_name(mono_object_get_class(manager), words[1], n - 2) : NULL;
+        if (!m) { printf("error: no restore method %s with %d arguments\n", words[1], n - 2); return; }
+        call_with(m, manager, words + 2, n - 2);
+        return;
+    }
+    const char *target = !strcmp(words[0], "call") && n > 1 ? words[1] : NULL;
+    int first = target ? 2 : 1;
+    for (int i = 0; !target && g_actions[i][0]; i++) if (!strcmp(words[0], g_actions[i][0])) target = g_actions[i][1];
+    if (!target) { printf("error: unknown command %s (help lists them)\n", words[0]); return; }
+    MonoMethod *m = NULL;
+    MonoMethodSignature *sig;
+    /* The overload whose non-out parameters match the words given. */
+    for (int count = 0; count < 12 && !m; count++) {
+        MonoMethod *c = find_method(target, count);
+        if (!c) continue;
+        sig = mono_method_signature(c);
+        void *iter = NULL;
+        MonoType *t;
+        int inputs = 0;
+        while ((t = mono_signature_get_params(sig, &iter))) if (!mono_type_is_byref(t)) inputs++;
+        if (inputs == n - first) m = c;
+    }
+    if (!m) { printf("error: no %s taking %d arguments\n", target, n - first); return; }
+    call_with(m, NULL, words + first, n - first);
+}
+
+/* --start FILE.exe [RunIntegrityCheck]: Main with one argument, the start off the main thread,
+   the status timer, then one typed command a line from stdin, printing each result. */
+static int start(MonoDomain *domain, MonoAssembly *assembly, const char *mode)
+{
+    g_image = mono_assembly_get_image(assembly);
+    g_started = 1;
+    MonoArray *argv = mono_array_new(domain, mono_get_string_class(), 1);
+    mono_array_setref(argv, 0, mstr(mode ? mode : "Normal"));
+    void *args[1] = { argv };
+    invoke(find_method("LanveVan.Startup:Main", 1), NULL, args, 0);
+    pthread_t t1, t2;
+    pthread_create(&t1, NULL, start_thread, NULL);
+    pthread_create(&t2, NULL, status_thread, NULL);
+    /* Commands are read once the start has shown the welcome screen or started the session. */
+    pthread_join(t1, NULL);
+    char line[8192];
+    while (fgets(line, sizeof line, stdin)) {
+        if (!strncmp(line, "quit", 4)) break;
+        run_line(line);
+        fflush(stdout);
+    }
+    call_static("LanveVan.Startup:Stop");
+    return 0;
+}
+
 static int usage(void)
 {
-    fprintf(stderr, "usage: gardalia-host [--home DIR] [--config FILE] --exec FILE.exe [ARGS...]\n");
+    fprintf(stderr, "usage: gardalia-host [--home DIR] [--config FILE] --exec FILE.exe [ARGS...]\n"
+                    "       gardalia-host [--home DIR] [--config FILE] --start Gardalia.exe [RunIntegrityCheck]\n");
     return 2;
 }
 
@@ -981,10 +1315,12 @@ int main(int argc, char **argv)
 {
     int i = 1;
     const char *exec = NULL;
+    int startmode = 0;
     for (; i < argc; i++) {
         if (!strcmp(argv[i], "--home") && i + 1 < argc) snprintf(g_home, sizeof g_home, "%s", argv[++i]);
         else if (!strcmp(argv[i], "--config") && i + 1 < argc) snprintf(g_config, sizeof g_config, "%s", argv[++i]);
         else if (!strcmp(argv[i], "--exec") && i + 1 < argc) { exec = argv[++i]; i++; break; }
+        else if (!strcmp(argv[i], "--start") && i + 1 < argc) { exec = argv[++i]; startmode = 1; i++; break; }
         else return usage();
     }
     if (!exec) return usage();
@@ -1003,6 +1339,11 @@ int main(int argc, char **argv)
     register_internal_calls();
     MonoAssembly *assembly = mono_domain_assembly_open(domain, resolved);
     if (!assembly) { fprintf(stderr, "gardalia-host: cannot load %s\n", resolved); return 2; }
+    if (startmode) {
+        int rc = start(domain, assembly, i < argc ? argv[i] : NULL);
+        fflush(stdout);
+        _exit(rc);
+    }
     char **margv = calloc((size_t)(argc - i + 2), sizeof *margv);
     margv[0] = resolved;
     for (int k = i; k < argc; k++) margv[k - i + 1] = argv[k];
