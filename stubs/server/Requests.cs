@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Gardalia.Communications;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
@@ -274,10 +273,7 @@ namespace Gardalia.Service
             string part = PartPath(store, details);
             if (held == null && System.IO.File.Exists(part) && new FileInfo(part).Length >= details.Size)
             {
-                string hash;
-                using (var stream = System.IO.File.OpenRead(part))
-                    hash = BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "");
-                if (!string.Equals(hash, details.Hash, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Store.HashOf(part), details.Hash, StringComparison.OrdinalIgnoreCase))
                 {
                     System.IO.File.Delete(part);
                     return new Message(MessageCode.DataChanged);

@@ -262,13 +262,27 @@ namespace Gardalia.Service
                 return HandleSignedIn(request);
         }
 
-        private Message Verify(LoginDetails details)
+        /// <summary>
+        /// The account whose name and password these are, or the refusal: LoginFail, or
+        /// InvalidAccount for an account that is not active.
+        /// </summary>
+        private ServiceAccount Check(LoginDetails details, out Message refusal)
         {
             ServiceAccount account = _service.Find(details.Username);
+            refusal = null;
             if (account == null || account.Password != details.Password)
-                return new Message(MessageCode.LoginFail);
-            if (account.Status != AccountStatus.Active)
-                return new Message(MessageCode.InvalidAccount, account.ToAccount());
+                refusal = new Message(MessageCode.LoginFail);
+            else if (account.Status != AccountStatus.Active)
+                refusal = new Message(MessageCode.InvalidAccount, account.ToAccount());
+            return refusal == null ? account : null;
+        }
+
+        private Message Verify(LoginDetails details)
+        {
+            Message refusal;
+            ServiceAccount account = Check(details, out refusal);
+            if (account == null)
+                return refusal;
             _account = account;
             bool known = details.ClientUniqueId == null || details.ClientUniqueId == LoginDetails.DEFAULT_CLIENTID || account.Clients().Exists(c => c.UniqueId == details.ClientUniqueId);
             return new Message(known ? MessageCode.LoginSuccess : MessageCode.InvalidClientIdent, account.ToAccount());
@@ -276,11 +290,10 @@ namespace Gardalia.Service
 
         private Message Login(LoginDetails details, bool checkident)
         {
-            ServiceAccount account = _service.Find(details.Username);
-            if (account == null || account.Password != details.Password)
-                return new Message(MessageCode.LoginFail);
-            if (account.Status != AccountStatus.Active)
-                return new Message(MessageCode.InvalidAccount, account.ToAccount());
+            Message refusal;
+            ServiceAccount account = Check(details, out refusal);
+            if (account == null)
+                return refusal;
             if (checkident && !account.Clients().Exists(c => c.UniqueId == details.ClientUniqueId))
                 return new Message(MessageCode.InvalidClientIdent, account.ToAccount());
             _account = account;

@@ -37,6 +37,7 @@ namespace Gardalia.Service
         public readonly Dictionary<string, StoredItem> Items = new Dictionary<string, StoredItem>();
         public long Counter;
         public long NextDataId = 1;
+        private readonly Dictionary<long, string> _hashes = new Dictionary<long, string>();
 
         public Store(string folder)
         {
@@ -99,11 +100,23 @@ namespace Gardalia.Service
             return Items.Values.SelectMany(i => i.Versions).FirstOrDefault(v => v.Size == size && string.Equals(Hash(v.DataId), hash, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// The SHA-256 of stored data, in lower-case hex. Stored data never changes, so each is
+        /// hashed once.
+        /// </summary>
         public string Hash(long dataid)
         {
+            string hash;
+            if (_hashes.TryGetValue(dataid, out hash))
+                return hash;
             string path = DataPath(dataid);
             if (!System.IO.File.Exists(path))
                 return null;
+            return _hashes[dataid] = HashOf(path);
+        }
+
+        public static string HashOf(string path)
+        {
             using (var stream = System.IO.File.OpenRead(path))
                 return BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }
