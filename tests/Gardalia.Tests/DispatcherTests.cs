@@ -40,8 +40,7 @@ namespace Gardalia.Tests
             long mark = Host.Mark();
             Start(CommandType.eBeginGetShareAddressBook);
             Assert.Null(CommandHandler.CommandExecuteArray());
-            for (int i = 0; i < 50 && !Host.EventsSince(mark).Contains("eEndGetShareAddressBook"); i++)
-                Thread.Sleep(100);
+            Host.WaitFor(() => Host.EventsSince(mark).Contains("eEndGetShareAddressBook"), 5);
             Assert.Contains("eEndGetShareAddressBook", Host.EventsSince(mark));
 
             // Hash progress reported by the host reaches the hash it names.

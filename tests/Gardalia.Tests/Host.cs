@@ -12,6 +12,20 @@ namespace Gardalia.Tests
 
         static string EventsPath { get { return Environment.GetEnvironmentVariable("GARDALIA_HOST_EVENTS"); } }
 
+        /// <summary>
+        /// Polls every 100 ms until the condition holds or the seconds have passed; true if it
+        /// held.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 10; i++)
+            {
+                if (condition()) return true;
+                System.Threading.Thread.Sleep(100);
+            }
+            return condition();
+        }
+
         public static long Mark()
         {
             return File.Exists(EventsPath) ? new FileInfo(EventsPath).Length : 0;

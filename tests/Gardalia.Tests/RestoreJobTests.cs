@@ -65,8 +65,7 @@ namespace Gardalia.Tests
                     mark = Host.Mark();
                     var answer = new Thread(() =>
                     {
-                        for (int i = 0; i < 300 && !Host.EventsSince(mark).Contains("eRestoreShowConflictGUI"); i++)
-                            Thread.Sleep(100);
+                        Host.WaitFor(() => Host.EventsSince(mark).Contains("eRestoreShowConflictGUI"), 30);
                         restore.HandleFileConflict((int)RestoreManager.DialogResult.Yes);
                     });
                     answer.Start();

@@ -15,16 +15,6 @@ namespace Gardalia.Tests
 {
     public class SyncJobTests
     {
-        static bool WaitFor(Func<bool> condition, int seconds)
-        {
-            for (int i = 0; i < seconds * 10; i++)
-            {
-                if (condition()) return true;
-                Thread.Sleep(100);
-            }
-            return condition();
-        }
-
         static StoredItem Named(Services services, string user, string name)
         {
             try { return new Store(Path.Combine(services.Data, user)).Items.Values.FirstOrDefault(i => i.File.Name == name && !i.Deleted); }
@@ -87,7 +77,7 @@ namespace Gardalia.Tests
                 StartSession("erin", "pw");
                 try
                 {
-                    Assert.True(WaitFor(() => { byte[] read = ReadFromDrive("/shared.txt", 1000); return read != null && read.SequenceEqual(data); }, 60));
+                    Assert.True(Host.WaitFor(() => { byte[] read = ReadFromDrive("/shared.txt", 1000); return read != null && read.SequenceEqual(data); }, 60));
                 }
                 finally
                 {
@@ -109,7 +99,7 @@ namespace Gardalia.Tests
                     int fd = Facade.MacFUSECreateItemAtPath("/note.txt", 0xC0000000u, 0x80u, 3u);
                     Assert.True(fd >= 0);
                     Facade.MacFUSECloseFile("/note.txt", fd);
-                    Assert.True(WaitFor(() => Named(services, "dave", "note.txt") != null, 30));
+                    Assert.True(Host.WaitFor(() => Named(services, "dave", "note.txt") != null, 30));
 
                     byte[] data = Encoding.UTF8.GetBytes("hello from the drive");
                     fd = Facade.MacFUSEOpenFileAtPath("/note.txt", 0xC0000000u, 0x80u, 3u);
@@ -120,7 +110,7 @@ namespace Gardalia.Tests
                     Marshal.FreeHGlobal(buffer);
                     Facade.MacFUSECloseFile("/note.txt", fd);
 
-                    Assert.True(WaitFor(() => { StoredItem item = Named(services, "dave", "note.txt"); return item != null && item.File.DataId > 0; }, 60));
+                    Assert.True(Host.WaitFor(() => { StoredItem item = Named(services, "dave", "note.txt"); return item != null && item.File.DataId > 0; }, 60));
                     StoredItem stored = Named(services, "dave", "note.txt");
                     Assert.Equal(data, File.ReadAllBytes(Path.Combine(services.Data, "dave", "data", stored.File.DataId.ToString())));
                 }

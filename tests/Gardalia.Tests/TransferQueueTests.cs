@@ -14,12 +14,6 @@ namespace Gardalia.Tests
 {
     public class TransferQueueTests
     {
-        static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 300 && !condition(); i++)
-                Thread.Sleep(100);
-        }
-
         [Fact]
         public void AnUploadWhoseConversationFailsIsToldRequeuedAndMarksTheQueue()
         {
@@ -70,7 +64,7 @@ namespace Gardalia.Tests
                 queue.Start();
                 queue.AddItem(upload);
 
-                WaitFor(() => haserrors != null);
+                Host.WaitFor(() => haserrors != null, 30);
                 Assert.False(completed);
                 Assert.True(queue.HasErrors, "haserrors");
                 Assert.True(meta.LoadFileData(id).Uploading, "uploading");
