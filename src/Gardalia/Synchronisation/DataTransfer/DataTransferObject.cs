@@ -42,7 +42,6 @@ namespace Gardalia.Synchronisation.DataTransfer
         public bool Aborted { get { return _softaborted || _hardaborted; } }
         public bool SoftAborted { get { return _softaborted; } }
         public bool HardAborted { get { return _hardaborted; } }
-        protected bool FromFilesystem { get; private set; }
 
         public int PercentComplete
         {
@@ -68,7 +67,6 @@ namespace Gardalia.Synchronisation.DataTransfer
 
         public void HardAbort(bool fromFilesystem)
         {
-            FromFilesystem = fromFilesystem;
             _hardaborted = true;
         }
 
@@ -76,7 +74,6 @@ namespace Gardalia.Synchronisation.DataTransfer
         {
             _softaborted = false;
             _hardaborted = false;
-            FromFilesystem = false;
         }
 
         public void Fail(TransferFailedReason reason)
