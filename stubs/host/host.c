@@ -995,6 +995,23 @@ static MonoMethod *find_method(const char *target, int nargs)
     return k ? mono_class_get_method_from_name(k, colon + 1, nargs) : NULL;
 }
 
+/* A dictionary result (summary stats, queue rows) is printed one [key, value] entry a line. */
+static int print_entries(MonoObject *r)
+{
+    MonoClass *k = mono_object_get_class(r);
+    if (strncmp(mono_class_get_name(k), "Dictionary", 10)) return 0;
+    MonoObject *e = mono_runtime_invoke(mono_class_get_method_from_name(k, "GetEnumerator", 0), r, NULL, NULL);
+    MonoClass *ek = mono_object_get_class(e);
+    MonoMethod *next = mono_class_get_method_from_name(ek, "MoveNext", 0), *current = mono_class_get_method_from_name(ek, "get_Current", 0);
+    printf("result:\n");
+    while (*(MonoBoolean *)mono_object_unbox(mono_runtime_invoke(next, mono_object_unbox(e), NULL, NULL))) {
+        char *u = utf8(mono_object_to_string(mono_runtime_invoke(current, mono_object_unbox(e), NULL, NULL), NULL));
+        printf("  %s\n", u ? u : "");
+        if (u) mono_free(u);
+    }
+    return 1;
+}
+
 static MonoObject *invoke(MonoMethod *m, void *self, void **args, int print)
 {
     MonoObject *exc = NULL;
@@ -1022,6 +1039,7 @@ static MonoObject *invoke(MonoMethod *m, void *self, void **args, int print)
                 printf("  %s\n", u ? u : "(null)");
                 if (u) mono_free(u);
             }
+        } else if (print_entries(r)) {
         } else {
             char *u = utf8(mono_object_to_string(r, NULL));
             printf("result: %s\n", u ? u : "");
@@ -1151,10 +1169,12 @@ static void call_with(MonoMethod *m, void *self, char **words, int n)
         }
 }
 
-/* The actions of the Mac GUI, each the entry point that application calls. */
+/* The actions of the Mac GUI that call one static entry point, the words typed after the name being its arguments. */
 static const char *g_actions[][2] = {
     {"verify", "Gardalia.Mac.Facade:StartupConnectWithUsernameAndPassword"},
+    {"verify-only", "Gardalia.Mac.Facade:VerifyUserAndPassword"},
     {"needs-ident", "Gardalia.Mac.Facade:StartupIsNewClientIdentRequired"},
+    {"needs-integrity", "Gardalia.Mac.Facade:StartupShouldRunIntegrityCheck"},
     {"show-options", "Gardalia.Mac.Facade:StartupShouldShowWelcomeOptions"},
     {"cache-location", "LanveVan.Startup:SetCacheLocation"},
     {"cache-settings", "LanveVan.Startup:SetCacheSettings"},
@@ -1162,7 +1182,6 @@ static const char *g_actions[][2] = {
     {"presync", "LanveVan.Startup:welcome_OnStartPreSync"},
     {"finish", "Gardalia.Mac.Facade:StartupDidFinish"},
     {"start-session", "LanveVan.Startup:StartUserSession"},
-    {"stop", "LanveVan.Startup:Stop"},
     {"ls", "Gardalia.Mac.Facade:MacFUSEGetContentsOfDirectory"},
     {"stat", "Gardalia.Mac.Facade:MacFUSEGetFileAttributes"},
     {"sync-status", "Gardalia.Mac.Facade:MacFUSEGetFileSyncStatus"},
@@ -1173,19 +1192,103 @@ static const char *g_actions[][2] = {
     {"move", "Gardalia.Mac.Facade:MacFUSEMoveItemAtPath"},
     {"delete", "Gardalia.Mac.Facade:MacFUSERemoveItemAtPath"},
     {"write-online", "Gardalia.Mac.Facade:MacFUSEWriteOnlineFile"},
+    {"mounted", "Gardalia.Mac.Facade:DidMount"},
+    {"unmounted", "Gardalia.Mac.Facade:DidUnmount"},
     {"summary", "Gardalia.Mac.Facade:GetSummaryStats"},
+    {"upload-item", "Gardalia.Mac.Facade:BriefcaseUploadQueueItemAt"},
+    {"download-item", "Gardalia.Mac.Facade:BriefcaseDownloadQueueItemAt"},
+    {"backup-item", "Gardalia.Mac.Facade:BackupUploadQueueItemAt"},
+    {"lan-item", "Gardalia.Mac.Facade:LanTransferQueueItemAt"},
+    {"maintenance", "Gardalia.Mac.Facade:StartupMaintenanceMode"},
+    {"invalidate-setting", "Gardalia.Mac.Facade:SettingsInvalidateCache"},
+    {"clear-settings", "Gardalia.Mac.Facade:SettingsClearCache"},
+    {"rebuild-changes", "Gardalia.Mac.Facade:RebuildChangeStack"},
+    {"welcome-upgrade-url", "Gardalia.Mac.Facade:StartupVerifyAccountUpgradeUrl"},
+    {"welcome-portal-url", "Gardalia.Mac.Facade:StartupWelcomeWebPortalUrl"},
+    {"settings-url", "Gardalia.Mac.Facade:StartupSettingsUrl"},
+    {"maintenance-url", "Gardalia.Mac.Facade:StartupMaintenanceDetailsUrl"},
+    {"migrator-event", "LanveVan.Startup:HandleMigratorEvent"},
+    {NULL, NULL}
+};
+
+/* The other actions, each the line it stands for: %1, %2 ... are the words typed after the name, %* all of them. */
+static const char *g_lines[][2] = {
+    {"connect", "command eConnectCommand username=s:%1 Password=s:%2"},
+    {"ident", "command eGetClientIdent MachineName=s:%1"},
+    {"idents", "command-array eGetClientIdentList"},
+    {"take-over", "command eGetClientIdentWithRemove identifier=i:%1 MachineName=s:%2"},
+    {"team-folders", "command eGetTeamFolderCount"},
+    {"lock", "command eMacFUSE_Lock"},
+    {"unlock", "command eMacFUSE_Unlock"},
+    {"open-file", "command eDoOpenFileOperation filename=s:%1 options=i:%2 alwaysuseselection=i:%3"},
+    {"abort", "command eAbortTransfer identifier=s:%1"},
+    {"make-online", "command eMakeFilesOnline identifier=i:%1 filelist=a:%2"},
+    {"make-local", "command eMakeFilesLocal identifier=i:%1 filelist=a:%2"},
+    {"queue-upload", "command eQueueForUpload filelist=a:%1 destination=s:%2 identifier=i:%3"},
+    {"uploadable", "command eIsFileUploadable filename=s:%1"},
+    {"pause-uploads", "command ePauseResumeUploads"},
+    {"pause-downloads", "command ePauseResumeDownloads"},
+    {"pause-backups", "command ePauseResumeBackups"},
+    {"uploads-paused", "command eIsUploadsPaused"},
+    {"downloads-paused", "command eIsDownloadsPaused"},
+    {"backups-paused", "command eIsBackupsPaused"},
+    {"update-bandwidth", "command eUpdateBandwidth"},
+    {"reload-priority", "command eReloadPriority"},
+    {"update-services", "command eUpdateRunningServices"},
+    {"encryption-changed", "command eEncryptBriefcaseChanged"},
+    {"crypto-remaining", "command-object eGetCryptoRemaining needsencrypting=i:%1"},
+    {"share", "command eShareFiles filelist=a:%1 addresslist=a:%2 sharetype=i:%3 store=i:%4 message=s:%5"},
+    {"stop-sharing", "command eStopSharingFiles filelist=a:%1"},
+    {"share-info", "command eUpdateShareInfo filelist=a:%1"},
+    {"team-share-info", "command eUpdateBusinessShareInfo filelist=a:%1"},
+    {"team-share", "command eCreateBusinessShare filelist=a:%1 sharename=s:%2 sharetype=i:%3 firstnames=a:%4 lastnames=a:%5 emails=a:%6"},
+    {"address-book", "command-array eGetShareAddressBook"},
+    {"address-book-async", "command-array eBeginGetShareAddressBook"},
+    {"share-url", "command-string eGetShareURLFormat"},
+    {"comment", "command eAddFileComment filename=s:%1 comment=s:%2"},
+    {"remove-comment", "command eRemoveFileComment filename=s:%1 commentId=i:%2"},
+    {"comments", "command-object eRetrieveFileComments filename=s:%1"},
+    {"update-lan", "command eUpdateP2PState"},
+    {"lan-peer", "command eP2PChangePeerEnabledState clientIndent=s:%1 excluded=i:%2"},
+    {"resolve", "on LanveVan.Startup:get_UserSession.UIHandler ResolveConflict %1 %2"},
+    {"problem-report", "command eSendProblemReport message=s:%1"},
+    {"upgrade-url", "command-string eGetUpdateAccountURL"},
+    {"help-url", "command-string eGetOptionsHelpURL helpTabID=s:%1"},
+    {"security-url", "command-string eGetSecurityExplanationURL"},
+    {"portal-url", "command-string eGetOpenWebPortalURL"},
+    {"exclusions-url", "command-string eGetBUExclusionPagelURL"},
+    {"folder-icon", "command-string eGetFolderIcon path=s:%1"},
+    {"hash-size", "command eSHA256UpdateSize position=ul:%1 length=ul:%2 hashid=i:%3"},
+    {"hash-finished", "command eSHA256HashFinished hashid=i:%1"},
+    {"restore", "on LanveVan.Startup:get_RestoreManager %*"},
+    {"restore-login", "restore CheckCredentials %1 %2"},
+    {"computers", "restore GetComputerList"},
+    {"listing", "restore GetBackupComputerDirectoryListing %1"},
+    {"show-deleted", "restore SetShowDeleted %1"},
+    {"versions", "restore GetFileVersions %1 %2 %3"},
+    {"restore-file", "bg restore StartRestoreItem %1 %2 %3 %4 %5 %6 %7"},
+    {"restore-folder", "bg restore StartRestoreFolder %1 %2 %3 %4 %5 %6"},
+    {"conflict-answer", "restore HandleFileConflict %1"},
+    {"error-answer", "restore HandleFileError %1"},
+    {"cancel-restore", "restore HandleRestoreCancel %1"},
+    {"report-count", "restore GetRestoreReportCount"},
+    {"report-item", "restore GetRestoreReportItemAtIndex %1"},
+    {"report-stats", "restore GetRestoreReportStatistics"},
+    {"stop", "command eStopUserSession"},
     {NULL, NULL}
 };
 
 static void help(void)
 {
     printf("commands:\n");
-    for (int i = 0; g_actions[i][0]; i++) printf("  %-15s %s\n", g_actions[i][0], g_actions[i][1]);
+    for (int i = 0; g_actions[i][0]; i++) printf("  %-20s %s\n", g_actions[i][0], g_actions[i][1]);
+    for (int i = 0; g_lines[i][0]; i++) printf("  %-20s %s\n", g_lines[i][0], g_lines[i][1]);
     printf("  read PATH FD SIZE OFFSET     Facade.MacFUSEReadFileAtPath, prints the bytes as text\n");
     printf("  write PATH FD OFFSET TEXT    Facade.MacFUSEWriteFile with the text's bytes\n");
     printf("  command TYPE [key=s:text|i:N|u:N|ul:N|a:x,y ...]  the command dispatcher; command-string, command-array, command-object for the other results\n");
-    printf("  restore METHOD ARGS...       a method of Startup.RestoreManager\n");
+    printf("  on Ns.Class:get_Property[.Property] METHOD ARGS...  a method of the object a static property leads to\n");
     printf("  call Namespace.Class:Method ARGS...  any other static entry point\n");
+    printf("  bg LINE                      runs the line on a thread of its own, so that other lines can answer it\n");
     printf("  help, quit\n");
 }
 
@@ -1219,12 +1322,75 @@ static void dispatch_command(char **words, int n, const char *execute)
     invoke(find_method(target, 0), NULL, NULL, 1);
 }
 
+static void run_words(char **words, int n);
+
+/* Ns.Class:get_Property then .Property ...: the object the chain of getters leads to. */
+static MonoObject *object_at(const char *chain)
+{
+    char copy[512], *colon, *rest;
+    snprintf(copy, sizeof copy, "%s", chain);
+    if (!(colon = strchr(copy, ':'))) return NULL;
+    if ((rest = strchr(colon, '.'))) *rest++ = 0;
+    MonoMethod *get = find_method(copy, 0);
+    MonoObject *o = get ? invoke(get, NULL, NULL, 0) : NULL;
+    for (char *save = NULL, *p = rest ? strtok_r(rest, ".", &save) : NULL; o && p; p = strtok_r(NULL, ".", &save)) {
+        MonoProperty *prop = mono_class_get_property_from_name(mono_object_get_class(o), p);
+        o = prop ? invoke(mono_property_get_get_method(prop), o, NULL, 0) : NULL;
+    }
+    return o;
+}
+
+static void *background(void *p)
+{
+    char **words = p;
+    int n = 0;
+    while (words[n]) n++;
+    MonoThread *self = mono_thread_attach(mono_get_root_domain());
+    run_words(words, n);
+    mono_thread_detach(self);
+    printf("done: %s\n", words[0]);
+    fflush(stdout);
+    for (int i = 0; i < n; i++) free(words[i]);
+    free(words);
+    return NULL;
+}
+
 static void run_line(char *line)
 {
     char *words[32];
     int n = split(line, words, 32);
-    if (n == 0) return;
+    if (n) run_words(words, n);
+}
+
+static void run_words(char **words, int n)
+{
     if (!strcmp(words[0], "help")) { help(); return; }
+    if (!strcmp(words[0], "bg") && n > 1) {
+        char **copy = calloc((size_t)n, sizeof *copy);
+        for (int i = 1; i < n; i++) copy[i - 1] = strdup(words[i]);
+        pthread_t t;
+        pthread_create(&t, NULL, background, copy);
+        pthread_detach(t);
+        return;
+    }
+    for (int i = 0; g_lines[i][0]; i++) {
+        if (strcmp(words[0], g_lines[i][0])) continue;
+        char text[1024], *parts[32], *out[32], buffer[8192];
+        snprintf(text, sizeof text, "%s", g_lines[i][1]);
+        int count = split(text, parts, 32), m = 0;
+        size_t used = 0;
+        for (int k = 0; k < count && m < 32; k++) {
+            if (!strcmp(parts[k], "%*")) { for (int w = 1; w < n && m < 32; w++) out[m++] = words[w]; continue; }
+            char *pct = strchr(parts[k], '%');
+            int index = pct ? atoi(pct + 1) : 0;
+            if (!pct) { out[m++] = parts[k]; continue; }
+            if (index >= n) { printf("error: %s takes more words: %s\n", words[0], g_lines[i][1]); return; }
+            out[m++] = buffer + used;
+            used += (size_t)snprintf(buffer + used, sizeof buffer - used, "%.*s%s", (int)(pct - parts[k]), parts[k], words[index]) + 1;
+        }
+        run_words(out, m);
+        return;
+    }
     if (!strncmp(words[0], "command", 7) && n > 1) {
         const char *execute = !strcmp(words[0], "command-string") ? "CommandExecuteString" : !strcmp(words[0], "command-array") ? "CommandExecuteArray" : !strcmp(words[0], "command-object") ? "CommandExecuteObject" : "CommandExecute";
         dispatch_command(words + 1, n - 1, execute);
@@ -1250,12 +1416,11 @@ static void run_line(char *line)
         invoke(find_method("Gardalia.Mac.Facade:MacFUSEWriteFile", 5), NULL, args, 1);
         return;
     }
-    if (!strcmp(words[0], "restore") && n > 1) {
-        MonoMethod *get = find_method("LanveVan.Startup:get_RestoreManager", 0);
-        MonoObject *manager = get ? invoke(get, NULL, NULL, 0) : NULL;
-        MonoMethod *m = manager ? mono_class_get_method_from_name(mono_object_get_class(manager), words[1], n - 2) : NULL;
-        if (!m) { printf("error: no restore method %s with %d arguments\n", words[1], n - 2); return; }
-        call_with(m, manager, words + 2, n - 2);
+    if (!strcmp(words[0], "on") && n > 2) {
+        MonoObject *o = object_at(words[1]);
+        MonoMethod *m = o ? mono_class_get_method_from_name(mono_object_get_class(o), words[2], n - 3) : NULL;
+        if (!m) { printf("error: no %s with %d arguments on %s\n", words[2], n - 3, words[1]); return; }
+        call_with(m, o, words + 3, n - 3);
         return;
     }
     const char *target = !strcmp(words[0], "call") && n > 1 ? words[1] : NULL;
@@ -1281,14 +1446,16 @@ static void run_line(char *line)
 
 /* --start FILE.exe [RunIntegrityCheck]: Main with one argument, the start off the main thread,
    the status timer, then one typed command a line from stdin, printing each result. */
-static int start(MonoDomain *domain, MonoAssembly *assembly, const char *mode)
+static int start(MonoAssembly *assembly, const char *path, const char *mode)
 {
     g_image = mono_assembly_get_image(assembly);
     g_started = 1;
-    MonoArray *argv = mono_array_new(domain, mono_get_string_class(), 1);
-    mono_array_setref(argv, 0, mstr(mode ? mode : "Normal"));
-    void *args[1] = { argv };
-    invoke(find_method("LanveVan.Startup:Main", 1), NULL, args, 0);
+    /* Run as a program's Main (argv[0] is the program), so the program is the entry assembly, whose
+       version UserSession reads. */
+    char *argv[2] = { (char *)path, (char *)(mode ? mode : "Normal") };
+    MonoObject *exc = NULL;
+    mono_runtime_run_main(find_method("LanveVan.Startup:Main", 1), 2, argv, &exc);
+    if (exc) printf("error: %s in Startup.Main\n", mono_class_get_name(mono_object_get_class(exc)));
     pthread_t t1, t2;
     pthread_create(&t1, NULL, start_thread, NULL);
     pthread_create(&t2, NULL, status_thread, NULL);
@@ -1331,6 +1498,9 @@ int main(int argc, char **argv)
     g_last_input = time(NULL);
     signal(SIGPIPE, SIG_IGN);
 
+    /* The host's own threads wait and call in without the runtime's safe-region transitions, so
+       threads are suspended preemptively: a collection never waits on one of them. */
+    setenv("MONO_THREADS_SUSPEND", "preemptive", 0);
     mono_config_parse(NULL);
     MonoDomain *domain = mono_jit_init(resolved);
     char cfg[4200];
@@ -1340,7 +1510,7 @@ int main(int argc, char **argv)
     MonoAssembly *assembly = mono_domain_assembly_open(domain, resolved);
     if (!assembly) { fprintf(stderr, "gardalia-host: cannot load %s\n", resolved); return 2; }
     if (startmode) {
-        int rc = start(domain, assembly, i < argc ? argv[i] : NULL);
+        int rc = start(assembly, resolved, i < argc ? argv[i] : NULL);
         fflush(stdout);
         _exit(rc);
     }

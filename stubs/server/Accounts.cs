@@ -24,10 +24,12 @@ namespace Gardalia.Service
         public string Folder;
         public Store Store;
         public readonly object Lock = new object();
+        /// <summary>The token the web-portal links carry, one per run of the service.</summary>
+        public readonly string AutoLogin = Guid.NewGuid().ToString("N");
 
         public Account ToAccount()
         {
-            return new Account { Id = Id, Username = Username, Password = Password, FirstName = Username, LastName = string.Empty, Type = Type, Status = Status, SubDomain = string.Empty, AutoLogin = string.Empty, MasterSubdomain = string.Empty, BrandId = 1 };
+            return new Account { Id = Id, Username = Username, Password = Password, FirstName = Username, LastName = string.Empty, Type = Type, Status = Status, SubDomain = Username, AutoLogin = AutoLogin, MasterSubdomain = string.Empty, BrandId = 1 };
         }
 
         string ClientsFile { get { return Path.Combine(Folder, "clients"); } }

@@ -24,7 +24,7 @@ namespace Gardalia.Tests
             using (Process host = Process.Start(start))
             {
                 host.StandardInput.WriteLine("help");
-                host.StandardInput.WriteLine("command-array eGetClientIdentList");
+                host.StandardInput.WriteLine("idents");
                 host.StandardInput.WriteLine("call LanveVan.Startup:VerifyAccountUpgradeURL");
                 host.StandardInput.WriteLine("quit");
                 host.StandardInput.Close();
