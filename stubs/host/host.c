@@ -995,6 +995,29 @@ static MonoMethod *find_method(const char *target, int nargs)
     return k ? mono_class_get_method_from_name(k, colon + 1, nargs) : NULL;
 }
 
+/* An object's text: its ToString, or, where that is only its class name, its properties. */
+static void describe(MonoObject *o, char *out, size_t n)
+{
+    char *u = utf8(mono_object_to_string(o, NULL)), full[512];
+    MonoClass *k = mono_object_get_class(o);
+    snprintf(full, sizeof full, "%s.%s", mono_class_get_namespace(k), mono_class_get_name(k));
+    snprintf(out, n, "%s", u ? u : "");
+    if (u) mono_free(u);
+    if (strcmp(out, full)) return;
+    size_t used = 0;
+    void *iter = NULL;
+    MonoProperty *prop;
+    out[0] = 0;
+    while ((prop = mono_class_get_properties(k, &iter)) && used < n) {
+        MonoMethod *get = mono_property_get_get_method(prop);
+        if (!get || mono_signature_get_param_count(mono_method_signature(get))) continue;
+        MonoObject *v = mono_runtime_invoke(get, o, NULL, NULL);
+        char *t = v ? utf8(mono_object_to_string(v, NULL)) : NULL;
+        used += (size_t)snprintf(out + used, n - used, "%s%s=%s", used ? " " : "", mono_property_get_name(prop), t ? t : "(null)");
+        if (t) mono_free(t);
+    }
+}
+
 /* A dictionary result (summary stats, queue rows) is printed one [key, value] entry a line. */
 static int print_entries(MonoObject *r)
 {
@@ -1035,15 +1058,15 @@ static MonoObject *invoke(MonoMethod *m, void *self, void **args, int print)
             printf("result: %u items\n", (unsigned)mono_array_length(a));
             for (uintptr_t i = 0; i < mono_array_length(a); i++) {
                 MonoObject *o = mono_array_get(a, MonoObject *, i);
-                char *u = o ? utf8(mono_object_to_string(o, NULL)) : NULL;
-                printf("  %s\n", u ? u : "(null)");
-                if (u) mono_free(u);
+                char text[2048] = "(null)";
+                if (o) describe(o, text, sizeof text);
+                printf("  %s\n", text);
             }
         } else if (print_entries(r)) {
         } else {
-            char *u = utf8(mono_object_to_string(r, NULL));
-            printf("result: %s\n", u ? u : "");
-            if (u) mono_free(u);
+            char text[2048];
+            describe(r, text, sizeof text);
+            printf("result: %s\n", text);
         }
     }
     return r;
@@ -1501,6 +1524,10 @@ int main(int argc, char **argv)
     /* The host's own threads wait and call in without the runtime's safe-region transitions, so
        threads are suspended preemptively: a collection never waits on one of them. */
     setenv("MONO_THREADS_SUSPEND", "preemptive", 0);
+    /* The Mac application's own log folder, whose files a problem report sends along. */
+    char logs[4200];
+    snprintf(logs, sizeof logs, "%s/Library/Logs/Gardalia", getenv("HOME") ? getenv("HOME") : "/tmp");
+    make_dirs(logs);
     mono_config_parse(NULL);
     MonoDomain *domain = mono_jit_init(resolved);
     char cfg[4200];

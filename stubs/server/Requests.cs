@@ -67,8 +67,11 @@ namespace Gardalia.Service
                     return new Message(MessageCode.UploadedFiles, Others(store).Where(i => !i.Deleted && !i.File.Backup && i.DataChanged > from).Select(i => i.File).ToArray());
                 case MessageCode.UploadData:
                     return Upload(store, new UploadDetails(request.Data[0]));
+                case MessageCode.UploadLog:
+                    _log = new LogDetails(request.Data[0]);
+                    return new Message(MessageCode.Success);
                 case MessageCode.UploadStream:
-                    return ReceiveData(store, new UploadDetails(request.Data[0]));
+                    return _log != null ? ReceiveLog() : ReceiveData(store, new UploadDetails(request.Data[0]));
                 case MessageCode.GetDownloadDetails:
                     return DownloadDetails(store, new DownloadDetails(request.Data[0]));
                 case MessageCode.DownloadDataV2:
@@ -85,23 +88,19 @@ namespace Gardalia.Service
                 case MessageCode.GetPreSyncStream:
                     File[] listing = Listing(store).ToArray();
                     return _service.DataConnection(stream => WriteRecords(stream, listing));
-                case MessageCode.GetShares:
-                    return new Message(MessageCode.Shares);
                 case MessageCode.GetTeamFolderPermissions:
                     return new Message(MessageCode.GetTeamFolderPermissions);
                 case MessageCode.GetBackupExclusions:
                     return new Message(MessageCode.GetBackupExclusions);
                 case MessageCode.GetLinkedAccounts:
                     return new Message(MessageCode.LinkedAccounts);
-                case MessageCode.GetAddressBook:
-                    return new Message(MessageCode.AddressBook);
                 case MessageCode.UpdateBackupStats:
                 case MessageCode.UpdateClientNasCount:
                 case MessageCode.UploadRegistry:
                 case MessageCode.UploadMetadata:
                     return new Message(MessageCode.Success);
                 default:
-                    return new Message(MessageCode.InvalidRequest);
+                    return Sharing(request, store) ?? new Message(MessageCode.InvalidRequest);
             }
         }
 
@@ -311,6 +310,23 @@ namespace Gardalia.Service
                     output.Seek(0, SeekOrigin.End);
                     stream.CopyTo(output);
                 }
+            });
+        }
+
+        /// <summary>
+        /// A problem report: the zip of logs and the user's message, kept in the account's logs
+        /// folder.
+        /// </summary>
+        private Message ReceiveLog()
+        {
+            string path = Path.Combine(_account.Folder, "logs", DateTime.UtcNow.ToString("yyyyMMddHHmmssfff"));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            System.IO.File.WriteAllText(path + ".txt", _log.Message ?? string.Empty);
+            _log = null;
+            return _service.DataConnection(stream =>
+            {
+                using (var output = System.IO.File.Create(path + ".zip"))
+                    stream.CopyTo(output);
             });
         }
 

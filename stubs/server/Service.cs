@@ -138,6 +138,8 @@ namespace Gardalia.Service
         private AdditionalFeatures _features = new AdditionalFeatures();
         private ServiceAccount _account;
         private string _clientident;
+        /// <summary>The problem report whose logs the next UploadStream carries.</summary>
+        private LogDetails _log;
 
         public Connection(Service service, Socket socket)
         {

@@ -26,6 +26,14 @@ namespace Gardalia.Service
         /// </summary>
         public string ChangedBy = string.Empty;
         public List<Version> Versions = new List<Version>();
+        /// <summary>
+        /// The item's share once it has been shared, the row version of its last change and, once
+        /// it is stopped, when.
+        /// </summary>
+        public ShareDetails Share;
+        public long ShareChanged;
+        public DateTime ShareDeleted;
+        public List<FileComment> Comments = new List<FileComment>();
         public bool Deleted { get { return File.DeletedDate != DateTime.MinValue; } }
     }
 
@@ -37,6 +45,8 @@ namespace Gardalia.Service
         public readonly Dictionary<string, StoredItem> Items = new Dictionary<string, StoredItem>();
         public long Counter;
         public long NextDataId = 1;
+        /// <summary>The addresses the account's shares were sent to, when the sharer kept them.</summary>
+        public readonly List<string> AddressBook = new List<string>();
         private readonly Dictionary<long, string> _hashes = new Dictionary<long, string>();
 
         public Store(string folder)
@@ -142,24 +152,38 @@ namespace Gardalia.Service
                 writer.Write(Items.Count);
                 foreach (StoredItem item in Items.Values)
                 {
-                    byte[] packed = item.File.Pack();
-                    writer.Write(packed.Length);
-                    writer.Write(packed);
+                    Write(writer, item.File);
                     writer.Write(item.Created);
                     writer.Write(item.DataChanged);
                     writer.Write(item.ChangedBy ?? string.Empty);
                     writer.Write(item.Versions.Count);
                     foreach (Version version in item.Versions)
+                        Write(writer, version);
+                    writer.Write(item.Share != null);
+                    if (item.Share != null)
                     {
-                        byte[] v = version.Pack();
-                        writer.Write(v.Length);
-                        writer.Write(v);
+                        Write(writer, item.Share);
+                        writer.Write(item.ShareChanged);
+                        writer.Write(item.ShareDeleted.Ticks);
                     }
+                    writer.Write(item.Comments.Count);
+                    foreach (FileComment comment in item.Comments)
+                        Write(writer, comment);
                 }
+                writer.Write(AddressBook.Count);
+                foreach (string address in AddressBook)
+                    writer.Write(address);
             }
             if (System.IO.File.Exists(ItemsFile))
                 System.IO.File.Delete(ItemsFile);
             System.IO.File.Move(ItemsFile + ".new", ItemsFile);
+        }
+
+        private static void Write(BinaryWriter writer, Gardalia.Interfaces.ITransmittable record)
+        {
+            byte[] packed = record.Pack();
+            writer.Write(packed.Length);
+            writer.Write(packed);
         }
 
         private void Load()
@@ -178,8 +202,20 @@ namespace Gardalia.Service
                     int versions = reader.ReadInt32();
                     for (int v = 0; v < versions; v++)
                         item.Versions.Add(new Version(reader.ReadBytes(reader.ReadInt32())));
+                    if (reader.ReadBoolean())
+                    {
+                        item.Share = new ShareDetails(reader.ReadBytes(reader.ReadInt32()));
+                        item.ShareChanged = reader.ReadInt64();
+                        item.ShareDeleted = new DateTime(reader.ReadInt64());
+                    }
+                    int comments = reader.ReadInt32();
+                    for (int c = 0; c < comments; c++)
+                        item.Comments.Add(new FileComment(reader.ReadBytes(reader.ReadInt32())));
                     Items[item.File.Id] = item;
                 }
+                int addresses = reader.ReadInt32();
+                for (int a = 0; a < addresses; a++)
+                    AddressBook.Add(reader.ReadString());
             }
         }
     }

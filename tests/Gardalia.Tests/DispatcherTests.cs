@@ -19,7 +19,7 @@ namespace Gardalia.Tests
             return CommandHandler.CommandExecute();
         }
 
-        static void Start(CommandType type, params object[] keysAndValues)
+        internal static void Start(CommandType type, params object[] keysAndValues)
         {
             CommandHandler.CommandStart(type);
             for (int i = 0; i < keysAndValues.Length; i += 2)

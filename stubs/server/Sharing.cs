@@ -1,0 +1,106 @@
+// Stand-in for the remote service (README.md): shares, the address book and file comments, kept
+// on the account's Store with the items they belong to.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Gardalia.Communications;
+using Gardalia.Interfaces;
+using Gardalia.Objects;
+
+namespace Gardalia.Service
+{
+    internal partial class Connection
+    {
+        /// <summary>
+        /// The answer to a sharing or comment request, or null for any other request.
+        /// </summary>
+        private Message Sharing(Message request, Store store)
+        {
+            switch (request.Code)
+            {
+                case MessageCode.CreateShare:
+                    return CreateShares(store, request.Data.Select(d => new ShareInfo(d)).ToArray());
+                case MessageCode.DeleteShare:
+                    return DeleteShare(store, new SharedFile(request.Data[0]));
+                case MessageCode.GetShareDetails:
+                    return new Message(MessageCode.ShareDetails, request.Data.Select(d => store.Find(new SharedFile(d).FileID)).Where(i => i != null && i.Share != null && i.ShareDeleted == DateTime.MinValue).Select(i => i.Share).ToArray());
+                case MessageCode.GetShares:
+                    long since = Store.Value(new TimeStamp(request.Data[0]).Index), until = request.Data.Length > 1 ? Store.Value(new TimeStamp(request.Data[1]).Index) : store.Counter;
+                    return new Message(MessageCode.Shares, store.Items.Values.Where(i => i.Share != null && i.ShareChanged > since && i.ShareChanged <= until).Select(Shared).ToArray());
+                case MessageCode.GetAddressBook:
+                    return new Message(MessageCode.AddressBook, store.AddressBook.Select(a => new AddressBookEntry(string.Empty, string.Empty, a)).ToArray());
+                case MessageCode.CreateFileComment:
+                    return AddComment(store, new FileComment(request.Data[0]));
+                case MessageCode.GetFileComments:
+                    StoredItem commented = store.Find(new FileId(request.Data[0]).Id);
+                    return commented == null ? new Message(MessageCode.FileNotFound) : new Message(MessageCode.FileComments, commented.Comments.ToArray());
+                case MessageCode.RemoveFileComment:
+                    StoredItem item = store.Find(new FileId(request.Data[0]).Id);
+                    int id = new IntWrapper(request.Data[1]).Value;
+                    return item != null && item.Comments.RemoveAll(c => c.Id == id) > 0 ? new Message(MessageCode.Success) : new Message(MessageCode.Error);
+            }
+            return null;
+        }
+
+        private static SharedFile Shared(StoredItem item)
+        {
+            return new SharedFile { FileID = item.File.Id, ShareID = item.Share.ShareID, ShareType = item.Share.ShareType, DeletedDate = item.ShareDeleted };
+        }
+
+        /// <summary>
+        /// Shares each item, or updates its share; an item that is not there or deleted counts as
+        /// failed. Addresses are kept in the address book when the sharer asks for it.
+        /// </summary>
+        private Message CreateShares(Store store, ShareInfo[] shares)
+        {
+            var shared = new List<SharedFile>();
+            foreach (ShareInfo info in shares)
+            {
+                StoredItem item = store.Find(info.FileId);
+                if (item == null || item.Deleted)
+                    continue;
+                long shareid = item.Share != null && item.ShareDeleted == DateTime.MinValue ? item.Share.ShareID
+                    : store.Items.Values.Where(i => i.Share != null).Select(i => i.Share.ShareID).DefaultIfEmpty(0).Max() + 1;
+                item.Share = new ShareDetails(item.File.Id) { ShareID = shareid, ShareType = info.ShareType, Permission = info.Permissions, Addresses = info.Addresses ?? new string[0], ShareName = info.ShareName ?? string.Empty };
+                item.ShareDeleted = DateTime.MinValue;
+                item.ShareChanged = store.Next();
+                item.File.ShareId = shareid;
+                item.File.ShareType = info.ShareType;
+                if (info.StoreAddresses && info.Addresses != null)
+                    store.AddressBook.AddRange(info.Addresses.Where(a => !store.AddressBook.Contains(a, StringComparer.OrdinalIgnoreCase)));
+                shared.Add(Shared(item));
+            }
+            var data = new List<ITransmittable> { new CreateShareResponse(new byte[8]) { ShareCount = shared.Count, FailedFiles = shares.Length - shared.Count } };
+            data.AddRange(shared);
+            return new Message(MessageCode.ShareCreated, data.ToArray());
+        }
+
+        private static Message DeleteShare(Store store, SharedFile share)
+        {
+            StoredItem item = store.Find(share.FileID);
+            if (item == null || item.Share == null || item.Share.ShareID != share.ShareID)
+                return new Message(MessageCode.Error);
+            item.ShareDeleted = DateTime.UtcNow;
+            item.ShareChanged = store.Next();
+            item.File.ShareId = 0;
+            item.File.ShareType = ShareType.None;
+            return new Message(MessageCode.ShareDeleted, Shared(item));
+        }
+
+        /// <summary>
+        /// The comment is kept with its item under the next id, named after the account.
+        /// </summary>
+        private Message AddComment(Store store, FileComment comment)
+        {
+            StoredItem item = store.Find(comment.FileId);
+            if (item == null)
+                return new Message(MessageCode.FileNotFound);
+            comment.Id = store.Items.Values.SelectMany(i => i.Comments).Select(c => c.Id).DefaultIfEmpty(0).Max() + 1;
+            comment.CommentorId = _account.Id;
+            comment.CommentorName = _account.Username;
+            comment.CommentDate = DateTime.UtcNow;
+            item.Comments.Add(comment);
+            return new Message(MessageCode.Success, comment);
+        }
+    }
+}
