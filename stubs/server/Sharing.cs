@@ -27,6 +27,14 @@ namespace Gardalia.Service
                 case MessageCode.GetShares:
                     long since = Store.Value(new TimeStamp(request.Data[0]).Index), until = request.Data.Length > 1 ? Store.Value(new TimeStamp(request.Data[1]).Index) : store.Counter;
                     return new Message(MessageCode.Shares, store.Items.Values.Where(i => i.Share != null && i.ShareChanged > since && i.ShareChanged <= until).Select(Shared).ToArray());
+                case MessageCode.CreateBusinessShare:
+                    return CreateTeamShare(store, new ShareInfo(request.Data[0]), request.Data.Skip(1).Select(d => new AddressBookEntry(d)).ToList());
+                case MessageCode.GetShareInfo2:
+                    StoredItem teamshared = store.Find(new SharedFile(request.Data[0]).FileID);
+                    if (teamshared == null)
+                        return new Message(MessageCode.Error);
+                    bool live = teamshared.Share != null && teamshared.ShareDeleted == DateTime.MinValue;
+                    return TeamShare(live ? teamshared.Share : new ShareDetails(teamshared.File.Id), live ? teamshared.Members : new List<AddressBookEntry>(), MessageCode.ShareDetails);
                 case MessageCode.GetAddressBook:
                     return new Message(MessageCode.AddressBook, store.AddressBook.Select(a => new AddressBookEntry(string.Empty, string.Empty, a)).ToArray());
                 case MessageCode.CreateFileComment:
@@ -73,6 +81,32 @@ namespace Gardalia.Service
             var data = new List<ITransmittable> { new CreateShareResponse(new byte[8]) { ShareCount = shared.Count, FailedFiles = shares.Length - shared.Count } };
             data.AddRange(shared);
             return new Message(MessageCode.ShareCreated, data.ToArray());
+        }
+
+        /// <summary>
+        /// A team share with its members; an item already shared answers ShareExists.
+        /// </summary>
+        private Message CreateTeamShare(Store store, ShareInfo info, List<AddressBookEntry> members)
+        {
+            StoredItem item = store.Find(info.FileId);
+            if (item == null || item.Deleted)
+                return new Message(MessageCode.Error);
+            if (item.Share != null && item.ShareDeleted == DateTime.MinValue)
+                return new Message(MessageCode.ShareExists, item.Share);
+            CreateShares(store, new[] { info });
+            item.Share.Addresses = members.Select(m => m.EmailAddress).ToArray();
+            item.Members = members;
+            return TeamShare(item.Share, members, MessageCode.ShareCreated);
+        }
+
+        /// <summary>
+        /// The share, then one account a member.
+        /// </summary>
+        private static Message TeamShare(ShareDetails share, List<AddressBookEntry> members, MessageCode code)
+        {
+            var data = new List<ITransmittable> { share };
+            data.AddRange(members.Select((m, i) => new Account { Id = i + 1, Username = m.EmailAddress, FirstName = m.FirstName, LastName = m.LastName, Type = AccountType.Standard, Status = AccountStatus.Active }));
+            return new Message(code, data.ToArray());
         }
 
         private static Message DeleteShare(Store store, SharedFile share)

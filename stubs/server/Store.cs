@@ -33,6 +33,8 @@ namespace Gardalia.Service
         public ShareDetails Share;
         public long ShareChanged;
         public DateTime ShareDeleted;
+        /// <summary>The members of a team share.</summary>
+        public List<AddressBookEntry> Members = new List<AddressBookEntry>();
         public List<FileComment> Comments = new List<FileComment>();
         public bool Deleted { get { return File.DeletedDate != DateTime.MinValue; } }
     }
@@ -165,6 +167,9 @@ namespace Gardalia.Service
                         Write(writer, item.Share);
                         writer.Write(item.ShareChanged);
                         writer.Write(item.ShareDeleted.Ticks);
+                        writer.Write(item.Members.Count);
+                        foreach (AddressBookEntry member in item.Members)
+                            Write(writer, member);
                     }
                     writer.Write(item.Comments.Count);
                     foreach (FileComment comment in item.Comments)
@@ -207,6 +212,9 @@ namespace Gardalia.Service
                         item.Share = new ShareDetails(reader.ReadBytes(reader.ReadInt32()));
                         item.ShareChanged = reader.ReadInt64();
                         item.ShareDeleted = new DateTime(reader.ReadInt64());
+                        int members = reader.ReadInt32();
+                        for (int m = 0; m < members; m++)
+                            item.Members.Add(new AddressBookEntry(reader.ReadBytes(reader.ReadInt32())));
                     }
                     int comments = reader.ReadInt32();
                     for (int c = 0; c < comments; c++)

@@ -49,6 +49,13 @@ namespace Gardalia.Tests
                     DispatcherTests.Run(CommandType.eStopSharingFiles, "filelist", new[] { "/report.txt" });
                     Assert.Contains("eStopSharingFilesDone val=1", Host.EventsSince(mark));
                     Assert.NotEqual(DateTime.MinValue, Stored(services, "gina", id).ShareDeleted);
+
+                    // Shared again as a team share, whose members the share info lists.
+                    mark = Host.Mark();
+                    DispatcherTests.Run(CommandType.eCreateBusinessShare, "filelist", new[] { "/report.txt" }, "sharename", "Team", "sharetype", (int)ShareType.Public, "firstnames", new[] { "Hal" }, "lastnames", new[] { "Ames" }, "emails", new[] { "hal@example.com" });
+                    Assert.Contains("eSharedFilesDone ShareID=2 ShareName=Team", Host.EventsSince(mark));
+                    DispatcherTests.Run(CommandType.eUpdateBusinessShareInfo, "filelist", new[] { "/report.txt" });
+                    Assert.Contains("firstnames=Hal lastnames=Ames emails=hal@example.com", Host.EventsSince(mark));
                 }
                 finally
                 {
