@@ -1011,8 +1011,8 @@ static void describe(MonoObject *o, char *out, size_t n)
     while ((prop = mono_class_get_properties(k, &iter)) && used < n) {
         MonoMethod *get = mono_property_get_get_method(prop);
         if (!get || mono_signature_get_param_count(mono_method_signature(get))) continue;
-        MonoObject *v = mono_runtime_invoke(get, o, NULL, NULL);
-        char *t = v ? utf8(mono_object_to_string(v, NULL)) : NULL;
+        MonoObject *exc = NULL, *v = mono_runtime_invoke(get, o, NULL, &exc);
+        char *t = v && !exc ? utf8(mono_object_to_string(v, NULL)) : NULL;
         used += (size_t)snprintf(out + used, n - used, "%s%s=%s", used ? " " : "", mono_property_get_name(prop), t ? t : "(null)");
         if (t) mono_free(t);
     }
