@@ -23,18 +23,17 @@ namespace Gardalia.Service
                 case MessageCode.DeleteShare:
                     return DeleteShare(store, new SharedFile(request.Data[0]));
                 case MessageCode.GetShareDetails:
-                    return new Message(MessageCode.ShareDetails, request.Data.Select(d => store.Find(new SharedFile(d).FileID)).Where(i => i != null && i.Share != null && i.ShareDeleted == DateTime.MinValue).Select(i => i.Share).ToArray());
+                    return new Message(MessageCode.ShareDetails, request.Data.Select(d => store.Find(new SharedFile(d).FileID)).Where(i => i != null && i.Shared).Select(i => i.Share).ToArray());
                 case MessageCode.GetShares:
                     long since = Store.Value(new TimeStamp(request.Data[0]).Index), until = request.Data.Length > 1 ? Store.Value(new TimeStamp(request.Data[1]).Index) : store.Counter;
-                    return new Message(MessageCode.Shares, store.Items.Values.Where(i => i.Share != null && i.ShareChanged > since && i.ShareChanged <= until).Select(Shared).ToArray());
+                    return new Message(MessageCode.Shares, store.Items.Values.Where(i => i.Share != null && i.ShareChanged > since && i.ShareChanged <= until).Select(SharedFileOf).ToArray());
                 case MessageCode.CreateBusinessShare:
                     return CreateTeamShare(store, new ShareInfo(request.Data[0]), request.Data.Skip(1).Select(d => new AddressBookEntry(d)).ToList());
                 case MessageCode.GetShareInfo2:
                     StoredItem teamshared = store.Find(new SharedFile(request.Data[0]).FileID);
                     if (teamshared == null)
                         return new Message(MessageCode.Error);
-                    bool live = teamshared.Share != null && teamshared.ShareDeleted == DateTime.MinValue;
-                    return TeamShare(live ? teamshared.Share : new ShareDetails(teamshared.File.Id), live ? teamshared.Members : new List<AddressBookEntry>(), MessageCode.ShareDetails);
+                    return TeamShare(teamshared.Shared ? teamshared.Share : new ShareDetails(teamshared.File.Id), teamshared.Shared ? teamshared.Members : new List<AddressBookEntry>(), MessageCode.ShareDetails);
                 case MessageCode.GetAddressBook:
                     return new Message(MessageCode.AddressBook, store.AddressBook.Select(a => new AddressBookEntry(string.Empty, string.Empty, a)).ToArray());
                 case MessageCode.CreateFileComment:
@@ -50,7 +49,7 @@ namespace Gardalia.Service
             return null;
         }
 
-        private static SharedFile Shared(StoredItem item)
+        private static SharedFile SharedFileOf(StoredItem item)
         {
             return new SharedFile { FileID = item.File.Id, ShareID = item.Share.ShareID, ShareType = item.Share.ShareType, DeletedDate = item.ShareDeleted };
         }
@@ -67,7 +66,7 @@ namespace Gardalia.Service
                 StoredItem item = store.Find(info.FileId);
                 if (item == null || item.Deleted)
                     continue;
-                long shareid = item.Share != null && item.ShareDeleted == DateTime.MinValue ? item.Share.ShareID
+                long shareid = item.Shared ? item.Share.ShareID
                     : store.Items.Values.Where(i => i.Share != null).Select(i => i.Share.ShareID).DefaultIfEmpty(0).Max() + 1;
                 item.Share = new ShareDetails(item.File.Id) { ShareID = shareid, ShareType = info.ShareType, Permission = info.Permissions, Addresses = info.Addresses ?? new string[0], ShareName = info.ShareName ?? string.Empty };
                 item.ShareDeleted = DateTime.MinValue;
@@ -76,7 +75,7 @@ namespace Gardalia.Service
                 item.File.ShareType = info.ShareType;
                 if (info.StoreAddresses && info.Addresses != null)
                     store.AddressBook.AddRange(info.Addresses.Where(a => !store.AddressBook.Contains(a, StringComparer.OrdinalIgnoreCase)));
-                shared.Add(Shared(item));
+                shared.Add(SharedFileOf(item));
             }
             var data = new List<ITransmittable> { new CreateShareResponse(new byte[8]) { ShareCount = shared.Count, FailedFiles = shares.Length - shared.Count } };
             data.AddRange(shared);
@@ -91,7 +90,7 @@ namespace Gardalia.Service
             StoredItem item = store.Find(info.FileId);
             if (item == null || item.Deleted)
                 return new Message(MessageCode.Error);
-            if (item.Share != null && item.ShareDeleted == DateTime.MinValue)
+            if (item.Shared)
                 return new Message(MessageCode.ShareExists, item.Share);
             CreateShares(store, new[] { info });
             item.Share.Addresses = members.Select(m => m.EmailAddress).ToArray();
@@ -118,7 +117,7 @@ namespace Gardalia.Service
             item.ShareChanged = store.Next();
             item.File.ShareId = 0;
             item.File.ShareType = ShareType.None;
-            return new Message(MessageCode.ShareDeleted, Shared(item));
+            return new Message(MessageCode.ShareDeleted, SharedFileOf(item));
         }
 
         /// <summary>

@@ -37,6 +37,8 @@ namespace Gardalia.Service
         public List<AddressBookEntry> Members = new List<AddressBookEntry>();
         public List<FileComment> Comments = new List<FileComment>();
         public bool Deleted { get { return File.DeletedDate != DateTime.MinValue; } }
+        /// <summary>Shared, and the share not stopped.</summary>
+        public bool Shared { get { return Share != null && ShareDeleted == DateTime.MinValue; } }
     }
 
     public class Store
@@ -191,6 +193,11 @@ namespace Gardalia.Service
             writer.Write(packed);
         }
 
+        private static byte[] Read(BinaryReader reader)
+        {
+            return reader.ReadBytes(reader.ReadInt32());
+        }
+
         private void Load()
         {
             using (var reader = new BinaryReader(System.IO.File.OpenRead(ItemsFile)))
@@ -200,25 +207,25 @@ namespace Gardalia.Service
                 int count = reader.ReadInt32();
                 for (int i = 0; i < count; i++)
                 {
-                    var item = new StoredItem { File = new File(reader.ReadBytes(reader.ReadInt32())) };
+                    var item = new StoredItem { File = new File(Read(reader)) };
                     item.Created = reader.ReadInt64();
                     item.DataChanged = reader.ReadInt64();
                     item.ChangedBy = reader.ReadString();
                     int versions = reader.ReadInt32();
                     for (int v = 0; v < versions; v++)
-                        item.Versions.Add(new Version(reader.ReadBytes(reader.ReadInt32())));
+                        item.Versions.Add(new Version(Read(reader)));
                     if (reader.ReadBoolean())
                     {
-                        item.Share = new ShareDetails(reader.ReadBytes(reader.ReadInt32()));
+                        item.Share = new ShareDetails(Read(reader));
                         item.ShareChanged = reader.ReadInt64();
                         item.ShareDeleted = new DateTime(reader.ReadInt64());
                         int members = reader.ReadInt32();
                         for (int m = 0; m < members; m++)
-                            item.Members.Add(new AddressBookEntry(reader.ReadBytes(reader.ReadInt32())));
+                            item.Members.Add(new AddressBookEntry(Read(reader)));
                     }
                     int comments = reader.ReadInt32();
                     for (int c = 0; c < comments; c++)
-                        item.Comments.Add(new FileComment(reader.ReadBytes(reader.ReadInt32())));
+                        item.Comments.Add(new FileComment(Read(reader)));
                     Items[item.File.Id] = item;
                 }
                 int addresses = reader.ReadInt32();
