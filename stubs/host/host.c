@@ -718,8 +718,8 @@ static void answer_string(const char *name, char *out, size_t n)
     else if (!strcmp(name, "eGetProxyUsername")) config_value("proxy.username", "", out, n);
     else if (!strcmp(name, "eGetProxyPassword")) config_value("proxy.password", "", out, n);
     else if (!strcmp(name, "eGetComputerIdentifier")) {
-        FILE *f = fopen("/etc/machine-id", "r");
-        if (f && fgets(out, (int)n, f)) out[strcspn(out, "\n")] = 0; else gethostname(out, n);
+        FILE *f = *config_value("computer", "", out, n) ? NULL : fopen("/etc/machine-id", "r");
+        if (f && fgets(out, (int)n, f)) out[strcspn(out, "\n")] = 0; else if (!*out) gethostname(out, n);
         if (f) fclose(f);
     }
     else if (!strcmp(name, "eGetHostName")) gethostname(out, n);
@@ -1104,7 +1104,9 @@ static void *start_thread(void *unused)
 static void *status_thread(void *unused)
 {
     for (;;) {
-        sleep(5);
+        /* A signal from the runtime ends a sleep early: sleep out the rest. */
+        struct timespec rest = { 5, 0 };
+        while (nanosleep(&rest, &rest) != 0 && errno == EINTR) ;
         MonoThread *self = mono_thread_attach(mono_get_root_domain());
         call_static("Gardalia.Mac.Facade:StatusMonitorUpdate");
         mono_thread_detach(self);

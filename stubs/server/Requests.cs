@@ -14,6 +14,9 @@ namespace Gardalia.Service
 {
     internal partial class Connection
     {
+        /// <summary>Set once the data connection of the last UploadStream has closed.</summary>
+        private System.Threading.ManualResetEvent _receiving;
+
         private Store Store
         {
             get { return _account.Store ?? (_account.Store = new Store(_account.Folder)); }
@@ -43,7 +46,7 @@ namespace Gardalia.Service
                     return Changes(store, request);
                 case MessageCode.GetDeletedFiles:
                     long since = Store.Value(new TimeStamp(request.Data[0]).Index);
-                    return new Message(MessageCode.DeletedFiles, Ids(Others(store).Where(i => i.Deleted && Store.Value(i.File.RowVersion) > since && i.Created <= since)));
+                    return new Message(MessageCode.DeletedFiles, Ids(Others(store).Where(i => i.Deleted && Store.Value(i.File.RowVersion) > since)));
                 case MessageCode.GetFileDetails:
                 case MessageCode.GetFileDetailsForceUndelete:
                     return Details(store, new FileId(request.Data[0]));
@@ -261,13 +264,22 @@ namespace Gardalia.Service
         /// <summary>
         /// An upload is announced again after each piece: the service holds the data when the
         /// hash is known to it, asks for the bytes it still lacks, or refuses bytes that do not
-        /// match the hash.
+        /// match the hash, or an upload that starts from data it no longer holds as current.
         /// </summary>
         private Message Upload(Store store, UploadDetails details)
         {
             StoredItem item = store.Find(details.FileId);
             if (item == null || item.Deleted)
                 return new Message(MessageCode.FileNotFound);
+            // Data that another upload replaced since the client's data id is a content conflict.
+            if (details.DataId != item.File.DataId)
+                return new Message(MessageCode.FileChanged, item.File);
+            // The bytes of the last data connection are all written before the part is read.
+            if (_receiving != null)
+            {
+                _receiving.WaitOne(60000);
+                _receiving = null;
+            }
             Version held = store.Holding(details.Hash, details.Size);
             string part = PartPath(store, details);
             if (held == null && System.IO.File.Exists(part) && new FileInfo(part).Length >= details.Size)
@@ -302,14 +314,19 @@ namespace Gardalia.Service
         private Message ReceiveData(Store store, UploadDetails details)
         {
             string part = PartPath(store, details);
+            var received = _receiving = new System.Threading.ManualResetEvent(false);
             return _service.DataConnection(stream =>
             {
-                using (var output = new FileStream(part, FileMode.OpenOrCreate, FileAccess.Write))
+                try
                 {
-                    output.SetLength(Math.Min(output.Length, details.CurrentSize));
-                    output.Seek(0, SeekOrigin.End);
-                    stream.CopyTo(output);
+                    using (var output = new FileStream(part, FileMode.OpenOrCreate, FileAccess.Write))
+                    {
+                        output.SetLength(Math.Min(output.Length, details.CurrentSize));
+                        output.Seek(0, SeekOrigin.End);
+                        stream.CopyTo(output);
+                    }
                 }
+                finally { received.Set(); }
             });
         }
 

@@ -118,7 +118,7 @@ namespace Gardalia.Service
             }
         }
 
-        internal ServiceAccount Find(string username)
+        public ServiceAccount Find(string username)
         {
             ServiceAccount account;
             return username != null && _accounts.TryGetValue(username, out account) ? account : null;

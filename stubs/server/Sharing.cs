@@ -35,7 +35,8 @@ namespace Gardalia.Service
                         return new Message(MessageCode.Error);
                     return TeamShare(teamshared.Shared ? teamshared.Share : new ShareDetails(teamshared.File.Id), teamshared.Shared ? teamshared.Members : new List<AddressBookEntry>(), MessageCode.ShareDetails);
                 case MessageCode.GetAddressBook:
-                    return new Message(MessageCode.AddressBook, store.AddressBook.Select(a => new AddressBookEntry(string.Empty, string.Empty, a)).ToArray());
+                    // An address gets the name a team share's member has under it.
+                    return new Message(MessageCode.AddressBook, store.AddressBook.Select(a => store.Items.Values.SelectMany(i => i.Members).FirstOrDefault(m => string.Equals(m.EmailAddress, a, StringComparison.OrdinalIgnoreCase)) ?? new AddressBookEntry(string.Empty, string.Empty, a)).ToArray());
                 case MessageCode.CreateFileComment:
                     return AddComment(store, new FileComment(request.Data[0]));
                 case MessageCode.GetFileComments:

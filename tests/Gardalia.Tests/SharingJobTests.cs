@@ -56,6 +56,11 @@ namespace Gardalia.Tests
                     Assert.Contains("eSharedFilesDone ShareID=2 ShareName=Team", Host.EventsSince(mark));
                     DispatcherTests.Run(CommandType.eUpdateBusinessShareInfo, "filelist", new[] { "/report.txt" });
                     Assert.Contains("firstnames=Hal lastnames=Ames emails=hal@example.com", Host.EventsSince(mark));
+                    // The address book, asked for asynchronously, names the member.
+                    mark = Host.Mark();
+                    Start(CommandType.eBeginGetShareAddressBook);
+                    CommandHandler.CommandExecuteArray();
+                    Assert.True(Host.WaitFor(() => Host.EventsSince(mark).Contains("sharelist=Hal\tAmes\thal@example.com"), 10));
                 }
                 finally
                 {

@@ -34,8 +34,9 @@ namespace Gardalia.Tests
             Assert.Contains("eGetLastUsedUserNameResponse", events);
             Assert.Contains("eRunWelcomeGUI", events);
 
-            // The welcome screen then verifies the account; with no service to answer, it is not.
-            Assert.NotEqual((int)Gardalia.Objects.VerifyResult.Verified, DispatcherTests.Run(CommandType.eConnectCommand, "username", "nobody", "Password", "secret"));
+            // The welcome screen then verifies the account; with no service to answer, the host
+            // is told 2, no internet.
+            Assert.Equal(2, DispatcherTests.Run(CommandType.eConnectCommand, "username", "nobody", "Password", "secret"));
         }
     }
 }

@@ -86,6 +86,59 @@ namespace Gardalia.Tests
             }
         }
 
+        static int WriteToDrive(string path, byte[] data)
+        {
+            int fd = Facade.MacFUSEOpenFileAtPath(path, 0xC0000000u, 0x80u, 3u);
+            IntPtr buffer = Marshal.AllocHGlobal(data.Length);
+            Marshal.Copy(data, 0, buffer, data.Length);
+            int written = Facade.MacFUSEWriteFile(path, fd, buffer, (ulong)data.Length, 0);
+            Marshal.FreeHGlobal(buffer);
+            Facade.MacFUSECloseFile(path, fd);
+            return written;
+        }
+
+        [Fact]
+        public void AFileEditedHereAndOnAnotherComputerIsAContentConflictThatTakingOursSettles()
+        {
+            StartupTests.ShowWelcome();
+            using (var services = new Services("kim\tpw\tActive\tStandard\t2"))
+            {
+                // The program asks instead of settling content conflicts itself.
+                new Configuration("kim").ResolveDataConflict = ConflictResolutionType.Unknown;
+                StartSession("kim", "pw");
+                try
+                {
+                    byte[] first = Encoding.UTF8.GetBytes("one");
+                    int fd = Facade.MacFUSECreateItemAtPath("/doc.txt", 0xC0000000u, 0x80u, 3u);
+                    Facade.MacFUSECloseFile("/doc.txt", fd);
+                    Assert.Equal(first.Length, WriteToDrive("/doc.txt", first));
+                    Assert.True(Host.WaitFor(() => { StoredItem item = Named(services, "kim", "doc.txt"); return item != null && item.File.DataId > 0; }, 30));
+
+                    // Another computer replaces the data, then this one saves its own edit.
+                    ServiceAccount account = services.Service.Find("kim");
+                    lock (account.Lock)
+                    {
+                        StoredItem item = account.Store.Items.Values.First(i => i.File.Name == "doc.txt");
+                        long dataid = account.Store.NextDataId++;
+                        File.WriteAllText(account.Store.DataPath(dataid), "six");
+                        account.Store.SetData(item, dataid, 3);
+                        item.ChangedBy = "another-computer";
+                        account.Store.Save();
+                    }
+                    long mark = Host.Mark();
+                    Assert.Equal(3, WriteToDrive("/doc.txt", Encoding.UTF8.GetBytes("two")));
+                    Assert.True(Host.WaitFor(() => Host.EventsSince(mark).Contains("AddConflict identifier=0 conflicttype=" + (int)ConflictType.Content), 30));
+
+                    Startup.UserSession.UIHandler.ResolveConflict(0, ConflictResolutionType.TakeClient);
+                    Assert.True(Host.WaitFor(() => { StoredItem item = Named(services, "kim", "doc.txt"); return item != null && File.ReadAllText(Path.Combine(services.Data, "kim", "data", item.File.DataId.ToString())) == "two"; }, 30));
+                }
+                finally
+                {
+                    Startup.Stop();
+                }
+            }
+        }
+
         [Fact]
         public void AFileWrittenOnTheDriveReachesTheService()
         {
@@ -95,24 +148,27 @@ namespace Gardalia.Tests
                 StartSession("dave", "pw");
                 try
                 {
-                    // The file is created, and once the service holds it, written.
-                    int fd = Facade.MacFUSECreateItemAtPath("/note.txt", 0xC0000000u, 0x80u, 3u);
-                    Assert.True(fd >= 0);
-                    Facade.MacFUSECloseFile("/note.txt", fd);
-                    Assert.True(Host.WaitFor(() => Named(services, "dave", "note.txt") != null, 30));
+                    // Each file is created and written in one go, on one descriptor, as a
+                    // program saving four files does.
+                    string[] names = { "a.txt", "b.txt", "c.txt", "d.txt" };
+                    foreach (string name in names)
+                    {
+                        byte[] data = Encoding.UTF8.GetBytes("hello from the drive: " + name);
+                        int fd = Facade.MacFUSECreateItemAtPath("/" + name, 0xC0000000u, 0x80u, 3u);
+                        Assert.True(fd >= 0);
+                        IntPtr buffer = Marshal.AllocHGlobal(data.Length);
+                        Marshal.Copy(data, 0, buffer, data.Length);
+                        Assert.Equal(data.Length, Facade.MacFUSEWriteFile("/" + name, fd, buffer, (ulong)data.Length, 0));
+                        Marshal.FreeHGlobal(buffer);
+                        Facade.MacFUSECloseFile("/" + name, fd);
+                    }
 
-                    byte[] data = Encoding.UTF8.GetBytes("hello from the drive");
-                    fd = Facade.MacFUSEOpenFileAtPath("/note.txt", 0xC0000000u, 0x80u, 3u);
-                    Assert.True(fd >= 0);
-                    IntPtr buffer = Marshal.AllocHGlobal(data.Length);
-                    Marshal.Copy(data, 0, buffer, data.Length);
-                    Assert.Equal(data.Length, Facade.MacFUSEWriteFile("/note.txt", fd, buffer, (ulong)data.Length, 0));
-                    Marshal.FreeHGlobal(buffer);
-                    Facade.MacFUSECloseFile("/note.txt", fd);
-
-                    Assert.True(Host.WaitFor(() => { StoredItem item = Named(services, "dave", "note.txt"); return item != null && item.File.DataId > 0; }, 60));
-                    StoredItem stored = Named(services, "dave", "note.txt");
-                    Assert.Equal(data, File.ReadAllBytes(Path.Combine(services.Data, "dave", "data", stored.File.DataId.ToString())));
+                    foreach (string name in names)
+                    {
+                        Assert.True(Host.WaitFor(() => { StoredItem item = Named(services, "dave", name); return item != null && item.File.DataId > 0; }, 30), name);
+                        StoredItem stored = Named(services, "dave", name);
+                        Assert.Equal("hello from the drive: " + name, File.ReadAllText(Path.Combine(services.Data, "dave", "data", stored.File.DataId.ToString())));
+                    }
                 }
                 finally
                 {

@@ -15,6 +15,7 @@ namespace Gardalia.Crypto
         private long _position;
         private long _loaded = -1;
         private bool _dirty;
+        private bool _disposed;
 
         protected RandomAccessSectorStream(Stream inner, int sectorSize)
         {
@@ -149,8 +150,9 @@ namespace Gardalia.Crypto
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && !_disposed)
             {
+                _disposed = true;
                 Flush();
                 _inner.Dispose();
             }

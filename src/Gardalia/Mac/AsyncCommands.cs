@@ -61,7 +61,7 @@ namespace Gardalia.Mac
 				List<String> address = new List<String>();
 				foreach (AddressBookEntry entry in list)
 				{
-					address.Add (entry.FirstName + "aa\t" + entry.LastName + "bb\t" + entry.EmailAddress);
+					address.Add (entry.FirstName + "\t" + entry.LastName + "\t" + entry.EmailAddress);
 				}
 				shareAddress = address.ToArray();
 			}

@@ -311,8 +311,9 @@ namespace Gardalia.Objects
             lock (_sync)
             {
                 Dictionary<string, object> changes = new Dictionary<string, object>(_dirty);
+                // Only the changes still pending are stored; processed ones are done with.
                 if (changes.ContainsKey("ChangeLog"))
-                    changes["ChangeLog"] = _changelog.ToArray();
+                    changes["ChangeLog"] = _changelog.FindAll(c => !c.Processed).ToArray();
                 if (forDatabase && changes.ContainsKey("Deleted"))
                     changes["Deleted"] = _deleted ? DateTime.Now.ToFileTimeUtc() : 0L;
                 return changes;

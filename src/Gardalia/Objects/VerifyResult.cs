@@ -7,7 +7,7 @@ namespace Gardalia.Objects
     {
         Failed = 0,
         Verified = 1,
-        InvalidAccount = 2,
-        ConnectionError = 3
+        ConnectionError = 2,
+        InvalidAccount = 3
     }
 }

@@ -138,7 +138,8 @@ namespace Gardalia.Synchronisation.DataTransfer
             }
 
             // Hash, data id and size are reset so the download is not skipped as already matching.
-            // The content change log is also dropped so the old data is not uploaded.
+            // The content changes (and the Upload change they collapse into) are also dropped so
+            // the old data is not uploaded.
             fd.Hash = null;
             fd.DataId = 0;
             fd.Size = 0;
@@ -146,6 +147,7 @@ namespace Gardalia.Synchronisation.DataTransfer
             fd.Online = true;
             fd.DownloadPref = DownloadPreference.None;
             fd.RemoveAllChangeTypes(ChangeType.Contents);
+            fd.RemoveAllChangeTypes(ChangeType.Upload);
             _usersession.MetadataHandler.SaveFileData(fd);
 
             // Queue the download

@@ -151,11 +151,11 @@ namespace Gardalia.Synchronisation.DataTransfer
 						_usersession.MetadataHandler.SaveFileData(metadata);
 					}
 
-					// A file is skipped when it is a backup, has pending local content changes,
-					// already holds this DataId, is kept online only, or is excluded by
-					// ShouldTransfer.
+					// A file is skipped when it is a backup, has pending local content changes
+					// (or their collapsed Upload change), already holds this DataId, is kept
+					// online only, or is excluded by ShouldTransfer.
 					if (metadata.Backup ||
-						metadata.ChangeLogContains(ChangeType.Contents)  ||
+						metadata.ChangeLogContains(ChangeType.Contents) || metadata.ChangeLogContains(ChangeType.Upload) ||
 						metadata.DataId == netfile.DataId ||
 						metadata.DownloadPref == DownloadPreference.KeepOnline ||
 						!_usersession.MetadataHandler.ShouldTransfer(metadata)) {

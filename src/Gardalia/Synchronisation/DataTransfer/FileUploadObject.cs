@@ -12,7 +12,8 @@ namespace Gardalia.Synchronisation.DataTransfer
     /// Uploads the data of a hashed file. UploadData announces it; the server answers HashSet when
     /// it holds data with that hash, or UploadPosition with the byte it wants next, which is sent
     /// over a data connection before UploadData is asked again. DataChanged means the bytes did not
-    /// match the hash, so the file is hashed again.
+    /// match the hash, so the file is hashed again; FileChanged, that the service holds newer data
+    /// than the data id the upload started from, which is a content conflict.
     /// </summary>
     public class FileUploadObject : DataTransferObject
     {
@@ -117,14 +118,29 @@ namespace Gardalia.Synchronisation.DataTransfer
                             fd.RowVersion = (byte[])new File(msg.Data[1]).RowVersion.Clone();
                         fd.Uploading = false;
                         // A file changed since this upload began keeps its contents change.
+                        // The Upload change that a collapsed log names for the cached data just
+                        // sent is done too.
                         if (fd.Hash == details.Hash)
+                        {
                             fd.RemoveAllChangeTypes(ChangeType.Contents);
+                            if (SourcePath(fd) == fd.FullDataPath)
+                                fd.RemoveAllChangeTypes(ChangeType.Upload);
+                        }
                         Uploaded(fd);
                         _usersession.MetadataHandler.SaveFileData(fd);
                     }
                     _details = null;
                     Finish(true, TransferFailedReason.Unknown);
                     return true;
+                case MessageCode.FileChanged:
+                    // The service's data changed since the data id this upload started from: the
+                    // upload stops and the clash is raised as a content conflict.
+                    File serverfile = new File(msg.Data[0]);
+                    GardaliaFileData clientfile = _usersession.MetadataHandler.LoadFileData(_fileid);
+                    LogEvent("Data changed on the server (data id {0}, ours {1})", serverfile.DataId, details.DataId);
+                    if (clientfile != null && !clientfile.Deleted)
+                        AddConflict(new ConflictFile(clientfile), new ConflictFile(serverfile, clientfile.Path), ConflictType.Content, clientfile.ChangeLog);
+                    break;
                 case MessageCode.DataChanged:
                     LogEvent("Data no longer matches its hash, hashing again");
                     GardaliaFileData changed = _usersession.MetadataHandler.LoadFileData(_fileid);

@@ -56,8 +56,9 @@ namespace Gardalia.Synchronisation.LiveSync
                     if (data != null && !data.Deleted)
                     {
                         // An item that is already uploading goes ahead even when its log has no
-                        // Contents change.
-                        if (!data.ChangeLogContains(ChangeType.Contents) && !data.Uploading)
+                        // Contents change, and so does one whose Contents change was collapsed
+                        // into an Upload change once the service accepted the item.
+                        if (!data.ChangeLogContains(ChangeType.Contents) && !data.ChangeLogContains(ChangeType.Upload) && !data.Uploading)
                         {
                             LogEvent("Item does not contain a contents change, skipping");
                             return null;
