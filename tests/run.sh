@@ -6,7 +6,10 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 export GARDALIA_HOST_HOME=${GARDALIA_HOST_HOME:-$(mktemp -d)}
 export GARDALIA_HOST_EVENTS=$GARDALIA_HOST_HOME/events
 out=${GARDALIA_TEST_XML:-$(mktemp)}
-"$root/stubs/host/gardalia-host" --exec "$dir/xunit.console.exe" "$dir/Gardalia.Tests.dll" -noappdomain -nocolor -xml "$out" \
+# The tests run in a network namespace of their own, where the service's port and the LAN test's
+# link meet no other program.
+export GARDALIA_TEST_NETNS=1
+unshare -n sh -c 'ip link set lo up && exec "$@"' sh "$root/stubs/host/gardalia-host" --exec "$dir/xunit.console.exe" "$dir/Gardalia.Tests.dll" -noappdomain -nocolor -xml "$out" \
     | grep -v '^host: '
 rc=${PIPESTATUS[0]}
 total=$(grep -o 'total="[0-9]*"' "$out" | head -1 | tr -dc 0-9)

@@ -68,6 +68,9 @@ namespace Gardalia.Service
                 case MessageCode.GetFilesUploadedSince:
                     long from = Store.Value(new TimeStamp(request.Data[0]).Index);
                     return new Message(MessageCode.UploadedFiles, Others(store).Where(i => !i.Deleted && !i.File.Backup && i.DataChanged > from).Select(i => i.File).ToArray());
+                case MessageCode.SetHash:
+                    // The data is asked for; the upload (UploadData) settles whether it is held.
+                    return new Message(MessageCode.DataChanged);
                 case MessageCode.UploadData:
                     return Upload(store, new UploadDetails(request.Data[0]));
                 case MessageCode.UploadLog:

@@ -25,14 +25,16 @@ namespace Gardalia.Service
         private readonly List<Socket> _open = new List<Socket>();
         private volatile bool _running;
 
-        public Service(int port, string accountsFile, string dataFolder)
+        /// <param name="address">The address it listens on; 127.0.0.1 when null.</param>
+        public Service(int port, string accountsFile, string dataFolder, IPAddress address = null)
         {
             _accounts = Accounts.Load(accountsFile, dataFolder);
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _datalistener = new TcpListener(IPAddress.Loopback, 0);
+            _listener = new TcpListener(address ?? IPAddress.Loopback, port);
+            _datalistener = new TcpListener(address ?? IPAddress.Loopback, 0);
         }
 
         public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
+        public string Address { get { return ((IPEndPoint)_listener.LocalEndpoint).Address.ToString(); } }
         private int DataPort { get { return ((IPEndPoint)_datalistener.LocalEndpoint).Port; } }
 
         public static void Log(string format, params object[] args)
@@ -47,7 +49,7 @@ namespace Gardalia.Service
             _datalistener.Start();
             new Thread(() => Accept(_listener, socket => new Connection(this, socket).Run())) { IsBackground = true }.Start();
             new Thread(() => Accept(_datalistener, ServeData)) { IsBackground = true }.Start();
-            Log("listening on 127.0.0.1:{0}, data on {1}", Port, DataPort);
+            Log("listening on {0}:{1}, data on {2}", Address, Port, DataPort);
         }
 
         public void Stop()
@@ -253,7 +255,7 @@ namespace Gardalia.Service
                 case MessageCode.LoginNoIdent:
                     return Login(new LoginDetails(request.Data[0]), request.Code == MessageCode.Login);
                 case MessageCode.GetServerDetails:
-                    return new Message(MessageCode.ServerDetails, new ServerDetails { Id = 1, Name = "stand-in", DBId = "1", IP = "127.0.0.1", Online = true });
+                    return new Message(MessageCode.ServerDetails, new ServerDetails { Id = 1, Name = "stand-in", DBId = "1", IP = _service.Address, Online = true });
                 case MessageCode.NOOP:
                 case MessageCode.Ping:
                     return new Message(MessageCode.Success);
@@ -321,7 +323,7 @@ namespace Gardalia.Service
                 case MessageCode.SetComputerDetails:
                     return new Message(MessageCode.Success);
                 case MessageCode.GetTransferServer:
-                    return new Message(MessageCode.TransferServer, new TransferServer("127.0.0.1", _service.Port));
+                    return new Message(MessageCode.TransferServer, new TransferServer(_service.Address, _service.Port));
                 default:
                     return HandleStore(request);
             }

@@ -115,8 +115,8 @@ namespace Gardalia.Service
         }
 
         /// <summary>
-        /// The SHA-256 of stored data, in lower-case hex. Stored data never changes, so each is
-        /// hashed once.
+        /// The SHA-256 of stored data, in upper-case hex as the client writes it. Stored data
+        /// never changes, so each is hashed once.
         /// </summary>
         public string Hash(long dataid)
         {
@@ -132,7 +132,7 @@ namespace Gardalia.Service
         public static string HashOf(string path)
         {
             using (var stream = System.IO.File.OpenRead(path))
-                return BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                return BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "");
         }
 
         /// <summary>

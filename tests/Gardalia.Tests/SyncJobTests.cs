@@ -38,7 +38,7 @@ namespace Gardalia.Tests
             Startup.StartUserSession();
         }
 
-        static byte[] ReadFromDrive(string path, int size)
+        internal static byte[] ReadFromDrive(string path, int size)
         {
             int fd = Facade.MacFUSEOpenFileAtPath(path, 0x80000000u, 0x80u, 3u);
             if (fd < 0) return null;

@@ -318,13 +318,12 @@ namespace Gardalia.P2P
             {
                 if (_excluded.Contains(clientIdent)) return;
                 peer = GetPeerWithClientIdent(clientIdent);
-                if (peer != null) _excluded.Add(peer);
+                if (peer != null) _excluded.Add(clientIdent);
             }
             else
             {
                 if (!_excluded.Contains(clientIdent)) return;
-                peer = GetExcludedPeerWithClientIdent(clientIdent);
-                if (peer != null) _excluded.Remove(peer);
+                _excluded.Remove(clientIdent);
             }
         }
 

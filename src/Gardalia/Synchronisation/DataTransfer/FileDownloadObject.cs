@@ -5,6 +5,7 @@ using Gardalia.Communications;
 using Gardalia.Exceptions;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
+using Gardalia.P2P;
 using Gardalia.SocketClient;
 
 namespace Gardalia.Synchronisation.DataTransfer
@@ -13,22 +14,34 @@ namespace Gardalia.Synchronisation.DataTransfer
     /// Downloads a file's current data. GetDownloadDetails names the data id, size and hash; the
     /// bytes come over a data connection from the position a broken download reached, into the
     /// DownloadHandler's temporary file, which keeps the position, CRC and hash context so the
-    /// next attempt resumes. Data that matches the hash replaces the cached copy.
+    /// next attempt resumes. Data that matches the hash replaces the cached copy. With LAN
+    /// transfer on, the peers are asked first, and a peer that holds the data serves it instead
+    /// (P2PDownload, on the LAN queue).
     /// </summary>
     public class FileDownloadObject : DataTransferObject
     {
         private const string LOGNAME = "FileDownloadObject";
 
-        private readonly string _fileid;
-        private GardaliaFileData _filedata;
+        protected readonly string _fileid;
+        protected GardaliaFileData _filedata;
         private Message _request;
         private readonly string _displayname;
+        private readonly bool _askpeers;
 
         public FileDownloadObject(IUserSession session, GardaliaFileData fileData)
+            : this(session, fileData, true)
+        {
+        }
+
+        /// <summary>
+        /// askPeers false fetches from the service only, as after a LAN download failed.
+        /// </summary>
+        public FileDownloadObject(IUserSession session, GardaliaFileData fileData, bool askPeers)
             : base(session, fileData.Id)
         {
             _fileid = fileData.Id;
             _filedata = fileData;
+            _askpeers = askPeers;
             _displayname = string.Format(GetResourceString("FileDownloadObject_DisplayName", "Downloading {0}"), fileData.FileName);
         }
 
@@ -63,7 +76,9 @@ namespace Gardalia.Synchronisation.DataTransfer
             base.TransmissionComplete(msg);
             _request = null;
             bool done = false;
-            if (msg.Code == MessageCode.DownloadDetails)
+            if (msg.Code == MessageCode.DownloadDetails && FromPeer(new DownloadDetails(msg.Data[0])))
+                LogEvent("A LAN peer serves {0}", _fileid);
+            else if (msg.Code == MessageCode.DownloadDetails)
                 done = Receive(new DownloadDetails(msg.Data[0]));
             else
                 LogEvent("Download refused: {0}", msg.Code);
@@ -78,9 +93,32 @@ namespace Gardalia.Synchronisation.DataTransfer
         }
 
         /// <summary>
+        /// With LAN transfer on, asks the peers for the data; the first that holds it gets the
+        /// download, on the LAN queue. False when none does.
+        /// </summary>
+        private bool FromPeer(DownloadDetails details)
+        {
+            if (!_askpeers || _filedata.Backup || !_usersession.Config.EnableP2P)
+                return false;
+            P2PResponse response = SynchronisationHandler.SendP2PToAll(MessageCode.RequestDataInfo, details);
+            if (response == null)
+                return false;
+            return SynchronisationHandler.QueueP2PTransfer(new P2PDownload(_usersession, _filedata, details, new DownloadDetails(response.Data[0]), response.Peer), _filedata.Backup);
+        }
+
+        /// <summary>
+        /// The stream the data comes from, from details.Offset on: a data connection of the
+        /// service.
+        /// </summary>
+        protected virtual ThrottledStreamWrapper OpenSource(DownloadDetails details)
+        {
+            return OpenDataStream(new Message(MessageCode.DownloadDataV2, details), ReadMode.Read);
+        }
+
+        /// <summary>
         /// Fetches the data into the temporary file; true once it is in place.
         /// </summary>
-        private bool Receive(DownloadDetails details)
+        protected bool Receive(DownloadDetails details)
         {
             DetailsRetrieved();
             IDownloadHandler handler = _usersession.DownloadHandler;
@@ -109,7 +147,7 @@ namespace Gardalia.Synchronisation.DataTransfer
             {
                 output.SetLength(position);
                 output.Seek(position, SeekOrigin.Begin);
-                ThrottledStreamWrapper stream = OpenDataStream(new Message(MessageCode.DownloadDataV2, details), ReadMode.Read);
+                ThrottledStreamWrapper stream = OpenSource(details);
                 if (stream == null)
                     throw new TransmissionFailedException();
                 Begin(position, details.Size);
