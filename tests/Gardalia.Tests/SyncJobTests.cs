@@ -149,8 +149,8 @@ namespace Gardalia.Tests
                 try
                 {
                     // Each file is created and written in one go, on one descriptor, as a
-                    // program saving four files does.
-                    string[] names = { "a.txt", "b.txt", "c.txt", "d.txt" };
+                    // program saving several files does.
+                    string[] names = { "a.txt", "b.txt", "c.txt", "d.txt", "e.txt", "f.txt", "g.txt", "h.txt" };
                     foreach (string name in names)
                     {
                         byte[] data = Encoding.UTF8.GetBytes("hello from the drive: " + name);
