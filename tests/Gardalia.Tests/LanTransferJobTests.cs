@@ -9,10 +9,8 @@ using Gardalia.Communications;
 using Gardalia.Mac;
 using Gardalia.Objects;
 using Gardalia.P2P;
-using Gardalia.Service;
 using LanveVan;
 using Xunit;
-using File = System.IO.File;
 
 namespace Gardalia.Tests
 {
@@ -114,25 +112,6 @@ namespace Gardalia.Tests
             }
         }
 
-        /// <summary>
-        /// Puts a file on the service as another computer does, while the service runs.
-        /// </summary>
-        static void PutOnService(Services services, string user, string name, byte[] data)
-        {
-            ServiceAccount account = services.Service.Find(user);
-            lock (account.Lock)
-            {
-                Store store = account.Store;
-                var file = new Gardalia.Objects.File(Guid.NewGuid().ToString("N")) { ParentId = Service.Service.RootId, Name = name, Type = FileType.File, RowVersion = Store.Stamp(store.Next()), CreationTime = DateTime.Now, UpdateTime = DateTime.Now };
-                var item = new StoredItem { File = file, Created = store.Counter, ChangedBy = "another-computer" };
-                store.Items[file.Id] = item;
-                long dataid = store.NextDataId++;
-                File.WriteAllBytes(store.DataPath(dataid), data);
-                store.SetData(item, dataid, data.Length);
-                store.Save();
-            }
-        }
-
         [Fact]
         public void AFileOnTheServiceIsFetchedFromALanPeerThatHoldsItUnlessThePeerIsExcluded()
         {
@@ -152,7 +131,7 @@ namespace Gardalia.Tests
                     new Random(1).NextBytes(data);
                     lock (peer.Data)
                         peer.Data[BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(data)).Replace("-", "")] = data;
-                    PutOnService(services, "lena", "lan.bin", data);
+                    SyncJobTests.PutOnService(services, "lena", "lan.bin", data);
 
                     // While the peer is half way, the LAN queue shows the download.
                     Assert.True(peer.Halfway.WaitOne(60000));
@@ -169,7 +148,7 @@ namespace Gardalia.Tests
                     byte[] second = System.Text.Encoding.UTF8.GetBytes("from the service");
                     lock (peer.Data)
                         peer.Data[BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(second)).Replace("-", "")] = second;
-                    PutOnService(services, "lena", "second.txt", second);
+                    SyncJobTests.PutOnService(services, "lena", "second.txt", second);
                     Assert.True(Host.WaitFor(() => { byte[] read = SyncJobTests.ReadFromDrive("/second.txt", 100); return read != null && read.SequenceEqual(second); }, 60));
                     Assert.Equal(1, peer.Served);
                 }

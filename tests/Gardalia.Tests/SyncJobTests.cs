@@ -58,6 +58,25 @@ namespace Gardalia.Tests
             }
         }
 
+        /// <summary>
+        /// Puts a file on the service as another computer does, into the store the service holds.
+        /// </summary>
+        internal static void PutOnService(Services services, string user, string name, byte[] data)
+        {
+            ServiceAccount account = services.Service.Find(user);
+            lock (account.Lock)
+            {
+                Store store = account.Store ?? (account.Store = new Store(account.Folder));
+                var file = new Gardalia.Objects.File(Guid.NewGuid().ToString("N")) { ParentId = Service.Service.RootId, Name = name, Type = FileType.File, RowVersion = Store.Stamp(store.Next()), CreationTime = DateTime.Now, UpdateTime = DateTime.Now };
+                var item = new StoredItem { File = file, Created = store.Counter, ChangedBy = "another-computer" };
+                store.Items[file.Id] = item;
+                long dataid = store.NextDataId++;
+                File.WriteAllBytes(store.DataPath(dataid), data);
+                store.SetData(item, dataid, data.Length);
+                store.Save();
+            }
+        }
+
         [Fact]
         public void AFileAnotherComputerPutOnTheServiceReachesTheDrive()
         {
@@ -65,14 +84,7 @@ namespace Gardalia.Tests
             using (var services = new Services("erin\tpw\tActive\tStandard\t2"))
             {
                 byte[] data = Encoding.UTF8.GetBytes("hello from the service");
-                var store = new Store(Path.Combine(services.Data, "erin"));
-                var file = new Gardalia.Objects.File(Guid.NewGuid().ToString("N")) { ParentId = Service.Service.RootId, Name = "shared.txt", Type = FileType.File, RowVersion = Store.Stamp(store.Next()), CreationTime = DateTime.Now, UpdateTime = DateTime.Now };
-                var item = new StoredItem { File = file, Created = store.Counter, ChangedBy = "another-computer" };
-                store.Items[file.Id] = item;
-                long dataid = store.NextDataId++;
-                File.WriteAllBytes(store.DataPath(dataid), data);
-                store.SetData(item, dataid, data.Length);
-                store.Save();
+                PutOnService(services, "erin", "shared.txt", data);
 
                 StartSession("erin", "pw");
                 try
