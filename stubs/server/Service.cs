@@ -29,8 +29,9 @@ namespace Gardalia.Service
         public Service(int port, string accountsFile, string dataFolder, IPAddress address = null)
         {
             _accounts = Accounts.Load(accountsFile, dataFolder);
-            _listener = new TcpListener(address ?? IPAddress.Loopback, port);
-            _datalistener = new TcpListener(address ?? IPAddress.Loopback, 0);
+            address = address ?? IPAddress.Loopback;
+            _listener = new TcpListener(address, port);
+            _datalistener = new TcpListener(address, 0);
         }
 
         public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }

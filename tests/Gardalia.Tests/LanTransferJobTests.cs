@@ -75,6 +75,15 @@ namespace Gardalia.Tests
                 joined.WaitOne();
             }
 
+            /// <summary>
+            /// Makes the peer hold data, under its SHA-256 as the client writes it.
+            /// </summary>
+            public void Hold(byte[] data)
+            {
+                lock (Data)
+                    Data[BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(data)).Replace("-", "")] = data;
+            }
+
             bool DataInfo(byte[][] data, ref Stream stream, PeerInfo peer)
             {
                 DownloadDetails details = new DownloadDetails(data[0]);
@@ -129,8 +138,7 @@ namespace Gardalia.Tests
 
                     byte[] data = new byte[200000];
                     new Random(1).NextBytes(data);
-                    lock (peer.Data)
-                        peer.Data[BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(data)).Replace("-", "")] = data;
+                    peer.Hold(data);
                     SyncJobTests.PutOnService(services, "lena", "lan.bin", data);
 
                     // While the peer is half way, the LAN queue shows the download.
@@ -146,8 +154,7 @@ namespace Gardalia.Tests
                     // Excluded, the peer is not asked: the next file comes from the service.
                     DispatcherTests.Run(CommandType.eP2PChangePeerEnabledState, "clientIndent", "peer-computer", "excluded", 1);
                     byte[] second = System.Text.Encoding.UTF8.GetBytes("from the service");
-                    lock (peer.Data)
-                        peer.Data[BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(second)).Replace("-", "")] = second;
+                    peer.Hold(second);
                     SyncJobTests.PutOnService(services, "lena", "second.txt", second);
                     Assert.True(Host.WaitFor(() => { byte[] read = SyncJobTests.ReadFromDrive("/second.txt", 100); return read != null && read.SequenceEqual(second); }, 60));
                     Assert.Equal(1, peer.Served);
