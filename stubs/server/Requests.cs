@@ -274,8 +274,9 @@ namespace Gardalia.Service
             StoredItem item = store.Find(details.FileId);
             if (item == null || item.Deleted)
                 return new Message(MessageCode.FileNotFound);
-            // Data that another upload replaced since the client's data id is a content conflict.
-            if (details.DataId != item.File.DataId)
+            // Data that another upload replaced since the client's data id is a content conflict,
+            // unless the item's current data is the data announced (a re-sent upload).
+            if (details.DataId != item.File.DataId && !string.Equals(store.Hash(item.File.DataId), details.Hash, StringComparison.OrdinalIgnoreCase))
                 return new Message(MessageCode.FileChanged, item.File);
             // The bytes of the last data connection are all written before the part is read.
             if (_receiving != null)

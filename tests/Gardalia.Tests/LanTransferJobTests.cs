@@ -147,8 +147,11 @@ namespace Gardalia.Tests
                     peer.Proceed.Set();
                     Assert.Equal("lan.bin", item["Name"]);
                     Assert.Equal("Down", item["Direction"]);
+                    Assert.Equal((long)data.Length, item["Size"]);
                     Assert.True(Host.WaitFor(() => { byte[] read = SyncJobTests.ReadFromDrive("/lan.bin", data.Length + 1); return read != null && read.SequenceEqual(data); }, 30));
                     Assert.Contains("eLanTransferDownloadTransferFinished filename=/lan.bin", Host.EventsSince(mark));
+                    // Handing the download to the peer is no failed download.
+                    Assert.DoesNotMatch("BriefcaseDownloadFinished path=/lan.bin .*didComplete=0", Host.EventsSince(mark));
                     Assert.Equal(1, peer.Served);
 
                     // Excluded, the peer is not asked: the next file comes from the service.

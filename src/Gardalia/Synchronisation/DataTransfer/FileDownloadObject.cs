@@ -76,9 +76,13 @@ namespace Gardalia.Synchronisation.DataTransfer
             base.TransmissionComplete(msg);
             _request = null;
             bool done = false;
+            // Handed to a peer: this attempt ends with the LAN download's outcome (FromPeer).
             if (msg.Code == MessageCode.DownloadDetails && FromPeer(new DownloadDetails(msg.Data[0])))
+            {
                 LogEvent("A LAN peer serves {0}", _fileid);
-            else if (msg.Code == MessageCode.DownloadDetails)
+                return true;
+            }
+            if (msg.Code == MessageCode.DownloadDetails)
                 done = Receive(new DownloadDetails(msg.Data[0]));
             else
                 LogEvent("Download refused: {0}", msg.Code);
@@ -94,7 +98,7 @@ namespace Gardalia.Synchronisation.DataTransfer
 
         /// <summary>
         /// With LAN transfer on, asks the peers for the data; the first that holds it gets the
-        /// download, on the LAN queue. False when none does.
+        /// download, on the LAN queue, and its outcome finishes this one. False when none does.
         /// </summary>
         private bool FromPeer(DownloadDetails details)
         {
@@ -103,7 +107,10 @@ namespace Gardalia.Synchronisation.DataTransfer
             P2PResponse response = SynchronisationHandler.SendP2PToAll(MessageCode.RequestDataInfo, details);
             if (response == null)
                 return false;
-            return SynchronisationHandler.QueueP2PTransfer(new P2PDownload(_usersession, _filedata, details, new DownloadDetails(response.Data[0]), response.Peer), _filedata.Backup);
+            P2PDownload download = new P2PDownload(_usersession, _filedata, details, new DownloadDetails(response.Data[0]), response.Peer);
+            Begin(0, details.Size);
+            download.TransferFinished += (sender, didcomplete, reason) => Finish(didcomplete, reason);
+            return SynchronisationHandler.QueueP2PTransfer(download, _filedata.Backup);
         }
 
         /// <summary>

@@ -31,6 +31,7 @@ namespace Gardalia.Synchronisation.DataTransfer
 
         public string PeerName { get { return _peer.Label; } }
         public override string LogName { get { return "P2PDownload"; } }
+        public override long Size { get { return _details.Size; } }
 
         protected override ThrottledStreamWrapper OpenSource(DownloadDetails details)
         {
