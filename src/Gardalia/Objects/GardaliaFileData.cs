@@ -210,11 +210,12 @@ namespace Gardalia.Objects
 
         /// <summary>
         /// True when the item stands on the server as it stands here: no structural change (create,
-        /// move, rename, delete) waits to be sent. Contents and uploads may still be pending.
+        /// move, rename, delete) waits to be sent, and an item made on the drive (New) has been
+        /// inserted. Contents and uploads may still be pending.
         /// </summary>
         public bool IsSynced
         {
-            get { return !HasStructureChanged; }
+            get { return !HasStructureChanged && !ChangeLogContains(ChangeType.New); }
         }
 
         public void LogChange(Change change)
