@@ -254,8 +254,7 @@ namespace Gardalia.Common
             lock (_syncRoot)
             {
                 // HashSet.Add ignores an item that is already present while the queue still takes
-                // it. Dequeuing one copy then removes the item from the set even though another
-                // copy is still queued.
+                // it. Dequeue keeps the item in the set while another copy is still queued.
                 _lookuptable.Add(item);
                 _values.Enqueue(item);
             }
@@ -266,7 +265,8 @@ namespace Gardalia.Common
             lock (_syncRoot)
             {
                 T res = _values.Dequeue();
-                _lookuptable.Remove(res);
+                if (!_values.Contains(res))
+                    _lookuptable.Remove(res);
                 return res;
             }
         }
@@ -510,8 +510,8 @@ namespace Gardalia.Common
             {
                 for (var i = 0; i < _paths.Count; i++)
                 {
-                    // This is reference comparison of the boxed strings, not a text comparison.
-                    if (_paths[i] != other._paths[i])
+                    // This is a text comparison of the stored strings.
+                    if (!Equals(_paths[i], other._paths[i]))
                     {
                         return false;
                     }
@@ -592,7 +592,7 @@ namespace Gardalia.Common
                     string path = (string)_allPaths[searchIndex];
                     // A parent always starts with the same character, so once the first character
                     // differs there are no more candidates.
-                    if (Char.ToLower(path[0]) != firstChar)
+                    if (path.Length == 0 || Char.ToLower(path[0]) != firstChar)
                     {
                         break;
                     }
@@ -621,9 +621,8 @@ namespace Gardalia.Common
             for (int searchIndex = fp; searchIndex < _allPaths.Count; searchIndex++)
             {
                 string path = (string)_allPaths[searchIndex];
-                // Children sort right after their parent, so the scan stops at the first path that
-                // is not inside it. A name like "a b" sorting between "a" and "a\b" would end the
-                // scan early.
+                // Children sort after their parent, so the scan stops at the first path that does
+                // not start with it. A name like "a b" sorting between "a" and "a\b" is skipped.
                 if (PathUtils.IsSubPathOrSelf(_searchPath, path))
                 {
                     subPaths.Add(path);
@@ -632,7 +631,7 @@ namespace Gardalia.Common
                         break;
                     }
                 }
-                else
+                else if (!PathUtils.StartsWith(path, _searchPath))
                 {
                     break;
                 }
