@@ -45,10 +45,12 @@ namespace Gardalia.Communications
                 _ivGenerator.GetBytes(iv);
 
                 // Next excludes the upper bound, so the length is 17 to 31 characters, taken from
-                // a 32-character hex GUID.
+                // a 32-character hex string of cryptographically random bytes.
                 int passlen = _random.Next(17, 32);
                 //choose a random key
-                passphrase = Guid.NewGuid().ToString("N").Substring(0, passlen);
+                byte[] keyBytes = new byte[16];
+                _ivGenerator.GetBytes(keyBytes);
+                passphrase = System.BitConverter.ToString(keyBytes).Replace("-", "").ToLowerInvariant().Substring(0, passlen);
 
                 //encrypt the key with the connection and return
                 KeyExchange exch = new KeyExchange(passphrase, iv);
