@@ -215,14 +215,14 @@ namespace Gardalia.Factory {
             }
 
             // GetBackupRootAtPath returns null for a null or empty FirstSuperPath, so a path with
-            // no enclosing root falls through to false.
+            // no enclosing root falls through to the check for roots beneath it.
             BackupRoot br = GetBackupRootAtPath(psr.FirstSuperPath);
             if (br != null && !br.IsPathExcluded(path, true)) {
                 return true;
             }
             // The path is excluded within its root, but it still counts if something below it is
             // re-included.
-            return br != null && br.PathHasInclusions(path);
+            return (br != null && br.PathHasInclusions(path)) || psr.FirstSubPath != null;
         }
 
         /// <summary>
