@@ -81,6 +81,7 @@ namespace Gardalia.Factory
         public void Start()
         {
             if (Running) return;
+            _stopped.WaitOne();
             Running = true;
             _stopped.Reset();
             _initWaitEvent.Reset();
@@ -349,6 +350,7 @@ namespace Gardalia.Factory
                                 throw;
                             }
 
+                            var oldEncryption = fileData.Encryption;
                             try
                             {
                                 fileData.Encryption = shouldEncrypt ? 1 : 0;
@@ -359,6 +361,8 @@ namespace Gardalia.Factory
                             {
                                 File.Move(fileData.FullDataPath, fileIn);
                                 File.Move(fileData.FullDataPath + ".tmp", fileData.FullDataPath);
+                                fileData.Encryption = oldEncryption;
+                                _usersession.MetadataHandler.SaveFileDataReal(fileData);
                                 throw;
                             }
 
