@@ -198,13 +198,6 @@ namespace Gardalia.Factory
                 string tmpPath = GetTempDownloadPath(fileData, dataid);
                 string metaPath = GetMetaPathFromTmpPath(tmpPath);
 
-                // File.Move throws when the destination exists, so the old live copy is removed
-                // first.
-                if (File.Exists(livePath))
-                {
-                    File.Delete(livePath);
-                }
-
                 if (!Directory.Exists(Path.GetDirectoryName(livePath)))
                     Directory.CreateDirectory(Path.GetDirectoryName(livePath));
 
@@ -225,9 +218,19 @@ namespace Gardalia.Factory
                 } else
                     fileData.Encryption = isEncrypted.Value ? 1 : 0;
 
-                _usersession.MetadataHandler.SaveFileDataReal(fileData);
+                if (!File.Exists(tmpPath))
+                    throw new FileNotFoundException("Downloaded file not found", tmpPath);
+
+                // File.Move throws when the destination exists, so the old live copy is removed
+                // first.
+                if (File.Exists(livePath))
+                {
+                    File.Delete(livePath);
+                }
 
                 File.Move(tmpPath, livePath);
+
+                _usersession.MetadataHandler.SaveFileDataReal(fileData);
 
                 if (File.Exists(metaPath))
                     File.Delete(metaPath);
