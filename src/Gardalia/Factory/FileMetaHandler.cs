@@ -139,11 +139,11 @@ namespace Gardalia.Factory
                 }
                 catch
                 {
-                    // If anything fails after the move, the moved file is deleted. The original
-                    // location has already been vacated by then.
+                    // If anything fails after the move, the moved file is moved back to its
+                    // original location.
                     try
                     {
-                        File.Delete(newname);
+                        File.Move(newname, file);
                     }
                     catch
                     {
@@ -1021,7 +1021,7 @@ namespace Gardalia.Factory
 
             if (ReadOnly != null)
             {
-                backup = (fileData.ReadOnly != ReadOnly.Value);
+                backup = backup || (fileData.ReadOnly != ReadOnly.Value);
                 fileData.ReadOnly = ReadOnly.Value;
             }
 
@@ -1038,17 +1038,16 @@ namespace Gardalia.Factory
             {
                 if (fileData.IsFolder)
                 {
-                    // Every supplied attribute overwrites the backup flag, so the result reflects
-                    // only the last one checked.
+                    // Any supplied attribute that changed sets the backup flag.
                     DateTime oldtime = Directory.GetLastWriteTime(fileData.FullDataPath);
                     fileData.ModifiedDate = LastWrite.Value;
-                    backup = (LastWrite.Value != oldtime);
+                    backup = backup || (LastWrite.Value != oldtime);
                 }
                 else
                 {
                     DateTime oldtime = File.GetLastWriteTime(fileData.FullDataPath);
                     fileData.ModifiedDate = LastWrite.Value;
-                    backup = (LastWrite.Value != oldtime);
+                    backup = backup || (LastWrite.Value != oldtime);
                 }
             }
 
@@ -1732,10 +1731,11 @@ namespace Gardalia.Factory
                 // reads.
                 if (!fileData.Deleted)
                 {
-                    // OpenOrCreate does not truncate, so any bytes beyond what WriteMetaData
-                    // writes remain from the previous, longer content.
+                    // OpenOrCreate does not truncate, so the stream is emptied before
+                    // WriteMetaData writes the new content.
                     using (FileStream fs = new FileStream(metaPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                     {
+                        fs.SetLength(0);
                         fileData.WriteMetaData(fs);
                         fs.Close();
                     }
@@ -1744,6 +1744,7 @@ namespace Gardalia.Factory
                 {
                     using (FileStream fs = new FileStream(mapPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                     {
+                        fs.SetLength(0);
                         fileData.WriteMapEntry(fs);
                         fs.Close();
                     }
@@ -2004,13 +2005,13 @@ namespace Gardalia.Factory
                     ce.lastaccess = DateTime.Now;
                     filename = ce.data.FileName;
                     lasigitid = moveId;
-                    moveId = ce.data.ParentId;
-                    // The cached parent link is remapped for later callers, but this walk
-                    // continues from the id read before remapping.
+                    // The cached parent link is remapped before the walk continues, so it
+                    // follows the new id after UpdateFileId.
                     if (_updatedids.ContainsKey(ce.data.ParentId))
                     {
                         ce.data.ParentId = _updatedids[ce.data.ParentId];
                     }
+                    moveId = ce.data.ParentId;
                     igits.Add(filename);
                     igits.Add(FileSystemConstants.ROOTCHAR);
                 }
