@@ -36,7 +36,7 @@ namespace Gardalia.Factory
 
        public string LogPath2
        {
-         get { return _logpath1_2; }
+         get { return _logpath2; }
        }
 
      public string LogPath3
@@ -228,21 +228,27 @@ namespace Gardalia.Factory
                             this._fs.Flush();
                             this._fs.Close();
                             (this._fs as IDisposable).Dispose();
-                            if (File.Exists(this._logpath1_2))
+                            bool moved = false;
+                            try
                             {
-                                // The open stream must be closed before its file can be renamed.
-                                // An existing "(2)" file is first moved to a name built from the
-                                // current UTC file time, because File.Move fails when the target
-                                // exists.
-                                string newname = Path.Combine(Path.Combine(BasePath, "$LOGS$"), DateTime.Now.ToFileTimeUtc().ToString());
-                                File.Move(this._logpath1_2, newname);
-                                // Zipping runs on a pool thread, so this call doesn't hold the
-                                // main log lock while the archive is rewritten.
-                                System.Threading.ThreadPool.QueueUserWorkItem(this.AddToZip, newname);
-                            }
+                                if (File.Exists(this._logpath1_2))
+                                {
+                                    // The open stream must be closed before its file can be renamed.
+                                    // An existing "(2)" file is first moved to a name built from the
+                                    // current UTC file time, because File.Move fails when the target
+                                    // exists.
+                                    string newname = Path.Combine(Path.Combine(BasePath, "$LOGS$"), DateTime.Now.ToFileTimeUtc().ToString());
+                                    File.Move(this._logpath1_2, newname);
+                                    // Zipping runs on a pool thread, so this call doesn't hold the
+                                    // main log lock while the archive is rewritten.
+                                    System.Threading.ThreadPool.QueueUserWorkItem(this.AddToZip, newname);
+                                }
 
-                            File.Move(this._logpath1, this._logpath1_2);
-                            this._fs = new FileStream(this._logpath1, FileMode.Create, FileAccess.Write, FileShare.Read, _Buffersize);
+                                File.Move(this._logpath1, this._logpath1_2);
+                                moved = true;
+                            }
+                            catch { }
+                            this._fs = new FileStream(this._logpath1, moved ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.Read, _Buffersize);
                             this._tw = new StreamWriter(this._fs, System.Text.Encoding.UTF8);
 
                             this._tw.Write("Log started at " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "\r\n");
