@@ -133,8 +133,8 @@ namespace Gardalia.Factory.Metadata
 					}
 				}
 
-				// A root node has a null Parent, so the parent check below throws when the path
-				// resolves to a root and includedeleted is false.
+				// A root node has a null Parent, so the name and parent check below is skipped
+				// when the path resolves to a root.
 				if (nextnode != null)
 				{
 					if (includedeleted)
@@ -145,7 +145,7 @@ namespace Gardalia.Factory.Metadata
 					{
 						if (!found.FileData.Deleted)
 						{
-							if (found.FileData.FileName == nextnode.Name && found.FileData.ParentId == nextnode.Parent.Identifier)
+							if (nextnode.Parent == null || (found.FileData.FileName == nextnode.Name && found.FileData.ParentId == nextnode.Parent.Identifier))
 							{
 								return nextnode.Identifier;
 							}
@@ -194,7 +194,7 @@ namespace Gardalia.Factory.Metadata
 						{
 							if (!found.FileData.Deleted)
 							{
-								if (found.FileData.FileName == nextnode.Name && found.FileData.ParentId == nextnode.Parent.Identifier)
+								if (nextnode.Parent == null || (found.FileData.FileName == nextnode.Name && found.FileData.ParentId == nextnode.Parent.Identifier))
 								{
 									return nextnode.Identifier;
 								}
