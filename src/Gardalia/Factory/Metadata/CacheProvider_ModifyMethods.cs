@@ -55,6 +55,7 @@ namespace Gardalia.Factory.Metadata
 				if (nextnode != null && nextnode.Parent != null)
 				{
 					nextnode.Parent.RemoveChild(nextnode.Name, CacheProvider.IGNORE_CASE);
+					_treemap.Remove(nextnode.Identifier);
 					return true;
 				}
 				return false;
@@ -144,11 +145,15 @@ namespace Gardalia.Factory.Metadata
 						// The node must be removed before renaming, because children are kept
 						// sorted by name and located by binary search.
 						var currentparent = node.Parent;
-						currentparent.RemoveChild(node.Name, CacheProvider.IGNORE_CASE);
+						var oldparent = currentparent;
 						if (currentparent.Identifier != fileData.ParentId)
 						{
 							// Throws KeyNotFoundException when the new parent has no tree node.
 							currentparent = _treemap[fileData.ParentId];
+						}
+						oldparent.RemoveChild(node.Name, CacheProvider.IGNORE_CASE);
+						if (currentparent != oldparent)
+						{
 							node.Parent = currentparent;
 						}
 						node.Name = fileData.FileName;
