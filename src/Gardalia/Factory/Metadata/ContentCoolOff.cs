@@ -207,6 +207,7 @@ namespace Gardalia.Factory.Metadata
             {
                 while (Running)
                 {
+                    CoolOff expired = null;
                     lock (_cooling)
                     {
                         if (_cooling.Count == 0) return; //Queue is empty
@@ -221,7 +222,7 @@ namespace Gardalia.Factory.Metadata
                         {
                             //No more cooling required
                             Console.WriteLine("Processing cool off for " + cool.Change.ID + " which changed " + cool.Change.Count + " times");
-                            ProcessCoolOff(cool);
+                            expired = cool;
                         }
                         else
                         {
@@ -231,6 +232,9 @@ namespace Gardalia.Factory.Metadata
                             _cooling.Enqueue(cool);
                         }
                     }
+                    // Handled outside the queue lock so the lock order matches RegisterChange.
+                    if (expired != null)
+                        ProcessCoolOff(expired);
                 }
             }
             catch (Exception ex)
