@@ -309,7 +309,7 @@ namespace Gardalia.Factory.Metadata
                     _filetable.Add(actualid, filepath);
                 }
                 // If this is a folder and we don't have  meta entry for it
-                else if (!File.Exists(metaentry.FullName + ".ldmeta"))
+                else if (metaentry.IsDirectory && !File.Exists(metaentry.FullName + ".ldmeta"))
                 {
                     LogEvent(string.Format("Metadata not found for {0}. Deleting folder and recreating", filepath));
                     Directory.Delete(metaentry.FullName, true);
