@@ -341,9 +341,9 @@ namespace Gardalia.Factory.Metadata
                 }
             }
 
-            // The folder path is joined by plain concatenation. This relies on the recovery folder
-            // name being relative, which CreateRecoveredFolder returns.
-            ScanDirectoryRecursive(MetadataHandler.BasePath + _longfilenames, MetadataHandler.GetFileIdFromPath(_longfilenames), true);
+            // The folder path is joined to the base path, as CreateRecoveredFolder returns a name
+            // relative to it.
+            ScanDirectoryRecursive(Path.Combine(MetadataHandler.BasePath, _longfilenames), MetadataHandler.GetFileIdFromPath(_longfilenames), true);
         }
 
         /*
@@ -493,7 +493,7 @@ namespace Gardalia.Factory.Metadata
                     }
 
                     LogEvent("Creating map entry");
-                    bool downloadingitem = LoadDownloadingFromMeta(GetFilePath(file.Path) + ".ldmeta");
+                    bool downloadingitem = LoadDownloadingFromMeta(file.Path + ".ldmeta");
                     WriteMapEntry(file.ID, file.Name, file.ParentId, downloadingitem, tempitem.Type);
                     GardaliaFileData tempdata = MetadataHandler.GetFileDataByPath(file.Path + ".ldmeta");
 
@@ -730,7 +730,7 @@ namespace Gardalia.Factory.Metadata
                     }
 
                     LogEvent("Creating map entry");
-                    bool downloadingitem = LoadDownloadingFromMeta(GetFilePath(fileItem.Path) + ".ldmeta");
+                    bool downloadingitem = LoadDownloadingFromMeta(fileItem.Path + ".ldmeta");
                     WriteMapEntry(serverItem.ID, serverItem.Name, serverItem.ParentId, downloadingitem, serverItem.Type);
                     if (!fileItem.FileExists)
                     {
@@ -880,7 +880,7 @@ namespace Gardalia.Factory.Metadata
                     {
                         _fixes.Add(new IntegrityFix(GetFilePath(fileItem.Path), fileItem.ID, IntegrityFixType.MovedToRecovery));
                         LogEvent("Creating map entry");
-                        bool downloadingitem = LoadDownloadingFromMeta(GetFilePath(relativepath) + ".ldmeta");
+                        bool downloadingitem = LoadDownloadingFromMeta(NewPath + ".ldmeta");
                         WriteMapEntry(fileItem.ID, fileItem.Name, MetadataHandler.GetParentId(relativepath), downloadingitem, fileItem.Type);
                         if (fileItem.IsDuplicate)
                         {
@@ -966,15 +966,15 @@ namespace Gardalia.Factory.Metadata
                     }
 
                     LogEvent("File exists with metadata, creating map entry for path " + NewPath);
-                    bool downloadingitem = LoadDownloadingFromMeta(GetFilePath(fileItem.Path) + ".ldmeta");
+                    bool downloadingitem = LoadDownloadingFromMeta(fileItem.Path + ".ldmeta");
                     WriteMapEntry(fileItem.ID, fileItem.Name, MetadataHandler.GetParentId(NewPath), downloadingitem, fileItem.Type);
                     LogEvent("Queuing create for file");
                     if (fileItem.LongPath)
                     {
                         TransmitUpdate(fileItem.ID, null, ChangeType.Update, fileItem.Type, true, true);
                     }
-                    MetadataHandler.LogChange(NewPath, ChangeType.Create);
-                    if (fileItem.Type == FileType.File) MetadataHandler.LogChange(NewPath, ChangeType.Contents);
+                    MetadataHandler.LogChange(GetFilePath(NewPath), ChangeType.Create);
+                    if (fileItem.Type == FileType.File) MetadataHandler.LogChange(GetFilePath(NewPath), ChangeType.Contents);
                 }
                 else
                 {
