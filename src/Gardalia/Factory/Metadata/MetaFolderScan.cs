@@ -117,6 +117,8 @@ namespace Gardalia.Factory.Metadata
         {
           if(_context.Yield())
           {
+            if(metaEntities!=null)
+              metaEntities.Clear();
             return 0;
           }
         }
@@ -261,6 +263,8 @@ namespace Gardalia.Factory.Metadata
         // A true result from Yield stops the scan and returns the count reached so far.
         if(_context.Yield())
         {
+          if(metaEntities!=null)
+            metaEntities.Clear();
           return iReturn;
         }
       }
