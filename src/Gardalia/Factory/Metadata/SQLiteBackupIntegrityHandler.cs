@@ -215,7 +215,6 @@ namespace Gardalia.Factory.Metadata
                 UpdateProgress((++_pos / _mapcount) * 100);
                 //Check it exists
                 string _ccheck = Path.Combine(datapath, Data.Name);
-                if (!_newitems.ContainsKey(_ccheck)) _newitems.Add(_ccheck, null);
                 if (!_newitems.ContainsKey(_ccheck))
                 {
                     LogEvent(string.Format("File not found at {0}, removing row from db", _ccheck));
