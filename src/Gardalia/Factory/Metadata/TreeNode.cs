@@ -50,17 +50,23 @@ namespace Gardalia.Factory.Metadata
 			// children.
 			if (string.IsNullOrEmpty(name)) return null;
 
-			int index = GetChildIndex(name, ignoreCase);
-			return index != -1 ? Children[index] : null;
+			lock (Children)
+			{
+				int index = GetChildIndex(name, ignoreCase);
+				return index != -1 ? Children[index] : null;
+			}
 		}
 
 		public void RemoveChild(string name, bool ignoreCase)
 		{
 			if (string.IsNullOrEmpty(name)) return;
 
-			int index = GetChildIndex(name, ignoreCase);
-			if (index != -1)
-				Children.RemoveAt(index);
+			lock (Children)
+			{
+				int index = GetChildIndex(name, ignoreCase);
+				if (index != -1)
+					Children.RemoveAt(index);
+			}
 		}
 
 		public void Save(BinaryWriter stream)
@@ -76,8 +82,8 @@ namespace Gardalia.Factory.Metadata
 		#region  private methods
 
 		/// <summary>
-		/// Binary search over the sorted children; the single-child and index-1 shortcuts honour
-		/// ignoreCase, but the main loop compares with case-sensitive CompareTo.
+		/// Binary search over the sorted children; the shortcuts and the main loop all honour
+		/// ignoreCase.
 		/// </summary>
 		private int GetChildIndex(string name, bool ignoreCase)
 		{
@@ -100,9 +106,8 @@ namespace Gardalia.Factory.Metadata
 				int high = Children.Count; // an item at index high does not exist
 				while (i >= 0 && i < Children.Count)
 				{
-					// Case-sensitive, so with ignoreCase a name differing only in case can be
-					// missed once there are two or more children.
-					int result = name.CompareTo(Children[i].Name);
+					// Honours ignoreCase, matching the shortcut comparisons.
+					int result = string.Compare(name, Children[i].Name, ignoreCase ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture);
 					if (result == 0)
 						return i;
 
@@ -136,7 +141,7 @@ namespace Gardalia.Factory.Metadata
 					if (high - i == 1)
 					{
 						// Special case
-						result = Children[i].Name.CompareTo(name);
+						result = string.Compare(Children[i].Name, name, ignoreCase ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture);
 						if (result == 0)
 							return i;
 
