@@ -1531,15 +1531,17 @@ namespace Gardalia.Factory {
             var path = this.GetPathToMapFileFromId("PENDING.DMP");
             if (!File.Exists(path)) return new List<string>();
             var ids = new List<string>();
+            var complete = false;
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None)) {
                 using (var br = new BinaryReader(fs, Encoding.UTF8)) {
                     // Stops early when the rebuild is aborted.
                     while (fs.Position < fs.Length && !this._abortrebuild) {
                         ids.Add(br.ReadString());
                     }
+                    complete = fs.Position >= fs.Length;
                 }
             }
-            File.Delete(path);
+            if (complete) File.Delete(path);
             return ids;
         }
 
