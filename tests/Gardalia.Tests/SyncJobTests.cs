@@ -90,6 +90,11 @@ namespace Gardalia.Tests
                 try
                 {
                     Assert.True(Host.WaitFor(() => { byte[] read = ReadFromDrive("/shared.txt", 1000); return read != null && read.SequenceEqual(data); }, 60));
+                    // The placeholder name reads as the item's record, also with a buffer larger
+                    // than the record.
+                    byte[] record = ReadFromDrive("/shared.txt.ld", 1000);
+                    Assert.NotNull(record);
+                    Assert.Equal(Named(services, "erin", "shared.txt").File.Id, new BinaryReader(new MemoryStream(record)).ReadString());
                 }
                 finally
                 {

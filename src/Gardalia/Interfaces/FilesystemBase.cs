@@ -485,9 +485,9 @@ namespace Gardalia.Interfaces
                 // with no metadata behind it. If there is no icon path, the request falls through
                 // to a normal lookup.
                 if (FileName.EndsWith("desktop.ini", StringComparison.Ordinal) &&
-                    FileName.StartsWith(Path.DirectorySeparatorChar + this._teamfolders, StringComparison.Ordinal))
+                    FileName.StartsWith(this._teamfolders, StringComparison.Ordinal))
                 {
-                    string iconPath = this._usersession.MetadataHandler.GetIconPathForDesktopIni(FileName);
+                    string iconPath = this._usersession.MetadataHandler.GetIconPathForDesktopIni(FileSystemConstants.ROOTCHAR + FileName);
                     if (!string.IsNullOrEmpty(iconPath))
                     {
                         FileExists = true;
@@ -664,9 +664,9 @@ namespace Gardalia.Interfaces
                 // Builds the same desktop.ini that FsGetFileInfo sizes. Reads are served from
                 // Data, and no disk stream or in-use mark is taken.
                 if (FileName.EndsWith("desktop.ini", StringComparison.Ordinal) &&
-                    FileName.StartsWith(Path.DirectorySeparatorChar + this._teamfolders, StringComparison.Ordinal))
+                    FileName.StartsWith(this._teamfolders, StringComparison.Ordinal))
                 {
-                    string iconPath = this._usersession.MetadataHandler.GetIconPathForDesktopIni(FileName);
+                    string iconPath = this._usersession.MetadataHandler.GetIconPathForDesktopIni(FileSystemConstants.ROOTCHAR + FileName);
                     if (!string.IsNullOrEmpty(iconPath))
                     {
                         ctx.IsFakeFile = true;
@@ -824,12 +824,15 @@ namespace Gardalia.Interfaces
                     }
                 }
 
-                // Placeholders and fake files are served from Data. Array.Copy throws
-                // ArgumentException when Position + BytesToRead runs past Data.Length.
+                // Placeholders and fake files are served from Data. Reads are clamped to the
+                // end of Data.
                 if (ctx.IsOnline || ctx.IsFakeFile)
                 {
-                    Array.Copy(ctx.Data, Position, Buffer, 0, BytesToRead);
-                    BytesRead = BytesToRead;
+                    long available = ctx.Data.Length - Position;
+                    int count = available <= 0 ? 0 : (int)Math.Min(BytesToRead, available);
+                    if (count > 0)
+                        Array.Copy(ctx.Data, Position, Buffer, 0, count);
+                    BytesRead = count;
                 }
                 else
                 {
