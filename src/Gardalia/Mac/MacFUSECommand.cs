@@ -409,9 +409,8 @@ namespace Gardalia.Mac
             if (file.Shared)
                 return (int)BriefcaseStatus.eShared;
 
-            // A known file with none of the flags set is reported as unavailable, the same as an
-            // unknown path.
-            return (int)BriefcaseStatus.eUnavailable;
+            // A known file with none of the flags set is reported as backed up.
+            return (int)BriefcaseStatus.eBackup;
         }
     }
 }
