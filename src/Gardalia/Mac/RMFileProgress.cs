@@ -124,7 +124,7 @@ namespace Gardalia.Mac
 
         public void OnFileDownloadComplete(object sender, FileDownloadCompleteEventArgs EventArgs)
         {
-            // Close errors are ignored so the log entry and the completion response below are
+            // A close error is handled like a write failure, and the completion response below is
             // still sent.
             if (Stream != null)
             {
@@ -132,13 +132,18 @@ namespace Gardalia.Mac
                 {
                     Stream.Close();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    if (IsWritable)
+                    {
+                        Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(e), 0);
+                        IsWritable = false;
+                    }
                 }
             }
             Stream = null;
 
-            // When a write failed, the chunk handler already logged the file as not restored, so
+            // When a write failed, the file was already logged as not restored, so
             // it is not logged a second time.
             if (IsWritable)
             {
