@@ -468,7 +468,7 @@ namespace Gardalia.Mac
 					{
 						Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(e), 0);
 					}
-					IsWritable = false;
+					IsWritable = retryFileAccess;
                 }
             }
             while(retryFileAccess);
@@ -486,16 +486,20 @@ namespace Gardalia.Mac
 
         public void OnFileDownloadComplete(object sender, FileDownloadCompleteEventArgs EventArgs)
         {
-            // Close errors are ignored so the outcome is still logged and the file counter still
-            // advances.
+            // A close error is handled like a write failure, and the file counter still advances.
             if (Stream != null)
             {
                 try
                 {
                     Stream.Close();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    if (IsWritable)
+                    {
+                        Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), RestoreUI.Common.ReadableExceptionMessage(e), 0);
+                        IsWritable = false;
+                    }
                 }
             }
             Stream = null;
@@ -506,16 +510,17 @@ namespace Gardalia.Mac
                 Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileNotRestored"), EventArgs.Message, 0);
 				Logging.LogDetail("RMFolderProgress RestoreUI.Common.FILE_NOT_RESTORED");
             }
-            else
+            // When a write failed, the file was already logged as not restored.
+            else if (IsWritable)
             {
 				Logging.LogVerbose("RMFolderProgress Session_FileDownloadComplete {0} {1}", EventArgs.Message, IsWritable);
                 Reporter.AddLogEntry(EventArgs.File.ID, EventArgs.File.FullName, LocalisationManager.GetString("Common_FileRestored"), String.Empty, EventArgs.TotalFileSize);
 				Logging.LogDetail("RMFolderProgress RestoreUI.Common.FILE_RESTORED");
 			}
 
-			// Sets the write flag for the next file from this download's result. A local write
-			// failure alone does not carry over.
-			IsWritable = !EventArgs.IsError;
+			// Resets the write flag for the next file. Neither a download error nor a local write
+			// failure carries over.
+			IsWritable = true;
             // Incremented whether or not the file was restored, so the count keeps moving past
             // failed files.
             CurrentFile++;
