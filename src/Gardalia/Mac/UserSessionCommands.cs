@@ -798,7 +798,7 @@ namespace Gardalia.Mac
 					ResponseHandler.ResponseSetArgument( "statustext", statustext );
 					ResponseHandler.ResponseExecute();
 					ResponseHandler.ResponseExecuteCompleted();
-					break;
+					return;
 				}
 				if( prevtype == ShareType.None && ds.ShareType != ShareType.None )
 					prevtype = ds.ShareType;
@@ -809,28 +809,24 @@ namespace Gardalia.Mac
 					ResponseHandler.ResponseSetArgument( "statustext", statustext );
 					ResponseHandler.ResponseExecute();
 					ResponseHandler.ResponseExecuteCompleted();
-					break;
+					return;
 				}
-				ResponseHandler.ResponseStart( ResponseType.eUpdateShareInfoSuccess, 0 );
-				// The address list is attached only when it is not empty, so the app has to cope
-				// with the argument being absent.
-				if( ds.Addresses.Length > 0 )
-				{
-					string[] addressarray = new string[ds.Addresses.Length];
-					int i = 0;
-					foreach( string obj in ds.Addresses )
-					{
-						addressarray[i++]=obj;
-					}
-					ResponseHandler.ResponseSetStringArrayArgument("addresslist",addressarray);
-				}
-				ResponseHandler.ResponseExecute();
-				ResponseHandler.ResponseExecuteCompleted();
-				// Each path through the loop sends exactly one response and then breaks, so only
-				// the first share's details are ever checked. An empty details array sends no
-				// response at all.
-				break;
 			}
+			ResponseHandler.ResponseStart( ResponseType.eUpdateShareInfoSuccess, 0 );
+			// The address list of the first share is attached only when it is not empty, so the
+			// app has to cope with the argument being absent.
+			if( details.Length > 0 && details[0].Addresses.Length > 0 )
+			{
+				string[] addressarray = new string[details[0].Addresses.Length];
+				int i = 0;
+				foreach( string obj in details[0].Addresses )
+				{
+					addressarray[i++]=obj;
+				}
+				ResponseHandler.ResponseSetStringArrayArgument("addresslist",addressarray);
+			}
+			ResponseHandler.ResponseExecute();
+			ResponseHandler.ResponseExecuteCompleted();
 		}
 		
 		public void QueueFilesForUpload()
