@@ -10,7 +10,7 @@ namespace Gardalia.Objects
         private IEncryption _encryption;
         private Stream _stream;
         // This stream acts as a storage in between calls to read, so we can buffer output/keep input consistent.
-        private MemoryStream _ms = null;
+        private MemoryStream _ms = new MemoryStream();
         public EncryptionStream(Stream baseStream, IEncryption encryption, int blockSize)
         {
             _stream = baseStream;
@@ -33,18 +33,21 @@ namespace Gardalia.Objects
             {
                 byte[] localBuf = new byte[length];
                 int read = _stream.Read(localBuf, 0, length);
+                _ms.Write(localBuf, 0, read);
                 totalRead += read;
 
                 // Check if we still have data
-                if(!_ms.CanRead)
+                if(read == 0)
                 {
                     // At this point if we hit the ends
-                    result = totalRead;
+                    result = (int)_ms.Length;
+                    break;
                 }
 
             }
 
             byte[] encryptionQueue = _ms.ToArray();
+            result = (int)Math.Min(result, _ms.Length);
 
             byte[] remaining = new byte[_ms.Length - result];
             // Copy from the start of the encryption queue to the end of the return buffer. 
