@@ -35,9 +35,9 @@ namespace Gardalia.Objects
             PeerInfo p = obj as PeerInfo;
             if (p == null) return false;
 
-            // ClientIdent is compared without regard to case, but IPAddress must be set, or this
-            // throws.
-            bool eq = string.Compare(p.ClientIdent, this.ClientIdent, true) == 0 && p.IPAddress.Equals(this.IPAddress);
+            // ClientIdent is compared without regard to case, and IPAddress may be null on either
+            // side.
+            bool eq = string.Compare(p.ClientIdent, this.ClientIdent, true) == 0 && object.Equals(p.IPAddress, this.IPAddress);
             return eq;
         }
 
