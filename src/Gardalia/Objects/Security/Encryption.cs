@@ -138,7 +138,7 @@ namespace Gardalia.Objects.Security
 								passphrase = passphrase.PadRight(16, '\0');
 						}
 						byte [] key = new byte[16];
-						System.Text.Encoding.UTF8.GetBytes(passphrase, 0, 16, key, 0);
+						Array.Copy(System.Text.Encoding.UTF8.GetBytes(passphrase), key, 16);
 
 						RijndaelManaged rj = new RijndaelManaged();
 						rj.Mode = CipherMode.CBC;
@@ -152,7 +152,7 @@ namespace Gardalia.Objects.Security
 								passphrase = passphrase.PadRight(16, '\0');
 						}
 						byte [] key = new byte[16];
-						System.Text.Encoding.UTF8.GetBytes(passphrase, 0, 16, key, 0);
+						Array.Copy(System.Text.Encoding.UTF8.GetBytes(passphrase), key, 16);
 
 						RijndaelManaged rj = new RijndaelManaged();
 						rj.Mode = CipherMode.CBC;
