@@ -10,6 +10,10 @@ namespace Gardalia.Objects.Security
 				private string _publicKey, _privateKey;
 				RSACryptoServiceProvider _rsa;
 				public const int KEYSIZE = 3072;
+				// Making a key pair of KEYSIZE bits takes seconds, so one pair is made per process and
+				// every generating handshake takes it.
+				private static string _generatedKey;
+				private static readonly object _generateLock = new object();
 				public Handshake() : this(true)
 				{
 				}
@@ -20,14 +24,23 @@ namespace Gardalia.Objects.Security
 						{
 								if(generate)
 								{
-										CspParameters cspp = new CspParameters(KEYSIZE);
+										CspParameters cspp = new CspParameters();
 										cspp.ProviderType = 1;
 										cspp.KeyNumber = (int)KeyNumber.Exchange;
 										cspp.KeyContainerName = "Encryption.GardaliaKeyExchange." + Guid.NewGuid().ToString();
 										cspp.Flags = CspProviderFlags.UseArchivableKey;
 
-										_rsa = new RSACryptoServiceProvider(cspp);
-										_rsa.PersistKeyInCsp = false;
+										lock(_generateLock)
+										{
+												if(_generatedKey == null)
+														using(RSACryptoServiceProvider generator = new RSACryptoServiceProvider(KEYSIZE, cspp))
+														{
+																generator.PersistKeyInCsp = false;
+																_generatedKey = generator.ToXmlString(true);
+														}
+										}
+										_rsa = new RSACryptoServiceProvider();
+										_rsa.FromXmlString(_generatedKey);
 										_privateKey = _rsa.ToXmlString(true);
 										_publicKey = _rsa.ToXmlString(false);
 								}
