@@ -89,7 +89,7 @@ namespace Gardalia.Objects
             {
                 using (BinaryWriter writer = new BinaryWriter((Stream)memoryStream))
                 {
-                    // _fileid, _personalmessage, _addresses and _sharename must all be non-null,
+                    // _fileid, _personalmessage and _addresses must all be non-null,
                     // or Pack throws.
                     writer.Write(_fileid);
                     writer.Write((short)_permissions);
@@ -108,7 +108,8 @@ namespace Gardalia.Objects
 
                     // Written last so that data without it can still be read, because Unpack
                     // checks for it only at the end.
-                    writer.Write(_sharename);
+                    if (_sharename != null)
+                        writer.Write(_sharename);
 
                 }
 
