@@ -1277,9 +1277,9 @@ namespace Gardalia.SocketClient
 			else
 			    loginDetails = _loginoverride;
 
-			Message message = !checkIdent && _forcenoidentcheck ?
-				new Message(MessageCode.Login, new ITransmittable[] { loginDetails }) :
-				new Message(MessageCode.LoginNoIdent, new ITransmittable[] { loginDetails });					
+			Message message = !checkIdent || _forcenoidentcheck ?
+				new Message(MessageCode.LoginNoIdent, new ITransmittable[] { loginDetails }) :
+				new Message(MessageCode.Login, new ITransmittable[] { loginDetails });					
 
 			// check
 			if (_encryption != null)
