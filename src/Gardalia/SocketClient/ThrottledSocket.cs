@@ -250,7 +250,7 @@ namespace Gardalia.SocketClient
 		/// </summary>
 		protected int Throttle(int CurrentSize)
 		{
-			if (Percentage >= 1.0)
+			if (Percentage >= 1.0 || RequiredBytesPerMilli <= 0)
 				return CurrentSize;
 
 			long transferTimeMSec = (CurrentMilliseconds - StartTransferTime);
