@@ -232,6 +232,7 @@ namespace Gardalia.SocketClient
 		/// <returns>The number of bytes read from the System.Net.Sockets.NetworkStream.</returns>
 		public override int Read(byte[] buffer, int offset, int size)
 		{
+			bool measure = false;
 			lock(lockobj)
 			{
 				// A negative MaxBytesPerSecond means the speed is not known yet. Reads then go
@@ -240,9 +241,11 @@ namespace Gardalia.SocketClient
 				if(MaxBytesPerSecond < 0)
 				{
 					StartTransferTime = CurrentMilliseconds;
-					return CalculateMaxDownload(buffer,offset,size);	
+					measure = true;
 				}
 			}
+			if(measure)
+				return CalculateMaxDownload(buffer,offset,size);
 			int RThrottle = 0;
 			lock(lockobj)
 			{
@@ -414,10 +417,15 @@ namespace Gardalia.SocketClient
 		/// <returns>The number of bytes read.</returns>
 		protected virtual int CalculateMaxDownload(byte[] buffer, int offset, int size)
 		{	
+			lock(lockobj)
+			{
 			if(StartTime == new DateTime(1,1,1))
 				StartTime = DateTime.Now;
+			}
 			int ReadSize = base.Read(buffer,offset,size);
 			if(ReadSize<=0)return 0;
+			lock(lockobj)
+			{
 			_byteCount += ReadSize;
 			TimeSpan ChangeTime = DateTime.Now - StartTime;
 			if(_byteCount >= MAXBYTESTOTRANSFER)
@@ -433,6 +441,7 @@ namespace Gardalia.SocketClient
 				// start fresh.
 				StartTime = new DateTime(1,1,1);
 				_byteCount = 0;
+			}
 			}
 			return ReadSize;
 		}
@@ -477,6 +486,7 @@ namespace Gardalia.SocketClient
 			lock(lockobj)
 			{
 				Percentage = (Double)ThrottlePercent / 100;
+				TotalTransfered = 0;
 				LastCheck = CurrentMilliseconds;
 				// Going back to -1 makes the next Read or Write measure the speed again.
 				maxBytesPerSecond = -1;
@@ -515,7 +525,8 @@ namespace Gardalia.SocketClient
 		{
 			// The event is closed and set to null before the base Dispose. SetMaxBPS checks for
 			// null so it does nothing afterwards.
-			_updateEvent.Close();
+			if(_updateEvent != null)
+				_updateEvent.Close();
 			_updateEvent = null;
 			Dispose(true);
 		}
