@@ -236,7 +236,7 @@ namespace Gardalia.SocketClient
 		/// </summary>
 		protected int Throttle(int currentSize)
 		{
-			if (Percentage >= 1.0)
+			if (Percentage >= 1.0 || RequiredBytesPerMilli <= 0)
 				return currentSize;
 
 			long currentTime = CurrentMilliseconds;
