@@ -140,8 +140,8 @@ namespace Gardalia.Synchronisation
 					return Error(msg);
 
 			}
-			// Other reply codes do not call Complete, so a waiter without a timeout keeps
-			// blocking.
+			// Other reply codes end the request without success.
+			Complete();
 			return true;
 		}
 
