@@ -66,9 +66,10 @@ namespace Gardalia.Synchronisation
 		{
 			get 
 			{
-				// For Sharing, this line clears ServerTime, so the assert that follows always sees
-				// null.
-				ServerTime = null;
+				// ServerTime is cleared except for Sharing, where the caller sets it before
+				// transmission.
+				if (_type != ServerTimeType.Sharing)
+					ServerTime = null;
 				switch (_type)
 				{
 					case ServerTimeType.Downloads:	ServerTime = _usersession.Config.DownloadStart;		break;
