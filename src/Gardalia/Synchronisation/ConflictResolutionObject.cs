@@ -302,17 +302,21 @@ namespace Gardalia.Synchronisation
         }
 
         /// <summary>
-        /// Carries out the chosen resolution once the server has answered. Only the Take branches
-        /// call Complete, so waiters for the Move types are only freed by a timeout.
+        /// Carries out the chosen resolution once the server has answered. Each resolution type
+        /// calls Complete, so waiters are freed once it has been carried out.
         /// </summary>
         private bool HandleConflict(Message msg)
         {
             switch (_conflict.ResolutionType)
             {
                 case ConflictResolutionType.MoveClient:
-                    return MoveClient(msg);
+                    bool clientMoved = MoveClient(msg);
+                    Complete();
+                    return clientMoved;
                 case ConflictResolutionType.MoveServer:
-                    return MoveServer(msg);
+                    bool serverMoved = MoveServer(msg);
+                    Complete();
+                    return serverMoved;
                 case ConflictResolutionType.TakeClient:
                 case ConflictResolutionType.TakeServer:
                     // Update the item that is being moved off the name we are about to take
