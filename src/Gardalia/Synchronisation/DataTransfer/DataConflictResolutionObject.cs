@@ -134,7 +134,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                 // Re-transmit the message
                 ResetSendCount();
                 ReQueue();
-                return true;
+                return false;
             }
 
             // Hash, data id and size are reset so the download is not skipped as already matching.
@@ -208,7 +208,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                 // Re-transmit the message
                 ResetSendCount();
                 ReQueue();
-                return true;
+                return false;
             }
 
             // Change file id
