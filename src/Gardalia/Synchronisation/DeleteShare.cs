@@ -71,8 +71,8 @@ namespace Gardalia.Synchronisation
 
         public override string LogName { get { return LOGNAME; } }
         /// <summary>
-        /// Replies other than ShareDeleted and Error return true without calling Complete. A caller
-        /// that waits without a timeout then stays blocked.
+        /// Replies other than ShareDeleted are handled as an error, so Complete is always called and a
+        /// caller that waits without a timeout is released.
         /// </summary>
         public override bool TransmissionComplete(Message msg)
         {
@@ -84,7 +84,7 @@ namespace Gardalia.Synchronisation
                 case MessageCode.Error:
                     return Error(msg);
             }
-            return true;
+            return Error(msg);
         }
 
         /// <summary>
