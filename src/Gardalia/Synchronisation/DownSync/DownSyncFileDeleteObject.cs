@@ -212,7 +212,7 @@ namespace Gardalia.Synchronisation.DownSync
                     // Without a logged Create the item is checked on the server by its own id; if
                     // the server does not know it, it is marked as a local Create.
                     var detailsResponse = GetAdditionalData(new Message(MessageCode.GetFileDetails, new FileId(_alternateclients.Id, _alternateclients.Backup)));
-                    if (detailsResponse.Code != MessageCode.FileDetails)
+                    if (detailsResponse != null && detailsResponse.Code != MessageCode.FileDetails)
                     {
                         _alternateclients.LogChange(new Change(ChangeType.Create));
                     }
@@ -344,8 +344,8 @@ namespace Gardalia.Synchronisation.DownSync
                     return false;
                 }
 
-                // m can be null here; this line would then throw instead of logging.
-                LogEvent("Unexpected response " + m.Code + ", retrieving file details");
+                // m can be null here; the log then records that no reply was received.
+                LogEvent("Unexpected response " + (m != null ? m.Code.ToString() : "none") + ", retrieving file details");
 
                 ReQueue();
 
