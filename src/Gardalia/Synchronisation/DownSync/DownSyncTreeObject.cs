@@ -71,6 +71,7 @@ namespace Gardalia.Synchronisation.DownSync
         public void Abort()
         {
             _abort = true;
+            _aborted = true;
         }
 
         void ICompletable.Abort()
@@ -188,7 +189,7 @@ namespace Gardalia.Synchronisation.DownSync
                         }
                     }
                 }
-                Success = true;
+                Success = !_aborted;
                 return true;
             }
             finally
@@ -240,7 +241,15 @@ namespace Gardalia.Synchronisation.DownSync
                     #endregion
                     #region Process the file
                     if (q == null) continue;
-                    CreateFile(q);
+                    try
+                    {
+                        CreateFile(q);
+                    }
+                    catch (Exception e)
+                    {
+                        LogEvent(e.ToString());
+                        _Failed.Add(q);
+                    }
                     _processed++;
                     #endregion
                 }
@@ -283,10 +292,13 @@ namespace Gardalia.Synchronisation.DownSync
             {
                 // The parent's record exists in this tree, so it is created first by recursion,
                 // which goes up one level per missing ancestor.
-                if (_folders.ContainsKey(f.ParentId))
+                File parent;
+                bool known;
+                lock (_toprocess) known = _folders.TryGetValue(f.ParentId, out parent);
+                if (known)
                 {
                     //parent needs creating
-                    CreateFile(_folders[f.ParentId]);
+                    CreateFile(parent);
                 }
                 else
                 {
