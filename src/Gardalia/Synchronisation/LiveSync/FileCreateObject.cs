@@ -600,6 +600,7 @@ namespace Gardalia.Synchronisation.LiveSync
 			local.Id = Guid.NewGuid().ToString("N");
 			_usersession.MetadataHandler.UpdateFileId( _fileid, local.Id );
 			_usersession.MetadataHandler.SaveFileData(local);
+			_fileid = local.Id;
 			
 			_message = null;
 			
