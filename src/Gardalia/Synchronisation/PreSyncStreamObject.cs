@@ -283,7 +283,7 @@ namespace Gardalia.Synchronisation
                     }
                 }
 
-                _success = true;
+                _success = !_aborted;
 
                 return true;
             }
@@ -381,10 +381,16 @@ namespace Gardalia.Synchronisation
             if (null == parent)
             {
                 // We don't have the parent, is it in our folder list?
-                if (_folders.ContainsKey(f.ParentId))
+                File parentfolder;
+                bool found;
+                lock (_toprocess)
+                {
+                    found = _folders.TryGetValue(f.ParentId, out parentfolder);
+                }
+                if (found)
                 {
                     // it is, create it.
-                    CreateFile(_folders[f.ParentId]);
+                    CreateFile(parentfolder);
                 }
                 else
                 {
