@@ -449,7 +449,11 @@ namespace Gardalia.Synchronisation.Queues
                         // leaves the event untouched, and the next pass takes an upload.
                         _up = !_up;
                     }
-                    else _lastnoopsend = DateTime.Now;
+                    else
+                    {
+                        _lastnoopsend = DateTime.Now;
+                        noopsent = false;
+                    }
 
                     if (obj == null)
                         continue;
@@ -755,7 +759,7 @@ namespace Gardalia.Synchronisation.Queues
 
         private void CommsOnControlCommand(Message message)
         {
-            OnControlCommand(message);
+            if (OnControlCommand != null) OnControlCommand(message);
         }
         #endregion
 
