@@ -313,10 +313,10 @@ namespace Gardalia.Synchronisation.Queues
 						_inprocesssmall = null;
 
 						// Collect the ids of everything still waiting to be hashed
-						var pendingIds = new List<string>(_largequeue.Count + _smallqueue.Count + 1);
-						// Only the two main queues are collected. Entries may be plain id strings
+						var pendingIds = new List<string>(_largequeue.Count + _smallqueue.Count + _largeretry.Count + _smallretry.Count + 1);
+						// The main and retry queues are collected. Entries may be plain id strings
 						// or items, and anything else, such as snapshot markers, is skipped.
-						foreach (var queue in new[] { _largequeue, _smallqueue })
+						foreach (var queue in new[] { _largequeue, _smallqueue, _largeretry, _smallretry })
 						{
 							foreach (var entry in queue)
 							{
@@ -339,6 +339,8 @@ namespace Gardalia.Synchronisation.Queues
 							_largequeue.Clear();
 						if (_smallqueue != null)
 							_smallqueue.Clear();
+						_largeretry.Clear();
+						_smallretry.Clear();
 					}
 
 					// Wake the threads so they notice we've stopped
