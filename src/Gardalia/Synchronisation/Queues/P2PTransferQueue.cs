@@ -163,6 +163,7 @@ namespace Gardalia.Synchronisation.Queues
             if (!_running)
             {
                 if (obj is ICompletable) ((ICompletable)obj).Complete();
+                return;
             }
 
             lock (_downloadsyncroot)
@@ -183,6 +184,7 @@ namespace Gardalia.Synchronisation.Queues
             if (!_running)
             {
                 if (obj is ICompletable) ((ICompletable)obj).Complete();
+                return;
             }
 
             lock (_downloadsyncroot)
