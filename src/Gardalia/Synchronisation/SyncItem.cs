@@ -15,6 +15,9 @@ namespace Gardalia.Synchronisation
         //If we have morphed then we need to keep a record of the message causing it
         private Message _newmsg = null;
 
+        //Counts handlers added through OnGetAdditionalData so the hooks are attached only once.
+        private int _hookcount = 0;
+
         /// <summary>
         /// Identity and session are taken from the wrapped item at construction time.
         /// </summary>
@@ -28,18 +31,24 @@ namespace Gardalia.Synchronisation
         public override event Gardalia.SocketClient.GetAdditionalDataDelegate OnGetAdditionalData
         {
             // Adding a handler here is also what attaches the wrapper's morph and details hooks.
-            // Each add attaches another pair, and each remove detaches one pair.
+            // The first add attaches one pair, and the last remove detaches it.
             add
             {
                 _baseitem.OnGetAdditionalData += value;
-                _baseitem.OnMorphItem += new MorphItemDelegate(MorphItem);
-                _baseitem.OnDetailsRetrieved += new DetailRetrievedDelegate(DetailsReceived);
+                if (_hookcount++ == 0)
+                {
+                    _baseitem.OnMorphItem += new MorphItemDelegate(MorphItem);
+                    _baseitem.OnDetailsRetrieved += new DetailRetrievedDelegate(DetailsReceived);
+                }
             }
             remove
             {
                 _baseitem.OnGetAdditionalData -= value;
-                _baseitem.OnMorphItem -= new MorphItemDelegate(MorphItem);
-                _baseitem.OnDetailsRetrieved -= new DetailRetrievedDelegate(DetailsReceived);
+                if (_hookcount > 0 && --_hookcount == 0)
+                {
+                    _baseitem.OnMorphItem -= new MorphItemDelegate(MorphItem);
+                    _baseitem.OnDetailsRetrieved -= new DetailRetrievedDelegate(DetailsReceived);
+                }
             }
         }
 
