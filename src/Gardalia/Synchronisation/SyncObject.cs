@@ -210,7 +210,7 @@ namespace Gardalia.Synchronisation
         /// </summary>
         public string GetSuggestedName(string filename, string parentid, string id)
         {
-            LogEvent("Looking for " + filename);
+            LogEvent("Looking for {0}", filename);
             FileId query = new FileId(parentid, filename, IsBackup);
             string newName = filename;
             int copyNum = 1;
@@ -235,7 +235,7 @@ namespace Gardalia.Synchronisation
                     {
                         newName = string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(filename), ++copyNum, (Path.HasExtension(filename) == false) ? "" : Path.GetExtension(filename));
                         query = new FileId(parentid, newName, IsBackup);
-                        LogEvent("Looking for " + newName);
+                        LogEvent("Looking for {0}", newName);
                         continue;
                     }
 
@@ -250,7 +250,7 @@ namespace Gardalia.Synchronisation
                             found = true;
                             newName = string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(filename), ++copyNum, (Path.HasExtension(filename) == false) ? "" : Path.GetExtension(filename));
                             query = new FileId(parentid, newName, IsBackup);
-                            LogEvent("Looking for " + newName);
+                            LogEvent("Looking for {0}", newName);
                             break;
                         }
                     }
@@ -267,7 +267,7 @@ namespace Gardalia.Synchronisation
                     {
                         newName = string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(filename), ++copyNum, (Path.HasExtension(filename) == false) ? "" : Path.GetExtension(filename));
                         query = new FileId(parentid, newName, IsBackup);
-                        LogEvent("Looking for " + newName);
+                        LogEvent("Looking for {0}", newName);
                         continue;
                     }
                     // The server has no entry and the local name is free, so the current candidate
@@ -845,6 +845,7 @@ namespace Gardalia.Synchronisation
                         LogEvent("Error in UpdateClientItem()\r\n{0}", ex.Message);
                         ResetSendCount();
                         ReQueue();
+                        return;
                     }
                 }
 
