@@ -1649,6 +1649,7 @@ namespace Gardalia.Synchronisation
             if (this._wasOffline)
             {
                 this._usersession.ShowNotification(string.Format(this._usersession.UIHandler.GetResourceString("GardaliaOnline", "The connection to the Gardalia servers has been restored"), this._usersession.UIHandler.GetResourceString("ProductName", "Gardalia")), ToolTipIcon.Info);
+                this._wasOffline = false;
             }
 
             this._usersession.UIHandler.Status_SyncOnline = true;
@@ -2566,7 +2567,7 @@ namespace Gardalia.Synchronisation
         /// <summary>
         /// When the object cannot be put at the head, the download queue is searched for an equal
         /// item already queued. The caller gets that item, or false if none is found. The lookup
-        /// always uses the briefcase download queue.
+        /// uses the backup or briefcase download queue according to fileData.Backup.
         /// </summary>
         public bool QueueForDownloadNext(GardaliaFileData fileData, out IDataTransferObject download)
         {
@@ -2575,7 +2576,8 @@ namespace Gardalia.Synchronisation
             download = downloadobject;
             if (!this.QueueTransferNext(downloadobject, fileData.Backup))
             {
-                download = this._downloadqueue.FindItem(downloadobject);
+                TransferQueue queue = fileData.Backup ? this._backupdownloadqueue : this._downloadqueue;
+                download = queue != null ? queue.FindItem(downloadobject) : null;
                 return download != null;
             }
 
