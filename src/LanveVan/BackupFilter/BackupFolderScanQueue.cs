@@ -21,6 +21,8 @@ namespace LanveVan.BackupFilter
 
         private readonly object _syncLock = new object();
 
+        private int _completedScanCount;
+
         private ScanContext _currentFolderScanContext;
 
         private volatile bool _isRunning;
@@ -112,7 +114,7 @@ namespace LanveVan.BackupFilter
                 // A folder already queued but not at the head is not added a second time.
                 if (_backupScanQueue.Contains(scanToAdd))
                 {
-                    if (_backupScanQueue[0] == scanToAdd)
+                    if (_isRunning && _backupScanQueue[0] == scanToAdd)
                     {
                         if (_isRunning && _currentFolderScanContext != null)
                         {
@@ -148,7 +150,9 @@ namespace LanveVan.BackupFilter
                         }
                         // Waits for the worker to drop the head entry. A failed scan may have
                         // requeued it, hence the recheck below.
-                        Monitor.Wait(_syncLock);
+                        int completedScans = _completedScanCount;
+                        while (_isRunning && _completedScanCount == completedScans)
+                            Monitor.Wait(_syncLock);
                     }
 
                     if (_backupScanQueue.Contains(scanToRemove))
@@ -280,6 +284,7 @@ namespace LanveVan.BackupFilter
                             // dropped and the retry sits at the back. A single failing folder goes
                             // from [x] to [x, x] to [x].
                             _backupScanQueue.RemoveAt(0);
+                            _completedScanCount++;
                             Monitor.PulseAll(_syncLock);
                         }
                     }
