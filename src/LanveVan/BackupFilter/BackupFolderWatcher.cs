@@ -544,7 +544,7 @@ namespace LanveVan.BackupFilter
 
 
                 //Check to see if we should start a scan now...
-                if (next_scheduled_scan_time.SecondsUntilNow() <= 10 && !_isRecursiveBackupRootScanRunning)
+                if (next_scheduled_scan_time.SecondsUntilNow() >= 0 && next_scheduled_scan_time.SecondsUntilNow() <= 10 && !_isRecursiveBackupRootScanRunning)
                 {
                     // Runs without the startup delay, on the calling thread.
                     _usersession.LogEvent(this, "Starting scheduled backup scan");
@@ -597,6 +597,8 @@ namespace LanveVan.BackupFilter
             //Check or quit regularly, so we are responsive if someone clicks manual scan...
             if (Running == false)
             {
+                _isRecursiveBackupRootScanRunning = false;
+                _forcescannow = false;
                 return;
             }
 
