@@ -23,6 +23,8 @@ namespace LanveVan.BackupFilter
 
         private bool IsScanning = false;
 
+        private readonly object _scanLock = new object();
+
         ScanContext _foldercontext = null;
 
         /// <summary>
@@ -202,12 +204,16 @@ namespace LanveVan.BackupFilter
 
         /// <summary>
         /// The timer is stopped for the duration so a long scan cannot overlap the next tick. It is
-        /// always re-armed with a full period, also after an early return outside the window.
+        /// re-armed with a full period while the controller runs, also after an early return outside
+        /// the window.
         /// </summary>
         private void TimerCallback(bool validateTime)
         {
             // Stop timer while user data is being processed
             WaitTimer.Change(Timeout.Infinite, Timeout.Infinite);
+
+            // Another scan is already in progress; it re-arms the timer when done
+            if (!Monitor.TryEnter(_scanLock)) return;
 
             try
             {
@@ -222,8 +228,10 @@ namespace LanveVan.BackupFilter
                     }
             finally
             {
+                Monitor.Exit(_scanLock);
                 // Re-enable timer
-                WaitTimer.Change(_usersession.Config.BackupScanPeriod, _usersession.Config.BackupScanPeriod);
+                if (Running)
+                    WaitTimer.Change(_usersession.Config.BackupScanPeriod, _usersession.Config.BackupScanPeriod);
             }
         }
 
