@@ -574,9 +574,9 @@ namespace LanveVan
         /// <summary>
         /// The key is read from the in-memory field first, then from the stored base64 value, and
         /// is only generated when both are empty. A newly generated key is saved before it is
-        /// cached, so later instances read the same key instead of making a new one. The lock
-        /// covers only the field, so two threads that both miss can each generate and save a key,
-        /// and the last save wins.
+        /// cached, so later instances read the same key instead of making a new one. Generation
+        /// runs under the lock after reading the stored value again, so two threads that both miss
+        /// end up with the same key.
         /// </summary>
         public byte[] EncKey
         {
@@ -600,11 +600,18 @@ namespace LanveVan
                     return _enckey;
                 }
 
-                key = GenerateNewKey(AccountId);
-                Set<string>(EK_VAL, Convert.ToBase64String(key));
                 lock (this)
                 {
-                    _enckey = key;
+                    if (_enckey == null)
+                    {
+                        key = Convert.FromBase64String(Get<string>(EK_VAL, string.Empty));
+                        if (key.Length == 0)
+                        {
+                            key = GenerateNewKey(AccountId);
+                            Set<string>(EK_VAL, Convert.ToBase64String(key));
+                        }
+                        _enckey = key;
+                    }
                 }
                 return _enckey;
             }
@@ -1391,7 +1398,7 @@ namespace LanveVan
                     }
                     num2 /= 8L;
                     num2 *= 0x400L;
-                    int num3 = this.Get<int>(UPLOADBANDWIDTH_VAL, 100);
+                    int num3 = (int)this.Get<long>(UPLOADBANDWIDTH_VAL, 100L);
                     if ((num3 > 0) && (num3 < 100))
                     {
                         num = (num2 * num3) / 100L;
@@ -1428,7 +1435,7 @@ namespace LanveVan
                     }
                     num2 /= 8L;
                     num2 *= 0x400L;
-                    int num3 = this.Get<int>(DOWNLOADBANDWIDTH_VAL, 100);
+                    int num3 = (int)this.Get<long>(DOWNLOADBANDWIDTH_VAL, 100L);
                     if ((num3 > 0) && (num3 < 100))
                     {
                         num = (num2 * num3) / 100L;
