@@ -102,8 +102,11 @@ namespace LanveVan
 
 		public void Begin()
 		{
-			// Incremented outside _lockObj, so Begin racing with End can lose a count.
-			_activeCount++;
+			// Incremented under _lockObj, like the decrement in End.
+			using (new Locker(_lockObj, 60000))
+			{
+				_activeCount++;
+			}
 		}
 
 		/// <summary>
