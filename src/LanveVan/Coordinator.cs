@@ -80,46 +80,50 @@ namespace LanveVan
         {
             ReaderPathLock lck = null;
 
-            PathMatch pm = WhereIsPathInUse(path);
-            // Any existing lock on the path, an ancestor or a descendant decides what happens
-            // next.
-            if (pm.matchType != PathMatch.MatchType.None)
+            lock (_inUsePaths.SyncRoot)
             {
-                lck = pm.pathLock as ReaderPathLock;
-                // A non-reader match is a writer, so the read is handed back already interrupted
-                // instead of blocking.
-                if (lck == null)
+                PathMatch pm = WhereIsPathInUse(path);
+                // Any existing lock on the path, an ancestor or a descendant decides what happens
+                // next.
+                if (pm.matchType != PathMatch.MatchType.None)
                 {
-                    // Currently locked for writing so abort this lock request.
-                    lck = new ReaderPathLock(this, path);
-                    lck.Interrupt();
-                    return lck;
+                    lck = pm.pathLock as ReaderPathLock;
+                    // A non-reader match is a writer, so the read is handed back already interrupted
+                    // instead of blocking.
+                    if (lck == null)
+                    {
+                        // Currently locked for writing so abort this lock request.
+                        lck = new ReaderPathLock(this, path);
+                        lck.Interrupt();
+                        return lck;
+                    }
+                    else
+                    {
+                        // The existing reader is re-keyed to the requested path, so the table holds
+                        // one entry per lock object.
+                        if (pm.matchType == PathMatch.MatchType.Descendent)
+                        {
+                            // We have an ancestor that was locked.  Change the path on the original lock
+                            // to be this descendent path.  We then do the work wanted here and change
+                            // the lock back to the ancestor path when we are done.
+                            _inUsePaths.Remove(lck.Path);
+                            lck.ChangePath(path);
+                            _inUsePaths.Add(path, lck);
+
+                        }
+                    }
                 }
                 else
                 {
-                    // The existing reader is re-keyed to the requested path, so the table holds
-                    // one entry per lock object.
-                    if (pm.matchType == PathMatch.MatchType.Descendent)
-                    {
-                        // We have an ancestor that was locked.  Change the path on the original lock
-                        // to be this descendent path.  We then do the work wanted here and change
-                        // the lock back to the ancestor path when we are done.
-                        _inUsePaths.Remove(lck.Path);
-                        lck.ChangePath(path);
-                        _inUsePaths.Add(path, lck);
-
-                    }
+                    lck = new ReaderPathLock(this, path);
+                    // Add throws if the path is already a key, which WhereIsPathInUse just ruled out
+                    // apart from races.
+                    _inUsePaths.Add(path, lck);
                 }
             }
-            else
-            {
-                lck = new ReaderPathLock(this, path);
-                // Add throws if the path is already a key, which WhereIsPathInUse just ruled out
-                // apart from races.
-                _inUsePaths.Add(path, lck);
-            }
             // Begin runs on shared and new readers alike, so the same lock object may be begun
-            // more than once.
+            // more than once. It runs outside the table lock, because End takes the lock object's
+            // own lock before removing it from the table.
             lck.Begin();
             return lck;
         }
@@ -162,7 +166,9 @@ namespace LanveVan
 
                     // An existing writer on this path or a related path is returned as is; callers
                     // share it rather than getting a new lock.
-                    return tmpLock as WriterPathLock;
+                    WriterPathLock shared = tmpLock as WriterPathLock;
+                    shared.Begin();
+                    return shared;
                 }
 
             }
@@ -207,23 +213,26 @@ namespace LanveVan
                 }
                 else
                 {
-                    foreach (DictionaryEntry de in _inUsePaths)
+                    lock (_inUsePaths.SyncRoot)
                     {
+                        foreach (DictionaryEntry de in _inUsePaths)
+                        {
 
-                        string testPath = de.Key.ToString();
-                        // Descendent means the requested path lies inside a locked path; Ancestor
-                        // means a locked path lies inside the requested one.
-                        if (PathUtils.IsWithinPath(path, testPath))
-                        {
-                            pm.matchType = PathMatch.MatchType.Descendent;
-                            pm.pathLock = (IPathLock)de.Value;
-                            break;
-                        }
-                        else if (PathUtils.IsWithinPath(testPath, path))
-                        {
-                            pm.matchType = PathMatch.MatchType.Ancestor;
-                            pm.pathLock = (IPathLock)de.Value;
-                            break;
+                            string testPath = de.Key.ToString();
+                            // Descendent means the requested path lies inside a locked path; Ancestor
+                            // means a locked path lies inside the requested one.
+                            if (PathUtils.IsWithinPath(path, testPath))
+                            {
+                                pm.matchType = PathMatch.MatchType.Descendent;
+                                pm.pathLock = (IPathLock)de.Value;
+                                break;
+                            }
+                            else if (PathUtils.IsWithinPath(testPath, path))
+                            {
+                                pm.matchType = PathMatch.MatchType.Ancestor;
+                                pm.pathLock = (IPathLock)de.Value;
+                                break;
+                            }
                         }
                     }
                 }
