@@ -104,6 +104,9 @@ namespace LanveVan
 			// Trailing separators are removed so that Path.Combine in FullName does not produce
 			// doubled slashes.
 			_path = path.TrimEnd(_slash);
+			string root = _path.Length < path.Length ? System.IO.Path.GetPathRoot(path) : null;
+			if (!string.IsNullOrEmpty(root) && _path.Length < root.Length)
+				_path = root;
 			_mask = mask;
 		}
 
@@ -115,8 +118,8 @@ namespace LanveVan
 		public class DirectoryEnumerator : IEnumerator
 		{
 			/// <summary>
-			/// This flag is stored but not used by MoveNext, so "." and ".." are returned if the
-			/// host lists them.
+			/// When this flag is set, MoveNext skips the "." and ".." entries if the host lists
+			/// them.
 			/// </summary>
 			private bool _skipSelfAndParent;
 			private IntPtr _findHandle;
@@ -193,6 +196,8 @@ namespace LanveVan
 				// A valid handle means data holds a fresh entry. When the first open fails, the
 				// result is simply an empty listing.
 				_currentEntry = (IsValid) ? new DirectoryEntry(_path, data) : null;
+				if (_currentEntry != null && _skipSelfAndParent && (data.cFileName == "." || data.cFileName == ".."))
+					return MoveNext();
 				return (_currentEntry != null);
 			}
 
