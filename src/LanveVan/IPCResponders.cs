@@ -1192,7 +1192,7 @@ namespace LanveVan
                         else
                         {
                             string[] children = Directory.GetFileSystemEntries(path);
-                            QueueFilesForUpload(children, Path.Combine(location, Path.GetFileName(path)), itemid, deleteOriginals, cacheLocally, sender);
+                            QueueFilesForUpload(children, rpath, itemid, deleteOriginals, cacheLocally, sender);
                         }
                     }
                 }
