@@ -565,7 +565,7 @@ namespace LanveVan
             // The product 1073741824 fits in an int, so this constant expression does not
             // overflow.
             const long oneGB = 1024 * 1024 * 1024;
-            float inGB = float.Parse(str) * (float)oneGB;
+            float inGB = float.Parse(str, System.Globalization.CultureInfo.InvariantCulture) * (float)oneGB;
             return (long)inGB;
         }
 
@@ -641,14 +641,23 @@ namespace LanveVan
 		}
 
 		/// <summary>
-		/// When no session exists yet, a bare session is created here, which only supports metadata
-		/// queries.
+		/// When no session exists yet, a bare session, which only supports metadata queries,
+		/// answers and is stopped again, so the pre-sync builds a full session and can open the
+		/// log.
 		/// </summary>
 		public static int welcome_GetTeamFolderCount()
 		{
-			if (_session == null)
-				_session = new UserSession(new MacFactory());
-			return _session.MetadataHandler.GetTeamFolderCount();
+			if (_session != null)
+				return _session.MetadataHandler.GetTeamFolderCount();
+			UserSession session = new UserSession(new MacFactory());
+			try
+			{
+				return session.MetadataHandler.GetTeamFolderCount();
+			}
+			finally
+			{
+				session.Stop(false);
+			}
 		}
 
 		/// <summary>

@@ -64,9 +64,12 @@ namespace Gardalia.Tests
             Configuration.LastUsedUserName = user;
             try
             {
-                // The team-folder count builds Startup's session for the last user.
+                // The team-folder count answers from a bare session for the last user and leaves
+                // Startup's session unset; the test puts a session of its own in its place.
                 Assert.Equal(0, Run(CommandType.eGetTeamFolderCount));
-                UserSession session = Startup.UserSession;
+                Assert.Null(Startup.UserSession);
+                UserSession session = new UserSession(new MacFactory());
+                typeof(Startup).GetField("_session", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, session);
                 session.Setup(new FilesystemTools(session), new Filesystem(session), new LanveVan.UIHandler(session), new Startup.MacTaskTrayIcon());
                 IMetaDataHandler meta = session.MetadataHandler;
                 string id = Guid.NewGuid().ToString("N");
