@@ -33,8 +33,14 @@ namespace LanveVan.Tools
                 // Passing IntPtr.Zero reverts to the process identity for the write; Undo then
                 // restores the caller's identity.
                 WindowsImpersonationContext oContext = WindowsIdentity.Impersonate(IntPtr.Zero);
-                System.Diagnostics.EventLog.WriteEntry(source, message, type);
-                oContext.Undo();
+                try
+                {
+                    System.Diagnostics.EventLog.WriteEntry(source, message, type);
+                }
+                finally
+                {
+                    oContext.Undo();
+                }
 
             }
             catch
