@@ -178,13 +178,13 @@ namespace LanveVan
         }
 
         /// <summary>
-        /// With no verified account this reads accountSettings.Domain, so accountSettings must be
-        /// set by then; otherwise the domain comes from a fresh configuration.
+        /// With no verified account this reads accountSettings.Domain, falling back to the default
+        /// domain when no settings exist; otherwise the domain comes from a fresh configuration.
         /// </summary>
         public string GetWebPortalURL()
         {
             if (verifiedAccount == null)
-                return string.Format("http://www.{0}/", accountSettings.Domain);
+                return string.Format("http://www.{0}/", (accountSettings!=null ? accountSettings.Domain : "gardalia.example"));
 			else
 			{
                 Gardalia.Interfaces.IConfiguration config = this.GetConfiguration();
