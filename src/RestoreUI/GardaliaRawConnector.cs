@@ -785,8 +785,9 @@ namespace RestoreUI
                 break;
             }
 
-            File = verObj.File;
-            File.IsDamaged = isDamaged;
+            bool noFile = verObj == null || verObj.File == null;
+            File = noFile ? new File { ID = ID } : verObj.File;
+            File.IsDamaged = isDamaged || noFile;
         }
 
         private SocketClient EstablishSocketConnection(string Server, int Port)
