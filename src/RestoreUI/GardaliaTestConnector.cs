@@ -127,10 +127,11 @@ namespace RestoreUI
             ObjectType Type, bool Threaded, IRestoreProgress Callback)
         {
 
-            // The root gets no Path, while PopulateChildren scans State.File.Path.
+            // The root gets a Path, since PopulateChildren scans State.File.Path.
             List = new File
             {
                 ID = clientID,
+                Path = Directory.Exists(clientID) ? clientID : @"c:\",
                 Name = "",
                 ParentID = "",
                 Type = (short)Type,
@@ -275,9 +276,9 @@ namespace RestoreUI
                     Uploaded = true
                 };
 
-                // These two lines replace the ParentID and Path set in the initialiser just above.
-                Child.ParentID = State.File.Name;
-                Child.Path = State.File.Path;
+                // These two lines repeat the ParentID and Path set in the initialiser just above.
+                Child.ParentID = State.File.ID;
+                Child.Path = f;
 
                 State.File.Children.Add(Child);
                 State.OnRestoreEntryRead(this, new RestoreEntryReadEventArgs
@@ -315,8 +316,7 @@ namespace RestoreUI
                                                         });
                 }
 
-                // Child.Path was set to the parent's path, so this recursion scans the same folder
-                // again.
+                // Child.Path is the subfolder's path, so this recursion scans the subfolder.
                 PopulateChildren(new RestoreState(Child, State.Callback));
             }
         }
