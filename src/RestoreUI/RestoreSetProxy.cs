@@ -14,11 +14,11 @@ namespace RestoreUI
         }
 
         /// <summary>
-        /// The getter always returns the current time, not the value stored by the setter.
+        /// The getter returns the value stored by the setter; null means no restore is scheduled.
         /// </summary>
         public DateTime? ScheduledRestoreTime
         {
-            get { return DateTime.Now; }
+            get { return ScheduledRun; }
             set
             {
                 ScheduledRun = value;
