@@ -56,13 +56,27 @@ namespace System.IO
 		private static ParameterizedThreadStart mw;
 		private static void RunLoop(object state)
 		{
-			runloop = CFRunLoopGetCurrent();
 			IntPtr p = (IntPtr)state;
-			FSEventStreamScheduleWithRunLoop(p, runloop, kCFRunLoopDefaultMode);
-			FSEventStreamStart(p);
-			CFRunLoopRun();
-			runloop = IntPtr.Zero;
-			runthread = null;
+			lock (lockobj)
+			{
+				runloop = CFRunLoopGetCurrent();
+				FSEventStreamScheduleWithRunLoop(p, runloop, kCFRunLoopDefaultMode);
+				FSEventStreamStart(p);
+				Monitor.PulseAll(lockobj);
+			}
+			while (true)
+			{
+				CFRunLoopRun();
+				lock (lockobj)
+				{
+					if (watchers.Count == 0)
+					{
+						runloop = IntPtr.Zero;
+						runthread = null;
+						return;
+					}
+				}
+			}
 		}
 		private static void StartOnRunLoop(IntPtr fseventstream)
 		{
@@ -77,6 +91,7 @@ namespace System.IO
 				}
 				else
 				{
+					while (runloop == IntPtr.Zero) Monitor.Wait(lockobj);
 					FSEventStreamScheduleWithRunLoop(fseventstream, runloop, kCFRunLoopDefaultMode);
 					FSEventStreamStart(fseventstream);
 				}
@@ -120,9 +135,9 @@ namespace System.IO
 		public void StartDispatching(LDFileSystemWatcher fsw)
 		{
 			parent = fsw;
-			IntPtr pathstring = CFStringCreateWithCString(IntPtr.Zero, fsw.Path, 0);
+			IntPtr pathstring = CFStringCreateWithCString(IntPtr.Zero, fsw.Path, 0x08000100);
 			IntPtr pathsArray = CFArrayCreate(IntPtr.Zero, new IntPtr[] { pathstring }, 1, IntPtr.Zero);
-			fseventstream = FSEventStreamCreate(IntPtr.Zero, callback, IntPtr.Zero, pathsArray, unchecked((UInt64)(-1L)), 0.0, FSEventStreamCreateFlags.WatchRoot);
+			fseventstream = FSEventStreamCreate(IntPtr.Zero, callback, IntPtr.Zero, pathsArray, unchecked((UInt64)(-1L)), 0.0, FSEventStreamCreateFlags.WatchRoot | FSEventStreamCreateFlags.FileEvents);
 			CFRelease(pathsArray);
 			CFRelease(pathstring);
 			lock (lockobj)
