@@ -540,7 +540,6 @@ namespace Gardalia.Factory {
             return this.CreateNewFileMetadata(newfiledata);
         }
 
-        // SKY-7417
         /// <summary>
         /// Convenience wrapper for a file deletion when metadata already exists
         /// </summary>
@@ -1028,7 +1027,6 @@ namespace Gardalia.Factory {
             return this._usersession.GetDiskFreeSpace(this._basePath, out freeBytes, out totalBytes, out totalFree);
         }
 
-        //SKY-6058
         //For windows we need to check that the action that came in over the inotify interface in lower level
         //code (IM) falls in the defined exclusion defined for the backup roots.
         public bool InternalBackupExclusionCheck(GardaliaFileData fileData) {
@@ -1037,7 +1035,7 @@ namespace Gardalia.Factory {
         }
 
         public bool BackupExclusionCheck(string fullDataPath, bool isFolder, bool? isTemporary, bool checkClientExclusions) {
-            // events under our main path are ok // SKY-8544, 8544 will tell backup rules that the XtsStream is being opened
+            // events under our main path are ok, as they tell backup rules that the XtsStream is being opened
             if (PathUtils.IsWithinPath(fullDataPath, BasePath)) return true;
 
             // check that self is still included for backup, and that no deeper watches exclude us
@@ -1090,7 +1088,7 @@ namespace Gardalia.Factory {
             // The stored date is compared in its own Kind: a Local value is checked against
             // LastWriteTime, a Utc value against its UTC form, and an Unspecified value is not
             // compared at all, so only the size decides then.
-            if (fileData.Size != fi.Length || (fileData.ModifiedDate.Kind == DateTimeKind.Local && fileData.ModifiedDate != fi.LastWriteTime || fileData.ModifiedDate.Kind == DateTimeKind.Utc && fileData.ModifiedDate != fi.LastWriteTime.ToUniversalTime())) return false; // SKY-8591
+            if (fileData.Size != fi.Length || (fileData.ModifiedDate.Kind == DateTimeKind.Local && fileData.ModifiedDate != fi.LastWriteTime || fileData.ModifiedDate.Kind == DateTimeKind.Utc && fileData.ModifiedDate != fi.LastWriteTime.ToUniversalTime())) return false;
             return true;
         }
 
@@ -1254,7 +1252,7 @@ namespace Gardalia.Factory {
                     // holding it stay valid.
                     this._exclusionList.Clear();
                     foreach (var exc in exclusions) {
-                        // SKY-7458 make sure we only add valid exclusions to our array
+                        // make sure we only add valid exclusions to our array
                         // (we shouldn't ever have invalid exclusions getting through this point)
                         if (exc.IsValid) this._exclusionList.Add(exc);
                     }
@@ -1407,7 +1405,7 @@ namespace Gardalia.Factory {
 		}
 
 
-		// the new (SKY-7458) method to load server config - which means no more horrible server side processing
+		// the new method to load server config - which means no more horrible server side processing
 		// note that Config.dat filename used to be "Config" with no .dat extension
 		private void LoadServerConfig()
         {
@@ -1661,7 +1659,7 @@ namespace Gardalia.Factory {
             return backupRoot.MetaData ?? this.GetFileDataByPath(backupRoot.Path);
         }
 
-        // SKY-6342 - content does not have a cool-off
+        // content does not have a cool-off
         private void LogContentsChange(GardaliaFileData fileData) {
             fileData.Hash = null;
             fileData.RemoveAllChangeTypes(ChangeType.Duplicate);

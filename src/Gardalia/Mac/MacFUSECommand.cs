@@ -12,7 +12,7 @@ namespace Gardalia.Mac
         /// Numeric values are shared with the native indicator, so append new members at the end
         /// and never reorder.
         /// </summary>
-        eBackup = 0,  //AC-2265: Keep eBackup as index 0, as this module is called from mac and we need that to be same as 
+        eBackup = 0,  // Keep eBackup as index 0, as this module is called from mac and we need that to be same as 
                       //enum in BriefcaseIndicator in mac
         eOnline,
         eUpload,

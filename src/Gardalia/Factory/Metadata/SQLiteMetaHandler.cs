@@ -2868,7 +2868,7 @@ namespace Gardalia.Factory.Metadata
 																				-1);
 			string oldParentId = fileData.ParentId;
 			string oldFileName = fileData.FileName;
-			_usersession.SynchronisationHandler.AbortUploadByPath(fileData.Path, true); // Mac-162
+			_usersession.SynchronisationHandler.AbortUploadByPath(fileData.Path, true);
 			IPathLock token = _usersession.Coordinator.LockPathForReading(fileData.Path);
 			try
 			{
@@ -3479,7 +3479,7 @@ namespace Gardalia.Factory.Metadata
 			IPathLock oldPathLock = _usersession.Coordinator.LockPathForReading(fileData.Path);
 			_usersession.SynchronisationHandler.AbortHash(fileData.Id, fileData.Path);
 			AbortCrypto(fileData.Id, fileData.Path);
-			// Mac-162: MacUpper BRIEF-100 may produce an ongoing upload we have to kill for the move operation.
+			// An ongoing upload may be running; we have to kill it for the move operation.
 			_usersession.SynchronisationHandler.AbortUploadByPath(fileData.Path, false);
 			// moving inside of items with ongoing hash/crypto/upload/download operations should be fine.
 			EnterLockedSection();
@@ -3536,7 +3536,7 @@ namespace Gardalia.Factory.Metadata
 			{
 				_usersession.SynchronisationHandler.AbortHash(fileData.Id, fileData.Path);
 				AbortCrypto(fileData.Id, fileData.Path);
-				// Mac-162: MacUpper BRIEF-100 may produce an ongoing upload we have to kill for the move operation.
+				// An ongoing upload may be running; we have to kill it for the move operation.
 				_usersession.SynchronisationHandler.AbortUploadByPath(fileData.Path, false);
 				_usersession.SynchronisationHandler.AbortUpload(fileData.Id, false);
 				// moving inside of items with ongoing hash/crypto/upload/download operations should be fine.
