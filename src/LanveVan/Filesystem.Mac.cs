@@ -810,14 +810,14 @@ namespace LanveVan
                     // Make known folders readonly.
 
                     if (fileData.ReadOnly ||
-                        fileData.Id == "33333333333333333333333333333333" ||
+                        fileData.Id == FileSystemConstants.TEAM_FOLDER_ROOTID ||
                         _usersession.MetadataHandler.IsPathReadonly(filePath, true))
                     {
                         FileAttributes = (uint)(FileAttributes | (uint)Constants.FILE_ATTRIBUTE_READONLY);
                     }
 
                     // Items with this fixed Id are also flagged as system, on top of read-only.
-                    if (fileData.Id == "33333333333333333333333333333333")
+                    if (fileData.Id == FileSystemConstants.TEAM_FOLDER_ROOTID)
                     {
                         FileAttributes = (uint)(FileAttributes | (uint)Constants.FILE_ATTRIBUTE_SYSTEM);
                     }

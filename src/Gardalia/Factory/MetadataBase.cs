@@ -603,7 +603,7 @@ namespace Gardalia.Factory {
             }
             else {
                 // Items with this fixed id never have changes logged or queued.
-                if (fileData.Id == "33333333333333333333333333333333") return;
+                if (fileData.Id == FileSystemConstants.TEAM_FOLDER_ROOTID) return;
                 // Debug
                 MacDebug.DebugAssert(fileData != null, "fileData must not be null");
                 MacDebug.DebugAssert(type != null, "type must not be null");

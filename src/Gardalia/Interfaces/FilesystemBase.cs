@@ -573,12 +573,12 @@ namespace Gardalia.Interfaces
                     }
 
                     // The item with this fixed id is always reported as read-only and system.
-                    if (linkData.ReadOnly || linkData.Id == "33333333333333333333333333333333" || _usersession.MetadataHandler.IsPathReadonly(FileName, true))
+                    if (linkData.ReadOnly || linkData.Id == FileSystemConstants.TEAM_FOLDER_ROOTID || _usersession.MetadataHandler.IsPathReadonly(FileName, true))
                     {
                         FileAttributes = FileAttributes | (uint)Constants.FILE_ATTRIBUTE_READONLY;
                     }
 
-                    if (linkData.Id == "33333333333333333333333333333333")
+                    if (linkData.Id == FileSystemConstants.TEAM_FOLDER_ROOTID)
                     {
                         FileAttributes = FileAttributes | (uint)Constants.FILE_ATTRIBUTE_SYSTEM;
                     }

@@ -430,7 +430,7 @@ namespace Gardalia.Factory.Metadata
 			// gives three and is rejected.
 			if (paths.Length != 2 || paths[1] == string.Empty)
 				return string.Empty;
-			string id = GetIdByParentIdAndName("33333333333333333333333333333333", paths[1], false);
+			string id = GetIdByParentIdAndName(FileSystemConstants.TEAM_FOLDER_ROOTID, paths[1], false);
 			if (id.IsNullOrEmpty())
 				return string.Empty;
 			TeamFolderPermissions permission = GetPermissionForRootId(id);
@@ -551,7 +551,7 @@ namespace Gardalia.Factory.Metadata
 			if (paths[0] == ":Users")
 				id = _cache.GetIdForParentidAndName("22222222222222222222222222222222", paths[1], false);
 			else
-				id = _cache.GetIdForParentidAndName("33333333333333333333333333333333", paths[1], false);
+				id = _cache.GetIdForParentidAndName(FileSystemConstants.TEAM_FOLDER_ROOTID, paths[1], false);
 
 			if (id.IsNullOrEmpty())
 			{
@@ -1475,7 +1475,7 @@ namespace Gardalia.Factory.Metadata
 													SQLiteCommand cmd = DequeueCommand(GET_TEAM_FOLDER_IDS);
 													try
 													{
-														cmd.Parameters.Add(new SQLiteParameter("@ParentId", DbType.Guid) { Value = new Guid("33333333333333333333333333333333") });
+														cmd.Parameters.Add(new SQLiteParameter("@ParentId", DbType.Guid) { Value = new Guid(FileSystemConstants.TEAM_FOLDER_ROOTID) });
 														cmd.Parameters.AddWithValue("@mask", mask);
 
 														using (SQLiteDataReader dr = cmd.ExecuteReader(CommandBehavior.SequentialAccess))
@@ -1605,19 +1605,19 @@ namespace Gardalia.Factory.Metadata
 																if (type == 1 && !added)
 																{
 																	added = true;
-																	ids.Add("33333333333333333333333333333333");
+																	ids.Add(FileSystemConstants.TEAM_FOLDER_ROOTID);
 																}
 																else if (type == 2 && string.Compare(filename, _teamfolders, StringComparison.Ordinal) > 0 && !added)
 																{
 																	added = true;
-																	ids.Add("33333333333333333333333333333333");
+																	ids.Add(FileSystemConstants.TEAM_FOLDER_ROOTID);
 																}
 																ids.Add(((Guid)sdr.GetValue(0)).ToString("N"));
 															}
 															if (!added)
 															{
 																added = true;
-																ids.Add("33333333333333333333333333333333");
+																ids.Add(FileSystemConstants.TEAM_FOLDER_ROOTID);
 															}
 														}
 													}
@@ -2292,7 +2292,7 @@ namespace Gardalia.Factory.Metadata
 				}
 				if (entry == null ||
 					entry.FileData.Id == "11111111111111111111111111111111" ||
-					entry.FileData.Id == "33333333333333333333333333333333" ||
+					entry.FileData.Id == FileSystemConstants.TEAM_FOLDER_ROOTID ||
 					entry.FileData.Id == _usersession.Config.ClientIdent ||
 					entry.FileData.Id == "22222222222222222222222222222222" ||
 					entry.FileData.Id == RootId ||
@@ -2806,13 +2806,13 @@ namespace Gardalia.Factory.Metadata
 				return new EnumerationContext(this, new List<string>());
 			try
 			{
-				if (id == "33333333333333333333333333333333")
+				if (id == FileSystemConstants.TEAM_FOLDER_ROOTID)
 				{
 					return new EnumerationContext(this, GetTeamFolderIds(mask));
 				}
 				if (!_usersession.Config.EnableBriefcase && _usersession.Config.ShowTeamFolders && id == RootId)
 				{
-					return new EnumerationContext(this, new List<string>() { "33333333333333333333333333333333" });
+					return new EnumerationContext(this, new List<string>() { FileSystemConstants.TEAM_FOLDER_ROOTID });
 				}
 				else if (relativePath.StartsWith(FileSystemConstants.ROOTCHAR + _teamfolders, StringComparison.Ordinal) && _usersession.Config.ShowTeamFolders ||
 					_usersession.Config.EnableBriefcase)
