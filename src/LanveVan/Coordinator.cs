@@ -97,21 +97,6 @@ namespace LanveVan
                         lck.Interrupt();
                         return lck;
                     }
-                    else
-                    {
-                        // The existing reader is re-keyed to the requested path, so the table holds
-                        // one entry per lock object.
-                        if (pm.matchType == PathMatch.MatchType.Descendent)
-                        {
-                            // We have an ancestor that was locked.  Change the path on the original lock
-                            // to be this descendent path.  We then do the work wanted here and change
-                            // the lock back to the ancestor path when we are done.
-                            _inUsePaths.Remove(lck.Path);
-                            lck.ChangePath(path);
-                            _inUsePaths.Add(path, lck);
-
-                        }
-                    }
                 }
                 else
                 {

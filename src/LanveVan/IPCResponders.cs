@@ -992,8 +992,7 @@ namespace LanveVan
 		
 		private IPCMessage OnRunUpdate(IPCMessage message)
 		{
-			_usersession.RestartIntegrity();
-			_usersession.Stop();
+			((UserSession)_usersession).Stop(true, true);
 			return null;
 		}
 		

@@ -1338,16 +1338,10 @@ namespace LanveVan.Shared
 
 			try
 			{
-				Process p = new Process
-				            	{
-				            		StartInfo =
-				            			{
-				            				FileName = "rundll32.exe",
-				            				Arguments = "url.dll,FileProtocolHandler " + url,
-				            				UseShellExecute = true,
-				            			}
-				            	};
-				p.Start();
+				ResponseHandler.ResponseStart(ResponseType.eOpenURL, 0);
+				ResponseHandler.ResponseSetArgument("url", url);
+				ResponseHandler.ResponseExecute();
+				ResponseHandler.ResponseExecuteCompleted();
 			}
 			catch
 			{ }
@@ -1359,16 +1353,10 @@ namespace LanveVan.Shared
 			{
 				string url = "http://blog.cloudstore.example/2010/04/checking-the-integrity-of-your-files/";
 				
-				Process p = new Process
-				            	{
-				            		StartInfo =
-				            			{
-				            				FileName = "rundll32.exe",
-				            				Arguments = "url.dll,FileProtocolHandler " + url,
-				            				UseShellExecute = true,
-				            			}
-				            	};
-				p.Start();
+				ResponseHandler.ResponseStart(ResponseType.eOpenURL, 0);
+				ResponseHandler.ResponseSetArgument("url", url);
+				ResponseHandler.ResponseExecute();
+				ResponseHandler.ResponseExecuteCompleted();
 			}
 			else
 			{

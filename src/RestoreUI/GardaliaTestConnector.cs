@@ -253,8 +253,7 @@ namespace RestoreUI
         }
 
         /// <summary>
-        /// Recursive walk: for each subfolder, add it, add its files to the same parent list, then
-        /// recurse into it.
+        /// Recursive walk: for each subfolder, add it, add its files to it, then recurse into it.
         /// </summary>
         void PopulateChildren(object Parameter)
         {
@@ -294,10 +293,10 @@ namespace RestoreUI
 
                 foreach (string f2 in Directory.GetFiles(f))
                 {
-                    State.File.Children.Add(new File
+                    Child.Children.Add(new File
                                                 {
                                                     Path = Path.GetDirectoryName(f2),
-                                                    ParentID = State.File.ID,
+                                                    ParentID = Child.ID,
                                                     ID = f,
                                                     Name = Path.GetFileName(f2),
                                                     Type = 1,
@@ -308,7 +307,7 @@ namespace RestoreUI
                                                         {
                                                             Path = Path.GetDirectoryName(f2),
                                                             ID = f,
-                                                            ParentID = State.File.ID
+                                                            ParentID = Child.ID
 ,
                                                             Name = Path.GetFileName(f2),
                                                             Type = 1,

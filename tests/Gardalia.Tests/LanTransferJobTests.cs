@@ -154,6 +154,10 @@ namespace Gardalia.Tests
                     Assert.DoesNotMatch("BriefcaseDownloadFinished path=/lan.bin .*didComplete=0", Host.EventsSince(mark));
                     Assert.Equal(1, peer.Served);
 
+                    // A frame that does not unpack, sent to this computer's LAN port, is dropped.
+                    using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", 8004))
+                        client.GetStream().Write(new byte[] { 12, 0, 0, 0, 1, 0, 0, 0, 0xff, 0xff, 0xff, 0xff }, 0, 12);
+
                     // Excluded, the peer is not asked: the next file comes from the service.
                     DispatcherTests.Run(CommandType.eP2PChangePeerEnabledState, "clientIndent", "peer-computer", "excluded", 1);
                     byte[] second = System.Text.Encoding.UTF8.GetBytes("from the service");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
 using Xunit;
@@ -31,6 +32,37 @@ namespace Gardalia.Tests
 
             meta.DeleteFileMetaData(id, true);
             Assert.Null(meta.GetFileDataByPath("/b.txt"));
+        }
+    
+        [Fact]
+        public void AChangeLoggedAloneAndAnExclusionWithoutAKeyAreReadBackByTheNextSession()
+        {
+            var session = Session.Create();
+            IMetaDataHandler meta = session.MetadataHandler;
+            string id = Guid.NewGuid().ToString("N");
+            meta.CreateNewFilesystemObject(Item(id, meta.RootId, "c.txt", FileType.File), false);
+            GardaliaFileData data = meta.LoadFileData(id);
+            meta.SaveFileDataReal(data);
+            data.LogChange(new Change(ChangeType.Contents));
+            meta.SaveFileDataReal(data);
+            meta.UpdateLocalBackupExclusions(new List<LocalBackupExclusions> { new LocalBackupExclusions { Extension = ".tmp" } });
+            session.Stop(false);
+
+            IMetaDataHandler again = Session.Create(session.Config.Username).MetadataHandler;
+            Assert.Equal(".tmp", Assert.Single(again.ExcludedExtensions).Extension);
+            Assert.True(again.LoadFileData(id).ChangeLogContains(ChangeType.Contents));
+        }
+
+        [Fact]
+        public void TheRootListsTheTeamFoldersOnlyForAMaskThatMatchesTheirWholeName()
+        {
+            var session = Session.Create();
+            session.Config.ShowTeamFolders = true;
+            IMetaDataHandler meta = session.MetadataHandler;
+            string teamfolders = Gardalia.Localisation.LocalisationManager.GetTeamFoldersName();
+            Assert.Contains(teamfolders, meta.GetFileNamesByRelativePath("/", teamfolders));
+            Assert.DoesNotContain(teamfolders, meta.GetFileNamesByRelativePath("/", teamfolders.Substring(0, 4)));
+            Assert.DoesNotContain(teamfolders, meta.GetFileNamesByRelativePath("/", "notes (1.txt"));
         }
     }
 }

@@ -19,9 +19,12 @@ namespace Gardalia.Tests
             return user;
         }
 
-        public static UserSession Create()
+        /// <summary>
+        /// A session of a new user, or of the given one, which then reads that user's store.
+        /// </summary>
+        public static UserSession Create(string user = null)
         {
-            var session = new UserSession(NewUser(), new MacFactory(), 1);
+            var session = new UserSession(user ?? NewUser(), new MacFactory(), 1);
             session.Setup(new FilesystemTools(session), new Filesystem(session), new UIHandler(session), new Startup.MacTaskTrayIcon());
             return session;
         }

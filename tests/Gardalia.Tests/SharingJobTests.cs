@@ -61,6 +61,12 @@ namespace Gardalia.Tests
                     Start(CommandType.eBeginGetShareAddressBook);
                     CommandHandler.CommandExecuteArray();
                     Assert.True(Host.WaitFor(() => Host.EventsSince(mark).Contains("sharelist=Hal\tAmes\thal@example.com"), 10));
+
+                    // The web portal and the integrity help open through the Mac application.
+                    mark = Host.Mark();
+                    Startup.UserSession.OpenWebPortal();
+                    Startup.UserSession.IntegrityCheckDelegate(true);
+                    Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(Host.EventsSince(mark), "eOpenURL url=http").Count);
                 }
                 finally
                 {

@@ -396,11 +396,18 @@ namespace Gardalia.P2P
 
             if (info == null || !_running) return;
 
-            int messageSize = info.Socket.EndReceive(asyn);
-            if (messageSize == 0) return;
-            Message message = new Message(info.Buffer);
+            try
+            {
+                int messageSize = info.Socket.EndReceive(asyn);
+                if (messageSize == 0) return;
+                Message message = new Message(info.Buffer);
 
-            HandlePeerMessage(message, info);
+                HandlePeerMessage(message, info);
+            }
+            catch
+            {
+                info.Socket.Close();
+            }
         }
 
         #endregion

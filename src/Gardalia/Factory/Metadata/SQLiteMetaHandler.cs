@@ -853,10 +853,10 @@ namespace Gardalia.Factory.Metadata
 							{
 								var exclusion = new LocalBackupExclusions
 									{
-										Description = (string) sdr["description"] ?? string.Empty,
+										Description = sdr["description"] as string ?? string.Empty,
 										Extension = ((string) sdr["extension"]),
 										IsSystem = Convert.ToBoolean(sdr["issystem"]),
-										LocalisationKey = (string) sdr["localisationkey"] ?? string.Empty
+										LocalisationKey = sdr["localisationkey"] as string ?? string.Empty
 									};
 								list.Add(exclusion);
 							}
@@ -1524,7 +1524,7 @@ namespace Gardalia.Factory.Metadata
 														bool added = !(_usersession.Config.ShowTeamFolders && parentid == RootId);
 														if (!added && originalMask != (@"*"))
 														{
-															added = !Regex.IsMatch(_teamfolders, originalMask.Replace("*", ".*").Replace("?", "."));
+															added = !Regex.IsMatch(_teamfolders, "^" + Regex.Escape(originalMask).Replace(@"\*", ".*").Replace(@"\?", ".") + "$");
 														}
 
 														using (SQLiteDataReader sdr = cmd.ExecuteReader(CommandBehavior.SequentialAccess))
@@ -1593,7 +1593,7 @@ namespace Gardalia.Factory.Metadata
 														bool added = !(_usersession.Config.ShowTeamFolders && parentid == RootId);
 														if (!added && originalMask != (@"*"))
 														{
-															added = !Regex.IsMatch(_teamfolders, originalMask.Replace("*", ".*").Replace("?", "."));
+															added = !Regex.IsMatch(_teamfolders, "^" + Regex.Escape(originalMask).Replace(@"\*", ".*").Replace(@"\?", ".") + "$");
 														}
 
 														using (SQLiteDataReader sdr = cmd.ExecuteReader(CommandBehavior.SequentialAccess))
@@ -1689,8 +1689,14 @@ namespace Gardalia.Factory.Metadata
 			return parameters.ToArray();
 		}
 
+		/// <summary>
+		/// With no changed column, as when only the change log changed, the row is set to its own
+		/// id, so the update still runs and the change log is rewritten.
+		/// </summary>
 		private static string CreateSetCommandText(SQLiteParameter[] parameters)
 		{
+			if (parameters.Length == 0)
+				return "Id = @Id";
 			return string.Join(", ", Array.ConvertAll<SQLiteParameter, string>(parameters,
 				delegate(SQLiteParameter parameter) { return string.Format("{0} = @{0}", parameter.ParameterName.Substring(1)); }));
 		}
@@ -1708,7 +1714,7 @@ namespace Gardalia.Factory.Metadata
 				updated = RetryIfDatabaseLocked<bool>(delegate(bool secondTry)
 				{
 					SQLiteParameter[] parameters = FilterChanges(changes);
-					if (parameters.Length > 0)
+					if (parameters.Length > 0 || changes.ContainsKey("ChangeLog"))
 					{
 						string commandText = string.Format("UPDATE Files SET {0} WHERE Id = @Id", CreateSetCommandText(parameters));
 						using (SQLiteCommand cmd = conn.CreateCommand())
@@ -1718,9 +1724,6 @@ namespace Gardalia.Factory.Metadata
 							cmd.Parameters.Add(idParameter);
 							cmd.Parameters.AddRange(parameters);
 							cmd.ExecuteNonQuery();
-							// The change log is rewritten only when the update carries other
-							// changed fields. If "ChangeLog" is the only change, no parameters
-							// remain and nothing runs.
 							if (changes.ContainsKey("ChangeLog"))
 							{
 								using (SQLiteCommand clearCmd = cmd.Connection.CreateCommand())
@@ -1782,7 +1785,7 @@ namespace Gardalia.Factory.Metadata
 				updated = RetryIfDatabaseLocked<bool>(delegate(bool secondTry)
 				{
 					SQLiteParameter[] parameters = FilterChanges(changes);
-					if (parameters.Length > 0)
+					if (parameters.Length > 0 || changes.ContainsKey("ChangeLog"))
 					{
 						string commandText = string.Format("UPDATE Files SET {0} WHERE Id = @Id", CreateSetCommandText(parameters));
 						SQLiteCommand cmd = DequeueCommand(commandText);
@@ -3011,7 +3014,7 @@ namespace Gardalia.Factory.Metadata
 				path = path.Remove(0, BasePath.Length);
 			else if (PathUtils.IsWithinPath(path, _usersession.FileSystem.DriveLetter))
 			{
-				return path.Remove(0, _usersession.FileSystem.DriveLetter.Length);
+				path = path.Remove(0, _usersession.FileSystem.DriveLetter.Length);
 			}
 
 			if (path == FileSystemConstants.ROOTCHAR || path == string.Empty)

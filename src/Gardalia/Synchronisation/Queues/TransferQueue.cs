@@ -34,7 +34,6 @@ namespace Gardalia.Synchronisation.Queues
 		private readonly IUserSession _usersession;
 		private readonly object _syncroot = new object();
 		private readonly object _startLock = new object ();
-		private readonly object _requeueSyncLock = new object();
 
 		// This is the list of objects that we wish to star with
 		private readonly List<SyncObject> _queue;
@@ -420,7 +419,8 @@ namespace Gardalia.Synchronisation.Queues
 				if (c is ICompletable)
 					((ICompletable)c).Complete();
 				
-				_queue.Remove(c);
+				lock (_syncroot)
+					_queue.Remove(c);
 
 				var dto = c as IDataTransferObject;
 				if (dto != null && OnItemRemovedFromQueue != null)
@@ -451,7 +451,8 @@ namespace Gardalia.Synchronisation.Queues
 				if (c is ICompletable)
 					((ICompletable)c).Complete();
 
-				_requeue.Remove(c);
+				lock (_syncroot)
+					_requeue.Remove(c);
 
 				var dto = c as IDataTransferObject;
 				if (dto != null && OnItemRemovedFromQueue != null)
@@ -654,7 +655,7 @@ namespace Gardalia.Synchronisation.Queues
 
 		public void ReQueueItem(SyncObject obj)
 		{
-			lock (_requeueSyncLock)
+			lock (_syncroot)
 			{
 				_requeue.Add(obj);
 			}
@@ -711,7 +712,8 @@ namespace Gardalia.Synchronisation.Queues
 					if (c is ICompletable)
 						((ICompletable)c).Complete();
 					
-					_queue.Remove(c);
+					lock (_syncroot)
+						_queue.Remove(c);
 
 					var dto = c as IDataTransferObject;
 					if (dto != null && OnItemRemovedFromQueue != null)
@@ -742,7 +744,8 @@ namespace Gardalia.Synchronisation.Queues
 					if (c is ICompletable)
 						((ICompletable)c).Complete();
 
-					_requeue.Remove(c);
+					lock (_syncroot)
+						_requeue.Remove(c);
 
 					var dto = c as IDataTransferObject;
 					if (dto != null && OnItemRemovedFromQueue != null)
@@ -1351,8 +1354,6 @@ namespace Gardalia.Synchronisation.Queues
 					}
 					finally
 					{
-						if (curr is IDataTransferObject)
-							((IDataTransferObject) curr).Fail (TransferFailedReason.Unknown);
 						try
 						{
 							var isreset = false;
@@ -1496,6 +1497,7 @@ namespace Gardalia.Synchronisation.Queues
 				// empty.
 				if ((_queue.Count == 0 && _requeue.Count == 0) || IsOffline || !Running)
 					return;
+				lock (_syncroot)
 				{
 					if (_requeue.Count > 0)
 					{

@@ -674,6 +674,8 @@ namespace Gardalia.Factory.Metadata.SQLite
 					cmd.Parameters.AddWithValue("@modifieddate", fileData.ModifiedDate == DateTime.MinValue ? 0 : fileData.ModifiedDate.ToFileTimeUtc());
 					cmd.Parameters.AddWithValue("@creationdate", fileData.CreationDate == DateTime.MinValue ? 0 : fileData.CreationDate.ToFileTimeUtc());
 					cmd.Parameters.AddWithValue("@lastaccessdate", fileData.LastAccessDate == DateTime.MinValue ? 0 : fileData.LastAccessDate.ToFileTimeUtc());
+					cmd.Parameters.AddWithValue("@fullchecksum", fileData.FullChecksum);
+					cmd.Parameters.AddWithValue("@encrypted", fileData.Encryption);
 
 					conn.Open();
 				    try
@@ -725,7 +727,8 @@ namespace Gardalia.Factory.Metadata.SQLite
 							cmd.Parameters.AddWithValue("@" + key, changes[key] ?? DBNull.Value);
 					}
 
-					if (first) return; // nothing to update
+					if (first && !changes.ContainsKey("ChangeLog")) return; // nothing to update
+					if (first) query.Append("Id = @Id"); // only the change log changed
 
 					query.AppendFormat(" WHERE Id = @Id");
 					cmd.Parameters.Add(new SQLiteParameter("@Id", DbType.Guid) { Value = new Guid(fileData.Id) });
