@@ -127,11 +127,6 @@ namespace LanveVan
 			}
 		}
 
-		internal void ChangePath(String newPath)
-		{
-			_path = newPath;
-		}
-
 		/// <summary>
 		/// Dispose calls End, so each Begin needs exactly one End or Dispose, not both.
 		/// </summary>
